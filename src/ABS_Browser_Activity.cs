@@ -12,7 +12,6 @@ using Android.Util;
 using AltBeaconOrg.BoundBeacon;
 using Android.Runtime;
 using Android.Media;
-using Core.PositionService;
 using Core.GeoLocation;
 
 using System;
@@ -107,7 +106,7 @@ namespace Core
 		ViewGroup mainViewGroupLayout = null;
 		public DrawerLayout mainDrawerLayout = null;
 		LinearLayout mainLinearLayout = null;
-		MyActionBarDrawerToggle drawerToggle = null;
+		CycleHireActivity.MyActionBarDrawerToggle drawerToggle = null;
 		public LinearLayout drawerList = null;
 		
 		IDictionary<string, Bitmap> _dictBitmapCache = new Dictionary<string, Bitmap> ();
@@ -357,7 +356,7 @@ namespace Core
 
                             mainDrawerLayout.SetDrawerShadow(Resource.Drawable.drawer_shadow, (int)GravityFlags.Start);
 
-                            drawerToggle = new MyActionBarDrawerToggle(this, mainDrawerLayout, toolbar, Resource.String.open, Resource.String.close);
+                            drawerToggle = new CycleHireActivity.MyActionBarDrawerToggle(this, mainDrawerLayout, toolbar, Resource.String.open, Resource.String.close);
  
                             drawerToggle.DrawerClosed += delegate
                             {
@@ -760,7 +759,7 @@ namespace Core
 
         public void SelectTheme()
         {
-            if ((int)app.DefaultActionBarTheme == (int)ActionBarTheme.Dark)
+            if ((int)app.DefaultActionBarTheme == (int)CoreApplication.StyleTheme.Dark)
             {
                 SetTheme(Resource.Style.GalnoRa);
 				actionBarShade = ActionBarShade.Dark;

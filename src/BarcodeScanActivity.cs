@@ -30,7 +30,6 @@ using System.Text;
 using Android.Net;
 using Android.Text;
 using Android.Widget;
-using ABS.DynamicWidget;
 
 namespace Core
 {
@@ -243,7 +242,7 @@ namespace Core
 
 				try{
 					if(result != null && !string.IsNullOrEmpty(result.Text)){
-						if (Utilities.DeviceIsConnected (this) == Utilities.InternetConnectionStrength.None) {
+						if (Utilities.DeviceIsConnected (this) == Utilities.DeviceConnectionStatus.Connected) {
 
 							this.Finish ();
 							// Example: with ContextNodeID "n1" and TargetUri "t", a scan of "123"

@@ -181,7 +181,7 @@ namespace Core
 				var appc = (CoreApplication)this.Application;
 				if (appc.WasInBackground)
 				{
-					Communications.CheckInAsync(this, isExecuting: false, hideContent: true);
+					Communications.CheckInAsync(this, launchCheck: false, backgroundCheck: true);
 				}
 				appc.StopActivityTransitionTimer();
 			}
@@ -862,7 +862,7 @@ namespace Core
 				var appc = (CoreApplication)this.Application;
 				if (appc.WasInBackground)
 				{
-					Communications.CheckInAsync(this, isExecuting: false, hideContent: true);
+					Communications.CheckInAsync(this, launchCheck: false, backgroundCheck: true);
 				}
 				appc.StopActivityTransitionTimer();
 			}

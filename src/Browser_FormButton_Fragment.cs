@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Views;
 using Android.Content;
 using System.Timers;
-using Core.Node;
 using Android.Content.Res;
 using Android.Util;
 using Android.Graphics;

@@ -8,8 +8,6 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics;
-using Core.Node;
-using Core.Node.Data.Dictionary;
 
 namespace Core
 {
@@ -193,7 +191,7 @@ namespace Core
 			if (!string.IsNullOrEmpty (this.hintColour)) {
 				Color color = Utilities.GetColorFromHexString (this.hintColour);
 				adaptor.HintColor = color;
-			} else if (app.DefaultTheme == CoreApplication.Theme.Light) {
+			} else if (app.DefaultTheme == CoreApplication.StyleTheme.Light) {
 				adaptor.HintColor = Resources.GetColor (Resource.Color.color_minor_text_dark);
 			} else {
 				adaptor.HintColor = Resources.GetColor (Resource.Color.color_major_text_light_on_default_background);

@@ -18,7 +18,6 @@ using Android.Text;
 using Android.Views.InputMethods;
 using Android.Locations;
 
-using Utilities;
 
 namespace Core
 {

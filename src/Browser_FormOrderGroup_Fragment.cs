@@ -9,7 +9,6 @@ using Android.Graphics;
 
 using System.Collections.Generic;
 using System.Linq;
-using Core.Node.FormControls;
 
 namespace Core
 {

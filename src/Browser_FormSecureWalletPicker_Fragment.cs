@@ -6,8 +6,6 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics;
-using Core.Node;
-using Core.Node.Data.Dictionary;
 
 namespace Core
 {

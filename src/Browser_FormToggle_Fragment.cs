@@ -8,14 +8,8 @@ using Android.Widget;
 using Android.Graphics;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Node;
-using Core.Android;
 using Newtonsoft.Json.Linq;
-using Utilities;
-using Point;
 
-using PointSDK.Cloud;
-using Node.WebService.RequestObjects;
 
 namespace Core
 {
@@ -175,7 +169,7 @@ namespace Core
             }
 		}
 
-		public override void UpdateContent(Node.INode _node)
+		public override void UpdateContent(INode _node)
 		{
 			try 
 			{ 

@@ -6,11 +6,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Newtonsoft.Json;
-using Node;
-using Yahoo;
-using Core.Android;
 using Newtonsoft.Json.Linq;
-using Utilities;
 using Android.Graphics;
 using System.Threading.Tasks;
 using Core.GeoLocation;
@@ -123,7 +119,7 @@ namespace Core
 
 		}
 
-		public override void UpdateContent(Node.INode _node)
+		public override void UpdateContent(INode _node)
 		{
 			try 
 			{ 

@@ -15,10 +15,8 @@ using Android.Util;
 using Core.GeoLocation;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Core.Images;
 using Android.Graphics;
 using Android.Net;
-using Utilities;
 
 namespace Core
 {
@@ -318,7 +316,7 @@ namespace Core
 					//and the new zoom is large enough to show the extra points nearby
 					if (!string.IsNullOrEmpty (regionChangePartUri)) {
 						if (e.Position.Zoom > 13) {
-							if (Utilities.DeviceIsConnected (activity) == NetworkStatus.NotReachable) {
+							if (Utilities.DeviceIsConnected (activity) == Utilities.DeviceConnectionStatus.Connected) {
 								HandleRegionChange (sender, e, regionChangePartUri);
 							}
 						} else if (e.Position.Zoom <= 13) {

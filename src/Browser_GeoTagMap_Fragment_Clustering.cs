@@ -16,7 +16,6 @@ using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Android.Locations;
 using System.IO;
-using Utilities;
 using System.Globalization;
 using Java.IO;
 namespace Core
@@ -465,7 +464,7 @@ namespace Core
 			_map.CameraChange += (sender, e) =>
 			{
 
-				if (cameraHasChangedOnLoad && !string.IsNullOrEmpty(regionChangePartUri) && Utilities.DeviceIsConnected(activity) == ConnectionStatus.Connected)
+				if (cameraHasChangedOnLoad && !string.IsNullOrEmpty(regionChangePartUri) && Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connected)
 				{
 					if (allowRegionChange)
 					{
@@ -591,7 +590,7 @@ namespace Core
 						regionTask.Start();
 
 					}
-				})
+				}), () => { }
 			);
 		}
 
@@ -934,10 +933,10 @@ namespace Core
 						"", 
 						(cluster.PointsInCluster.Count).ToString(), 
 						"system:cluster", 
-						clusterIcon: clusterIcon, 
-						position: new LatLng(cluster.Lat, cluster.Long),
-						geoTag: null,
-						listGeoTags: listGeoTags
+						_icon: clusterIcon, 
+						_position: new LatLng(cluster.Lat, cluster.Long),
+						_marker: null,
+						_listGeoTags: listGeoTags
 					));
 				}
 
@@ -1130,12 +1129,12 @@ namespace Core
 				geoTag.Name,
 				geoTag.Subtitle,
 				geoTag.SortOrder,
-				icon: markerIcon, 
-				iconSelected: iconSelected, 
-				position: new LatLng(geoTag.Lat, geoTag.Long),
-				clickAction: clickAction,
-				clickLinkUri: nodeID,
-				clickFormValueKeyValue: clickFormValueKeyValue
+				_icon: markerIcon, 
+				_iconSelected: iconSelected, 
+				_position: new LatLng(geoTag.Lat, geoTag.Long), _marker: null,
+				_clickAction: clickAction,
+				_clickLinkUri: nodeID,
+				_clickFormValueKeyValue: clickFormValueKeyValue
 			);
 
 		}

@@ -39,7 +39,6 @@ using AltBeaconOrg.BoundBeacon;
 using AltBeaconOrg.BoundBeacon.Powersave;
 using AndroidAltBeaconLibrary.Sample;
 using Java.Util.Concurrent.Atomic;
-using Node;
 
 
 namespace Core
@@ -187,9 +186,9 @@ namespace Core
 		/// alert is added or cancelled.
 		/// </summary>
 		public List<TimedAlert> listNotificationAlerts { get; set; }
-		public List<Voucher> ListActiveVouchers { get; set; }
-		public List<Voucher> ListAvailableVouchers { get; set; }
-		public List<Voucher> ListExpiredVouchers { get; set; }
+		public List<Node.Voucher> ListActiveVouchers { get; set; }
+		public List<Node.Voucher> ListAvailableVouchers { get; set; }
+		public List<Node.Voucher> ListExpiredVouchers { get; set; }
 		public bool RootActivityTimerSet { get; set; }
 		public IList<ToolbarItem> ToolbarItems { get; set; }
 		public System.Timers.Timer ActivityTransitionTimer;
@@ -230,9 +229,9 @@ namespace Core
 			TicketTimeouts = Settings.DeSerializeTicketTimeouts(this);
 			listNotificationAlerts = Settings.DeSerializeAlertNotifications(this);
 			TicketsLastDisplayed = Settings.DeSerializeTicketsLastDisplayed(this);
-			ListActiveVouchers = new List<Voucher>();
-			ListAvailableVouchers = new List<Voucher>();
-			ListExpiredVouchers = new List<Voucher>();
+			ListActiveVouchers = new List<Node.Voucher>();
+			ListAvailableVouchers = new List<Node.Voucher>();
+			ListExpiredVouchers = new List<Node.Voucher>();
 			CachedRegisterRegionEvents = Settings.DeSerializeCachedRegisteredRegionEvents(this);
 			PreservedNodeFieldValues = new Dictionary<string, List<KeyValuePair<string, string>>>();
 			VouchersTimeTampered = Settings.DeSerializeVouchersTimeTampered(this);
@@ -1316,7 +1315,7 @@ namespace Core
 			CoreApplication app = (CoreApplication)context;
 			if (app.CurrentActivity != null) {
 				ABS_Browser_Activity act = (ABS_Browser_Activity)app.CurrentActivity;
-				Voucher voucher = (Voucher) act.nodeRoot;
+				Node.Voucher voucher = (Node.Voucher) act.nodeRoot;
 				Tuple<string,string,string,bool> resultTuple = Utilities.ActivateVoucherCheck(act, voucher);
 				bool allowActivation = resultTuple.Item4;
 				string title = resultTuple.Item1;
@@ -1448,7 +1447,7 @@ namespace Core
 			CoreApplication app = (CoreApplication)context;
 			if (app.CurrentActivity != null) {
 				ABS_Browser_Activity act = (ABS_Browser_Activity)app.CurrentActivity;
-				Voucher voucher = (Voucher) act.nodeRoot;
+				Node.Voucher voucher = (Node.Voucher) act.nodeRoot;
 				// take param from js				
 				Dictionary<string, string> dictParams = new Dictionary<string, string>();
 				IDictionary<string, object> objects = (IDictionary<string, object>)obj;
@@ -1783,7 +1782,7 @@ namespace Core
 		/// restart, and an RTC wakeup alarm is set. CancelAlert carries a stringId; only the first
 		/// matching timed alert is cancelled and removed.
 		/// </summary>
-		public void ProcessSystemAlerts (Node.INode nodeRoot) {
+		public void ProcessSystemAlerts (INode nodeRoot) {
 
 			if (nodeRoot.HasTags() && nodeRoot.Tags.ContainsKey("Notification.SetAlert")) {
 				var setAlertTags = nodeRoot.Tags["Notification.SetAlert"];
@@ -2004,7 +2003,7 @@ namespace Core
 				// skipped. A node that is not a Voucher makes the cast throw.
 				string[] ticketsForceExpiry = ticketForceExpiry.Split('|');
 				foreach (string s in ticketsForceExpiry) {
-					Voucher ticket = (Voucher)NodeStore.NodeWithID(s);
+					Node.Voucher ticket = (Node.Voucher)NodeStore.NodeWithID(s);
 					if (ticket != null) {
 						Dictionary<string, string> dictParams = new Dictionary<string, string>();
 						Utilities.ActivateClientTicket (CurrentActivity, ticket, dictParams, true);
@@ -2355,7 +2354,7 @@ namespace Core
 
 			// Starts the send service from a new thread on every tick while cached events remain
 			// and the device is online.
-			if (EnableBeaconsAndRegions && CachedRegisterRegionEvents.Count > 0 && Utilities.DeviceIsConnected(this) == ConnectionStatus.Connected) {
+			if (EnableBeaconsAndRegions && CachedRegisterRegionEvents.Count > 0 && Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected) {
 				try {
 					Thread sendCachedEventsThread = new Thread(() => {
 						StartService(new Intent(this, typeof(SendCachedRegisterRegionEventsService)));
@@ -2504,7 +2503,7 @@ namespace Core
 		/// OnGetRegionsForMonitoringComplete.
 		/// </summary>
 		private void RetrieveRegionsToMonitorAsync() {
-			if (Utilities.DeviceIsConnected(this) != ConnectionStatus.Connected) {
+			if (Utilities.DeviceIsConnected(this) != Utilities.DeviceConnectionStatus.Connected) {
 				string json = string.Empty;
 				try {
 					var documentsDirectory = System.Environment.GetFolderPath (System.Environment.SpecialFolder.ApplicationData);

@@ -17,8 +17,6 @@ using Android.OS;
 using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
-using Utilities;
-using Utilities.Profiler;
 
 namespace Core
 {
@@ -138,13 +136,13 @@ namespace Core
 
                         // The login runs only with the sanitised number; the raw field text is
                         // never passed to Login.
-                        Utilities.Communications.SanitisePhoneNumber(
+                        Communications.SanitisePhoneNumber(
                             activity,
                             textLoginPhone.Text,
                             /* sanitised */
                        (strSanitised) =>
                        {
-                           Utilities.Communications.Login(
+                           Communications.Login(
                                activity,
                                strSanitised,
                                textLoginPIN.Text,

@@ -15,17 +15,12 @@ using Android.Support.Design.Widget;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics;
-using Node;
-using Node.Container;
-using Node.Container.Factory;
 
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Braintree.DropIn.Utilities;
 using Android.Util;
 using Gcm.Client;
-using Core.PaymentProviders;
-using Node.FormControls;
 
 using FragmentTransaction = Android.Support.V4.App.FragmentTransaction;
 

@@ -15,10 +15,7 @@ using System.IO;
 using System.Linq;
 using Android.Locations;
 using Android.Support.V4.Content;
-using Core.Models;
-using Core.GeoLocation.CurrentLocation;
 using Android.Util;
-using Core.MashApp;
 using System.Threading.Tasks;
 
 namespace Core
@@ -467,7 +464,7 @@ namespace Core
             _map.CameraChange += (sender, e) =>
 	        {
 	            if (cameraHasChangedOnLoad && !string.IsNullOrEmpty(regionChangePartUri) &&
-	                Utilities.DeviceIsConnected(activity) == Connectivity.ConnectedHighSpeed && allowRegionChange)
+	                Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connected && allowRegionChange)
 		        {
 		           HandleRegionChange(sender, e, regionChangePartUri);
 		        }
@@ -607,7 +604,7 @@ namespace Core
 
                     task.Start();
                 }
-            });
+            }, () => { });
         }
         public async Task AddRegionChangedNodes(IEnumerable<INode> _nodes)
         {

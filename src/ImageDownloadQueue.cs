@@ -56,7 +56,7 @@ namespace Core
                 return strCacheFile;
             } else {
 
-                if (Utilities.DeviceIsConnected(_activity) == false)
+                if (Utilities.DeviceIsConnected(_activity) == Utilities.DeviceConnectionStatus.Connected)
                 {
                     lock (syncQueue)
                     {

@@ -4,7 +4,6 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 
-using AlvaLin.Model;
 using System.Threading.Tasks;
 
 namespace Core

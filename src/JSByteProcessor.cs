@@ -9,9 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Utilities;
 using System.Xml.Serialization;
-using Utilities.Security;
 using Android.Content;
 using Android.App;
 

@@ -5,13 +5,11 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using Google.Android.M4B;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Google.Android.M4B;
 using Newtonsoft.Json;
 using Uri = System.Uri;
 using Android.Support.V4.App;

@@ -7,8 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Android.Bluetooth;
 using System.Linq;
-using Core.Client;
-using Core.Nodes;
 using Android.Content;
 
 namespace Core

@@ -21,9 +21,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using global::Core;
-using Core.Client;
-using Core.Nodes;
-using Core.Utility.Client;
 
 using System.ArrayExtensions;
 
@@ -90,7 +87,7 @@ namespace Core
 		}
 
 		public void SelectTheme() {
-			if (app.DefaultTheme == CoreApplication.StyleTheme.Light && app.DefaultActionBarTheme == CoreApplication.ActionBarTheme.Light) {
+			if (app.DefaultTheme == CoreApplication.StyleTheme.Light && app.DefaultActionBarTheme == CoreApplication.StyleTheme.Light) {
 				this.SetTheme(Resource.Style.AppTheme_Light);
 			}
 			else if (app.DefaultTheme == CoreApplication.StyleTheme.Dark) {

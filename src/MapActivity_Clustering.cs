@@ -184,7 +184,7 @@ namespace Core
         public void SelectTheme()
         {
             if (app.DefaultTheme == CoreApplication.StyleTheme.Light &&
-                app.DefaultActionBarTheme == CoreApplication.ActionBarStyleTheme.White)
+                app.DefaultActionBarTheme == CoreApplication.StyleTheme.Light)
             {
                 this.SetTheme(Core.Resource.Style.Theme_white_nav_light_content);
             }

@@ -224,7 +224,7 @@ namespace Core
                 case Utilities.DeviceConnectionStatus.Connecting:
                     Toast.MakeText((Context)activity, app.Localisation.GetStringWithKey("NetworkConnecting"), ToastLength.Short).Show();
                     break;
-                case Utilities.DeviceConnectionStatus.NotConnected:
+                case Utilities.DeviceConnectionStatus.Disconnected:
                     Toast.MakeText((Context)activity, app.Localisation.GetStringWithKey("NetworkNotConnected"), ToastLength.Short).Show();
                     break;
                 default: break;

@@ -10,7 +10,6 @@ using Android.Content;
 using CommonMark;
 using Android.Text;
 using Newtonsoft.Json;
-using AlvaLin.Model;
 
 using Xamarin.Auth;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using System;
-using Node;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -9,8 +8,6 @@ using Android.Graphics;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Android.Util;
-using Utilities;
-using Core.Helpers;
 using Com.Braintree.Payment;
 using Com.Braintree.Api;
 using Com.Braintree.Api.Models;
@@ -23,7 +20,7 @@ namespace Core
     public class NodeVoucherActivatorFragment : Browser_Base_Fragment
     {
         public CoreApplication app;
-        public Voucher voucherNode;
+        public Node.Voucher voucherNode;
         public Button btnActivateTicket;
         public NodeVoucherActivatorFragment() : base()
         {
@@ -70,7 +67,7 @@ namespace Core
 
             try
             {
-                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Voucher;
+                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
 
                 if (voucherNode != null)
                 {
@@ -112,7 +109,7 @@ namespace Core
             try
             {
                 node = _node;
-                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Voucher;
+                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
 
                 var viewTag = new FragmentViewTag(node, tagName);
                 fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(viewTag);

@@ -1,5 +1,4 @@
 using System;
-using Node;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -11,8 +10,6 @@ using Newtonsoft.Json;
 using System.Globalization;
 using System.Linq;
 using Android.Util;
-using Utilities;
-using Core.Helpers;
 using System.Threading;
 using Core.Controls;
 
@@ -26,8 +23,8 @@ namespace Core
         public FrameLayout layoutExpired;
         public ImageView imgVoucherCode;
         public ImageView imgLoadingSpinner;
-        Voucher voucherNode;
-        Voucher.BarCode voucherBarCode;
+        Node.Voucher voucherNode;
+        Node.Voucher.BarCode voucherBarCode;
         public DateTime voucherExpiry;
         public AutoResizeTextView txtExpiredAR;
         public CultureInfo cultureInfo;
@@ -81,8 +78,8 @@ namespace Core
                     Thread.CurrentThread.CurrentCulture = cultureInfo;
                 }
 
-                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Voucher;
-                voucherBarCode = node as Voucher.BarCode;
+                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
+                voucherBarCode = node as Node.Voucher.BarCode;
                 var cellStyle = new BrowserViewHelper.CellStyle(node);
 
                 int barCodeMaxWidth = 0;
@@ -326,7 +323,7 @@ namespace Core
         internal static Bitmap GetVoucherCode(ABS_Browser_Activity _activity, string code, string nodeID)
         {
                 var ccVaVm = _activity.voucherCodeRows.FirstOrDefault(v => v.Item1.ID == nodeID);
-                var vc = ccVaVm.Item1 as Voucher.BarCode;
+                var vc = ccVaVm.Item1 as Node.Voucher.BarCode;
                 int barCodePadding = 0;
                 barCodePadding = ccVaVm.Item3;
                 var passBitmap = Utilities.GenerateBarCodeBitmap(vc, code, barCodePadding);
@@ -338,8 +335,8 @@ namespace Core
             try
             {
                 node = _node;
-                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Voucher;
-                voucherBarCode = node as Voucher.BarCode;
+                voucherNode = ((CoreApplication)Activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
+                voucherBarCode = node as Node.Voucher.BarCode;
 
                 var viewTag = new FragmentViewTag(node, tagName);
                 fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(viewTag);

@@ -194,7 +194,7 @@ namespace Core
             }
             else
             {
-                if (app.DefaultTheme == CoreApplication.AppTheme.Light)
+                if (app.DefaultTheme == CoreApplication.StyleTheme.Light)
                 {
                     selectedTextColor = Resources.GetColor(Resource.Color.aloha_tab_text_light);
                 }
@@ -282,7 +282,7 @@ namespace Core
                             if (app.ShowVoucherRoundDownExpiry && nodeVoucher.Tags != null)
                             {
                                 string strTimeSuffix = string.Empty;
-                                Dictionary<string, string> tags = nodeVoucher.GetAllTags();
+                                IDictionary<string, string> tags = nodeVoucher.GetAllTags();
                                 foreach (KeyValuePair<string, string> kvp in tags)
                                 {
                                     if (kvp.Key == "Ticket.RoundExpiryDownToTime")

@@ -10,11 +10,7 @@ using Android.OS;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Runtime;
-using Node;
-using Fragment;
-using Activity;
 using Core.Controls;
-using Utilities;
 using Newtonsoft.Json.Linq;
 
 namespace Core
@@ -139,7 +135,7 @@ namespace Core
 							layoutAnimated.Visibility = ViewStates.Visible;
 							layoutExpired.Visibility = ViewStates.Invisible;
 							
-							System.Tuple<string, string> tupleSeed = Utilities.Utilities.GenerateWatermark (activity, DateTime.UtcNow, nodeFlashPass.UpdateResolution, nodeFlashPass.Seed, flashType);
+							System.Tuple<string, string> tupleSeed = Utilities.GenerateWatermark (activity, DateTime.UtcNow, nodeFlashPass.UpdateResolution, nodeFlashPass.Seed, flashType);
 							string watermarkWord = tupleSeed.Item1;
 							string colorBrowserTicketMask = tupleSeed.Item2;
 
@@ -184,8 +180,8 @@ namespace Core
                                 imgAnimatedBrowserTicket = fragmentView.FindViewById<ImageView>(Resource.Id.imgAnimatedBrowserTicket);
 
                                 imgAnimatedBrowserTicket.SetImageResource(Resource.Drawable.anim_ticket_clear);
-                                ticketCodeBackground.SetBackgroundColor(Utilities.Utilities.GetColorFromHexString("#7F" + colorBrowserTicketMask));
-                                ticketCodeBackground.SetBackgroundColor(Utilities.Utilities.GetColorFromHexString("#7F" + colorBrowserTicketMask));
+                                ticketCodeBackground.SetBackgroundColor(Utilities.GetColorFromHexString("#7F" + colorBrowserTicketMask));
+                                ticketCodeBackground.SetBackgroundColor(Utilities.GetColorFromHexString("#7F" + colorBrowserTicketMask));
                             }
                             else if (flashType == FlashType.TwoTone || flashType == FlashType.TwoTone_Gen2 || flashType == FlashType.TwoTone_Numeric)
                             {
@@ -290,15 +286,15 @@ namespace Core
 							});
 						}
 					} else {
-						Utilities.Utilities.ConsoleLog ("NodeVoucherFlashPass: nodeFlashPass.PassType is null");
+						Utilities.ConsoleLog ("NodeVoucherFlashPass: nodeFlashPass.PassType is null");
 						ShowTicketRenderingError ();
 					}
 				} else {
-					Utilities.Utilities.ConsoleLog ("NodeVoucherFlashPass: nodeFlashPass is null");
+					Utilities.ConsoleLog ("NodeVoucherFlashPass: nodeFlashPass is null");
 					ShowTicketRenderingError ();
 				}
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
-				fragmentView.Tag = new Utilities.Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			}
 			return fragmentView;
 		}
@@ -368,7 +364,7 @@ namespace Core
 			}
 			
 			if (!string.IsNullOrEmpty (strExpiredColor)) {
-				Android.Graphics.Color color = Utilities.Utilities.GetColorFromHexString (strExpiredColor);
+				Android.Graphics.Color color = Utilities.GetColorFromHexString (strExpiredColor);
 				txtExpiredAR.SetTextColor (color);
 			}
 		}
@@ -416,7 +412,7 @@ namespace Core
 						}
 					}
 				} catch (Exception ex) {
-					Utilities.Utilities.ConsoleLog (ex);
+					Utilities.ConsoleLog (ex);
 				}
 			}
 		}
@@ -482,7 +478,7 @@ namespace Core
 				nodeVoucher = ((CoreApplication)activity.Application).NodeStore.NodeWithID (node.ParentID) as Node.Voucher;
 				nodeFlashPass = node as Node.Voucher.FlashPass;
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
-				fragmentView.Tag = new Utilities.Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 				((Activity)activity).RunOnUiThread (() => {
 					
 					SetUpView ();

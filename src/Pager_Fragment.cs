@@ -20,7 +20,6 @@ using Java.Lang;
 using Android.Webkit;
 
 using Newtonsoft.Json;
-using Utilities;
 
 namespace Core
 {

@@ -24,10 +24,7 @@ using Android.Webkit;
 using Android.Views.InputMethods;
 using Android.Views;
 
-using ixmetoUtils;
-using Node;
 using Android.Runtime;
-using Code.Nodes;
 using Android.Locations;
 
 
@@ -137,7 +134,7 @@ namespace Core
             var query = this.Intent.GetStringExtra("PartUri");
             if(!string.IsNullOrEmpty(query))
             {
-                if(Utilities.DeviceIsConnected(this) == Utilities.eDeviceConnected.Connected)
+                if(Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected)
                 {
                     Dictionary<string, string> newInitiator = new Dictionary<string, string>();
                     newInitiator.Add("InitType", "Query");

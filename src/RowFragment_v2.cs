@@ -16,7 +16,6 @@ using Android.Accounts;
 
 using Uri = System.Uri;
 
-using Google.Android.M4B;
 
 using System.Diagnostics;
 

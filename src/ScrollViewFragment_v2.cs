@@ -11,13 +11,10 @@ using Android.Util;
 using System.Collections.Generic;
 using Android.Support.V4.View;
 using System.Linq;
-using Node;
-using Node.Internal;
 using Android.Support.V4.App;
 using System.Text;
 using Android.Support.V7.Widget;
 using Core;
-using Node.Extensions;
 
 namespace Core
 {
@@ -76,7 +73,7 @@ namespace Core
 			if (savedInstanceState == null) {
 				string strTag = "tabListFragment_" + tabIndex.ToString ();
 				ListFragment_v2 tabListFragment = new ListFragment_v2 (tabNodeGroup.ID, tabNodeGroup.Nodes, 
-					false, true, tabNodeGroup.AliasUri, isFromReLaunch: true);
+					false, true, tabNodeGroup.AliasUri);
 				Android.Support.V4.App.FragmentTransaction fragmentTransaction = ChildFragmentManager.BeginTransaction ();
 				fragmentTransaction.Add (scrollView.Id, tabListFragment,
 					"tabListFragment_" + tabIndex.ToString ());

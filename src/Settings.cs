@@ -13,7 +13,7 @@ using Android.Net.Wifi;
 using Android.Views.Animations;
 using Android.Support.V4.View;
 using Android.Media;
-using CoreApplication;
+using static Core.CoreApplication;
 
 namespace Core
 {

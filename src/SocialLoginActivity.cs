@@ -10,11 +10,7 @@ using Android.Widget;
 using System.Linq;
 using System.Collections.Generic;
 using Xamarin.Auth;
-using Node;
-using Node.FormControls;
 using Core;
-using Node.Extensions;
-using Node.Internal;
 using System.IO;
 
 namespace Core

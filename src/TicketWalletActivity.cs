@@ -384,7 +384,7 @@ namespace Core
 				this.Finish();
 				app.PostLoginInternalAction = "showvoucherlisting";
 
-				if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.IsConnected)
+				if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected)
 				{
 					Dictionary<string,string> initDetails = new Dictionary<string, string> {{ "InitType", "ServerLogin"}};
 
@@ -508,7 +508,7 @@ namespace Core
 
 		public void SelectTheme()
 		{
-			if (app.DefaultActionBarTheme == CoreApplication.ThemeActionBar.Dark)
+			if (app.DefaultActionBarTheme == CoreApplication.StyleTheme.Dark)
 			{
 				SetTheme(Resource.Style.Theme_ABS_DEFAULT);
 				actionBarShade = TicketWalletActivity.ActionBarShade.Dark;
@@ -655,7 +655,7 @@ namespace Core
 
 			app.NodeStore.ExpireActivatedTickets(app);
 
-			if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.IsConnected)
+			if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected)
 			{	
 				ShowProgress(app.Localisation.GetStringWithKey("CheckingForTickets"), app.Localisation.GetStringWithKey("PleaseWait"));
 
@@ -693,7 +693,7 @@ namespace Core
 		{
 			listVouchers = app.NodeStore.Tickets();
 
-			List<Node.Voucher> activatedVouchers = Node.Voucher.PopulateVoucherDataLists(this.listVouchers, this.NodeStore, this.app);
+			List<Node.Voucher> activatedVouchers = Voucher.PopulateVoucherDataLists(this.listVouchers, this.NodeStore, this.app);
 
 			activatedVouchers.ForEach ((voucher) => {
 				Dictionary <String, String> dict = new Dictionary<string, string>  () {
@@ -766,7 +766,7 @@ namespace Core
 
 				case 2:	//Login
 					
-					if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.IsConnected)
+					if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected)
 					{
 						Dictionary<string,string> initDetails = new Dictionary<string, string> {{ "InitType", "ServerLogin"}};
 
@@ -1108,11 +1108,11 @@ namespace Core
 			var mtr = new global::Android.Util.DisplayMetrics();
 			metrics.GetMetrics(mtr);
 
-			TicketWalletActivity.activityDensity = this.Resources.DisplayMetrics.Density;
-			TicketWalletActivity.activityHeightDp = mtr.HeightPixels / TicketWalletActivity.activityDensity;
-			TicketWalletActivity.activityHeightPx = mtr.HeightPixels;
-			TicketWalletActivity.activityWidthDp = mtr.WidthPixels / TicketWalletActivity.activityDensity;
-			TicketWalletActivity.activityWidthPx = mtr.WidthPixels;
+			this.activityDensity = this.Resources.DisplayMetrics.Density;
+			this.activityHeightDp = mtr.HeightPixels / this.activityDensity;
+			this.activityHeightPx = mtr.HeightPixels;
+			this.activityWidthDp = mtr.WidthPixels / this.activityDensity;
+			this.activityWidthPx = mtr.WidthPixels;
 		}
 
 		public void SessionReset() 

@@ -12,7 +12,6 @@ using Android.Views;
 using Android.Support.V4.App;
 using Braintree.Api;
 using Braintree.DropIn;
-using Node;
 using ZXing.Mobile;
 using ZXing;
 using System.Threading.Tasks;
@@ -29,7 +28,6 @@ using Android.Media;
 using CommonMark;
 using IO.Card.Payment;
 using System.Security.Cryptography.X509Certificates;
-using zxing.pdf417;
 using System.Text;
 
 namespace Core
@@ -182,7 +180,7 @@ namespace Core
 
                 bool error = false;
 
-                List<Voucher> listVoucher = new List<Voucher>();
+                List<Node.Voucher> listVoucher = new List<Node.Voucher>();
 
                 if (tabTag == "active")
                 {

@@ -18,9 +18,7 @@ using Java.Lang;
 
 using Newtonsoft.Json;
 
-using Node;
 
-using Utils;
 using System.Threading.Tasks;
 using Core;
 

@@ -11,8 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Node;
-using ixmetoUtils;
 
 namespace Core
 {
