@@ -37,7 +37,6 @@ using Android.Support.V4.Content;
 using Android.Support.V4.App;
 using Android.Support.V4.View;
 using Android.Views.InputMethods;
-using Com.Google.Gms.Common;
 using Android.Locations;
 
 namespace Core

@@ -69,7 +69,7 @@ namespace Core
 				CheckPinning();
 
 				FragmentViewTag FVTag = new FragmentViewTag (node, tagName);
-				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(FVTag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(FVTag);
 			}
 			return fragmentView;
 		}
@@ -125,7 +125,7 @@ namespace Core
 					width = imgViewWidthPx,
 					height = imgViewHeightPx,
 					position = pos
-				}; childImageView.Tag = new JavaLangObjectWrapper<ChildImageViewTag>(childImageViewTag);
+				}; childImageView.Tag = new Utilities.JavaLangObjectWrapper<ChildImageViewTag>(childImageViewTag);
 				Task t1 = new Task (async () => {
 					await this.GetOptionPickerImageViewImages (childImageViewTag, "off", activity, childImageView, imgViewWidthPx, imgViewHeightPx, true);
 				}); t1.Start ();
@@ -158,7 +158,7 @@ namespace Core
 		public void SelectOption(ImageView childImageView){
 			((Activity)activity).RunOnUiThread (() => {
 				listChildImageViews.ForEach (_childImageView => {
-					ChildImageViewTag _childImageViewTag = ((JavaLangObjectWrapper<ChildImageViewTag>)_childImageView.Tag).Value;
+					ChildImageViewTag _childImageViewTag = ((Utilities.JavaLangObjectWrapper<ChildImageViewTag>)_childImageView.Tag).Value;
 					if(_childImageViewTag.offBmp != null){
 						_childImageView.SetImageBitmap (_childImageViewTag.offBmp); //[CELL STYLE - SELECTED OFF BEHAVIOUR]
 					}
@@ -167,7 +167,7 @@ namespace Core
 				flowLayoutView.Invalidate ();
 			});
 
-			ChildImageViewTag childImageViewTag = ((JavaLangObjectWrapper<ChildImageViewTag>)childImageView.Tag).Value;
+			ChildImageViewTag childImageViewTag = ((Utilities.JavaLangObjectWrapper<ChildImageViewTag>)childImageView.Tag).Value;
 			if (!childImageViewTag.isSelected) {
 				if(childImageViewTag.onBmp != null){
 					childImageView.SetImageBitmap (childImageViewTag.onBmp); //[CELL STYLE - SELECTED ON BEHAVIOUR]
@@ -182,7 +182,7 @@ namespace Core
 			childImageView.Invalidate (); //forces a redraw
 
 			childImageViewTag.isSelected = !childImageViewTag.isSelected;
-			childImageView.Tag = new JavaLangObjectWrapper<ChildImageViewTag>(childImageViewTag);
+			childImageView.Tag = new Utilities.JavaLangObjectWrapper<ChildImageViewTag>(childImageViewTag);
 		}
 
 		public void SetDefaultValue(int _imageDownloadCount){
@@ -190,7 +190,7 @@ namespace Core
 				((Activity)activity).RunOnUiThread (() => {
 					int activePos = 0; //reset to zero
 					listChildImageViews.ForEach (_childImageView => {
-						ChildImageViewTag _childImageViewTag = ((JavaLangObjectWrapper<ChildImageViewTag>)_childImageView.Tag).Value;
+						ChildImageViewTag _childImageViewTag = ((Utilities.JavaLangObjectWrapper<ChildImageViewTag>)_childImageView.Tag).Value;
 						if(childActivePosition != -1 && childActivePosition == activePos){
 							_childImageView.SetImageBitmap (_childImageViewTag.onBmp); //[CELL STYLE - SELECTED ON BEHAVIOUR]
 							app.FormValues[nodeOptionPicker.ID + "ActivePosition"] = childActivePosition.ToString();
@@ -221,7 +221,7 @@ namespace Core
 			{
 				string strWebFilePath = Uri.EscapeUriString (state == "off" ? childImageViewTag.node.Uri : childImageViewTag.node.AlternateUri);
 				string strSdPath = System.Environment.GetFolderPath (System.Environment.SpecialFolder.Personal);
-				string strCachedFileName = Security.GenerateMD5 (strWebFilePath) + ".png";
+				string strCachedFileName = Utilities.Security.GenerateMD5 (strWebFilePath) + ".png";
 				string strCachedFilePath = System.IO.Path.Combine (strSdPath, strCachedFileName);
 
 				FileInfo file = new FileInfo(strCachedFilePath);
@@ -330,7 +330,7 @@ namespace Core
 				nodeOptionPicker = node as Node.FormControls.OptionPicker;
 
 				FragmentViewTag FVTag = new FragmentViewTag (node, tagName);
-				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(FVTag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(FVTag);
 
 				((Activity)activity).RunOnUiThread(() => {
 					SetUpView();

@@ -15,7 +15,7 @@ namespace Core
 	public class Browser_FormOrderGroup_Fragment : Browser_Base_Fragment
 	{
 		public CoreApplication app;
-		public OrderGroup nodeOrderGroup;
+		public Node.FormControls.OrderGroup nodeOrderGroup;
 		float parentWidthPx;
 		public Android.Views.ViewGroup fragmentView;
 		Dictionary<string,string> dictOptions;
@@ -43,7 +43,7 @@ namespace Core
 			fragmentView = (Android.Views.ViewGroup)inflater.Inflate (Resource.Layout.browser_form_ordergroup, container, false);
 			RestoreStateFromBundle (bundle, app);
 			if (node != null) {
-				nodeOrderGroup = node as OrderGroup;
+				nodeOrderGroup = node as Node.FormControls.OrderGroup;
 				SetUpView ();
 				CheckPinning ();
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
@@ -195,7 +195,7 @@ namespace Core
 		{
 			try {
 				this.node = _node;
-				this.nodeOrderGroup = node as OrderGroup;
+				this.nodeOrderGroup = node as Node.FormControls.OrderGroup;
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
 				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 				activity.RunOnUiThread (() => {

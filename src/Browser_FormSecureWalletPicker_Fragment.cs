@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Android.App;
+using Core.Json;
 using Android.Content;
 using Android.OS;
 using Android.Util;

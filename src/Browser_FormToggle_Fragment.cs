@@ -76,7 +76,7 @@ namespace Core
 				CheckPinning();
 
 				var tag = new FragmentViewTag(node, tagName);
-                this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
+                this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			}
 
 			return fragmentView;
@@ -179,7 +179,7 @@ namespace Core
 
 
 				var tag = new FragmentViewTag(node, tagName);
-	            this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
+	            this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
 
 	 			activity.RunOnUiThread(() =>
 	 			{

@@ -92,7 +92,7 @@ namespace Core
 				};
 
 				var tag = new FragmentViewTag(node, tagName);
-                this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
+                this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			}
 
 			return fragmentView;
@@ -127,7 +127,7 @@ namespace Core
 				nodeGeoTag = node as Node.GeoTag;
 
 				var tag = new FragmentViewTag(node, tagName);
-	            this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
+	            this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
 
 	 			activity.RunOnUiThread(() =>
 	 			{

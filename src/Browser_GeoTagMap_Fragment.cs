@@ -114,7 +114,7 @@ namespace Core
 					ConfigureNavigateButton ();
 
 					FragmentViewTag viewTag = new FragmentViewTag (node, tagName);
-					fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (viewTag);
+					fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (viewTag);
 
 					if (!isFullScreen) {
 						FrameLayout listLayout = fragmentView.FindViewById (Resource.Id.map_BrowserGeoTagMapFrame) as FrameLayout;
@@ -808,7 +808,7 @@ namespace Core
 				nodeGeoTag = node as Node.GeoTag;
 
 				FragmentViewTag viewTag = new FragmentViewTag (node, tagName);
-				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (viewTag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (viewTag);
 
 				activity.RunOnUiThread((() => {
 					//Recreate our map markers

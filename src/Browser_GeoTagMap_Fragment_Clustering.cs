@@ -239,7 +239,7 @@ namespace Core
 					ConfigureNavigateButton();
 
 					FragmentViewTag tag = new FragmentViewTag(node, tagName);
-					fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
+					fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
 
 					FrameLayout mapTransparentOverlay = fragmentView.FindViewById(Resource.Id.rl_MapTransparentForZoom) as FrameLayout;
 					FrameLayout v = new FrameLayout(Activity);

@@ -7,7 +7,6 @@ using Android.Widget;
 using System;
 using Android.OS;
 using ZXing.Mobile;
-using ZXing.Net.Mobile.Android;
 
 namespace Core
 {

@@ -27,6 +27,7 @@ namespace Core
 	internal static class Communications
 	{
         private const string cstrHostRoot = "https://server.example/";
+        private static string HostRoot { get { string url = Settings.GetSetting(Application.Context, "AppServerUrl"); return string.IsNullOrEmpty(url) ? cstrHostRoot : url; } }
 
 		private const string cstrLoginUri = "Galnora/Authentication/AuthenticateUser";
         private const string cstrRegisterUri = "ep/galnora/register-user?phonenumber={0}&pin={1}&name={2}&email={3}";
@@ -159,7 +160,7 @@ namespace Core
                 ServicePointManager.Expect100Continue = false;
                 HttpWebRequest httpRequest;
 
-				httpRequest = (HttpWebRequest)WebRequest.Create(cstrHostRoot + URL);
+				httpRequest = (HttpWebRequest)WebRequest.Create(HostRoot + URL);
 
                 httpRequest.KeepAlive = false;
                 httpRequest.UserAgent = strUserAgent ?? "Core";

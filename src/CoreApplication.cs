@@ -2784,7 +2784,7 @@ namespace Core
 			Android.OS.Bundle dict = new Android.OS.Bundle();
 
 			if (nodes.First().Type == "Node.Link") {
-				Link nodeLink = (Link)nodes.First();
+				Node.Link nodeLink = (Node.Link)nodes.First();
 				int notificationID = AndroidAtomicIntegerSingleton.getID ();
 				Intent intent = new Intent(this, typeof(ProgressActivity));
 				intent.PutExtra("PartUri", nodeLink.Uri);
@@ -2817,7 +2817,7 @@ namespace Core
 				int index = 0;
 
 				listNodeChildren.ForEach (child => {
-					Link nodeLinkChild = (Link)child;
+					Node.Link nodeLinkChild = (Node.Link)child;
 					Intent childIntent = new Intent(this, typeof(ProgressActivity));
 					childIntent.PutExtra("PartUri", nodeLinkChild.Uri);
 					childIntent.PutExtra("NotificationID", notificationID.ToString());

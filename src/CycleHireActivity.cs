@@ -18,7 +18,6 @@ using Android.Graphics;
 
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
-using Braintree.DropIn.Utilities;
 using Android.Util;
 using Gcm.Client;
 
@@ -246,7 +245,7 @@ namespace Core
 
 
 
-				if (nodeRoot is MapListingNavigator)
+				if (nodeRoot is Node.Container.MapListingNavigator)
 				{
 
 					LayoutInflater inflater = (LayoutInflater)GetSystemService(Context.LayoutInflaterService);
@@ -380,7 +379,7 @@ namespace Core
 		}
 
 
-		public void SelectMapMarker(GeoTag nodeGeoTag)
+		public void SelectMapMarker(Node.GeoTag nodeGeoTag)
 		{
 			CloseSlider();
 
@@ -393,11 +392,11 @@ namespace Core
 			nodeRoot = app.NodeStore.NodeWithID(nodeRootID);
 			listChildren = app.NodeStore.Children(nodeRootID).ToList();
 
-			listContextItems = listChildren.Where(n => n is ContextItem).ToList();
+			listContextItems = listChildren.Where(n => n is Node.FormControls.ContextItem).ToList();
 			listNodesToPinToTop = listChildren.Where(n => n.ParentID == nodeRoot.ID && n.HasTags() && n.Tags.ContainsKey("Style.Cell.PinToTop")).ToList();
-			geoTagNode = listChildren.Where(n => n.ParentID == nodeRoot.ID && n is GeoTag).FirstOrDefault();
+			geoTagNode = listChildren.Where(n => n.ParentID == nodeRoot.ID && n is Node.GeoTag).FirstOrDefault();
 
-			INode neTabs = listChildren.Where(n => n.ParentID == nodeRoot.ID && n is Tabs).FirstOrDefault();
+			INode neTabs = listChildren.Where(n => n.ParentID == nodeRoot.ID && n is Node.Container.Tabs).FirstOrDefault();
 
 
 			if (neTabs != null)
@@ -579,7 +578,7 @@ namespace Core
 				{
 					if (mapFragment != null) 
 					{
-						GeoTag geoTag = (GeoTag)app.NodeStore.NodeWithID (app.geoTagIDToSelectOnMap);
+						Node.GeoTag geoTag = (Node.GeoTag)app.NodeStore.NodeWithID (app.geoTagIDToSelectOnMap);
 
 						if (geoTag != null)
 							SelectMapMarker (geoTag);
@@ -715,7 +714,7 @@ namespace Core
 				// Refresh is showing as an icon if the menu item is named 'refresh listings'
 				listContextItems.ForEach(n =>
 				{
-					ContextItem contextItem = n as ContextItem;
+					Node.FormControls.ContextItem contextItem = n as Node.FormControls.ContextItem;
 
 					if (
 							n.Name.ToLowerInvariant() == "refresh listings"
@@ -776,7 +775,7 @@ namespace Core
 
 			if (item.ItemId >= 0 && item.ItemId < 10)
 			{
-				ContextItem selectedContextItem = listContextItems.FirstOrDefault(n => n.Name == item.TitleFormatted.ToString()) as ContextItem;
+				Node.FormControls.ContextItem selectedContextItem = listContextItems.FirstOrDefault(n => n.Name == item.TitleFormatted.ToString()) as Node.FormControls.ContextItem;
 
 				if (selectedContextItem != null)
 				{

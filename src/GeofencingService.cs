@@ -43,7 +43,7 @@ namespace Core
 
                 if (app != null)
                 {
-                    List<CoreApplication.MonitorRegion> regions = app.listMonitorRegions.Where<CoreApplication.MonitorRegion>(r => r.type == "region").ToList();
+                    List<CoreApplication.MonitorRegion> regions = app.listMonitorRegions.Where<CoreApplication.MonitorRegion>(r => r.type.ToLowerInvariant() == "geofence").ToList();
 
                     if (regions != null && regions.Count > 0)
                     {

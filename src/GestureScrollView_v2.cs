@@ -5,7 +5,6 @@ namespace Core
     using Android.Widget;
     using Android.Util;
     using Java.Lang;
-    using CycleHire;
     using System;
 
     public class GestureScrollView_v2 : ScrollView, View.IOnTouchListener, GestureDetector.IOnGestureListener

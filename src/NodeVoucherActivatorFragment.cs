@@ -8,12 +8,6 @@ using Android.Graphics;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Android.Util;
-using Com.Braintree.Payment;
-using Com.Braintree.Api;
-using Com.Braintree.Api.Models;
-using Com.Braintree.Api.Interfaces;
-using Com.Braintree.Api.Exceptions;
-using Com.Braintree.Api.Requests;
 
 namespace Core
 {

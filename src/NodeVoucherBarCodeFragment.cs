@@ -215,7 +215,7 @@ namespace Core
 
                 ConfigureExpiredTextView();
 
-                if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.passed)
+                if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active)
                 {
                     RunBarCodeLogicAndRender();
                 }
@@ -292,7 +292,7 @@ namespace Core
 
         public void RunBarCodeLogicAndRender()
         {
-            if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.passed)
+            if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active)
             {
                 CoreApplication app = (CoreApplication)Activity.Application;
                 string jsVarResult = voucherBarCode.Logic;

@@ -53,7 +53,7 @@ namespace Core
             return frag;
         }
 
-        public override void OnAttach(Activity _activity)
+        public override void OnAttach(Android.App.Activity _activity)
         {
             base.OnAttach(_activity);
 

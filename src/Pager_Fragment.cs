@@ -79,7 +79,7 @@ namespace Core
 
 				FragmentViewTag tag = new FragmentViewTag(node, tagName);
 				// View.Tag holds a Java object, so the managed tag is wrapped before it is stored.
-				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
+				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
 			}
 
 			return fragmentView;

@@ -18,7 +18,7 @@ namespace Core
 	[Activity(Label = "SocialLoginActivity")]
 	public class SocialLoginActivity : Base_ActionBarActivity, ICoreActivity
 	{
-		private SocialLoginPicker socialLoginPicker;
+		private Node.FormControls.SocialLoginPicker socialLoginPicker;
 		private CoreApplication app;
 
 		public class TwitterAuthCredentials
@@ -71,7 +71,7 @@ namespace Core
 			pd = new ProgressDialog(this);
 
 			string nodeSocialLoginPickerID = Intent.GetStringExtra ("NodeSocialLoginPickerID");
-			socialLoginPicker = (SocialLoginPicker)app.NodeStore.NodeWithID (nodeSocialLoginPickerID);
+			socialLoginPicker = (Node.FormControls.SocialLoginPicker)app.NodeStore.NodeWithID (nodeSocialLoginPickerID);
 
 			if (socialLoginPicker.Provider == "Twitter" && socialLoginPicker.HasTags ()
 				&& socialLoginPicker.Tags.ContainsKey ("Twitter.ConsumerKey") && socialLoginPicker.Tags.ContainsKey ("Twitter.ConsumerSecret")) {

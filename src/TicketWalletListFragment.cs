@@ -26,7 +26,6 @@ using Android.Support.Design.Widget;
 using Java.Lang;
 using Android.Media;
 using CommonMark;
-using IO.Card.Payment;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 

@@ -8,6 +8,7 @@ using Android.Database.Sqlite;
 using Android.Database;
 using System.Collections.Generic;
 using System;
+using Core.Json;
 
 namespace Core.SQLiteAccess
 {
