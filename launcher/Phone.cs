@@ -38,7 +38,7 @@ namespace Launcher
 			DataDir = Path.GetFullPath (dataDir ?? Path.Combine (Path.GetTempPath (), "core-app-" + Guid.NewGuid ().ToString ("N")));
 			SetSetting ("AppServerUrl", BaseUrl);
 			Host.Start (DataDir);
-			Settle (3000);
+			Settle (15000);
 		}
 
 		// Writes a string into the app's default preferences before the app starts, as Android keeps them.
@@ -52,14 +52,26 @@ namespace Launcher
 			new XDocument (root).Save (path);
 		}
 
-		// Lets the app work until its UI thread is idle (network calls run on other threads, so it waits a little more).
-		public void Settle (int timeoutMs = 5000)
+		// Lets the app work until its UI thread is idle, no request to the backend has run for a second and the
+		// screen has stopped changing, or the time is up.
+		public void Settle (int timeoutMs = 10000)
 		{
 			var end = DateTime.UtcNow.AddMilliseconds (timeoutMs);
-			do {
+			string last = null;
+			while (DateTime.UtcNow < end) {
 				Host.WaitIdle (Math.Max (1, (int) (end - DateTime.UtcNow).TotalMilliseconds));
-				System.Threading.Thread.Sleep (150);
-			} while (DateTime.UtcNow < end && !Host.WaitIdle (1));
+				string now = Host.RunOnUi (() => Snapshot ());
+				if (now == last && Server.ServerHost.Busy == 0 && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromSeconds (1))
+					return;
+				last = now;
+				System.Threading.Thread.Sleep (300);
+			}
+		}
+
+		static string Snapshot ()
+		{
+			var top = Host.TopActivity;
+			return (top == null ? "" : top.GetType ().Name + Host.DumpViews (top.Window.DecorView)) + Host.Dialogs.Count + Host.Toasts.Count + Host.Notifications.Count;
 		}
 
 		public string Run (string line)

@@ -13,6 +13,12 @@ namespace Server
 	{
 		static readonly ConditionalWeakTable<WebApplication, Backend> backends = new ConditionalWeakTable<WebApplication, Backend> ();
 
+		static int busy;
+
+		// Requests being answered now, and when the last one ended: how a host tells the app still waits on the network.
+		public static int Busy { get { return busy; } }
+		public static DateTime LastRequestEnd { get; private set; }
+
 		// Base URL (with a trailing slash) of the server started last.
 		public static string BaseUrl { get; private set; }
 
@@ -50,6 +56,15 @@ namespace Server
 			var app = builder.Build ();
 			var backend = new Backend (dataDir ?? DefaultDataDir ());
 			backends.Add (app, backend);
+			app.Use (async (context, next) => {
+				System.Threading.Interlocked.Increment (ref busy);
+				try {
+					await next ();
+				} finally {
+					LastRequestEnd = DateTime.UtcNow;
+					System.Threading.Interlocked.Decrement (ref busy);
+				}
+			});
 			app.Run (backend.Handle);
 			return app;
 		}
