@@ -38,7 +38,7 @@ namespace Launcher
 			DataDir = Path.GetFullPath (dataDir ?? Path.Combine (Path.GetTempPath (), "core-app-" + Guid.NewGuid ().ToString ("N")));
 			SetSetting ("AppServerUrl", BaseUrl);
 			Host.Start (DataDir);
-			Settle (15000);
+			Settle (30000, 3000);
 		}
 
 		// Writes a string into the app's default preferences before the app starts, as Android keeps them.
@@ -52,16 +52,16 @@ namespace Launcher
 			new XDocument (root).Save (path);
 		}
 
-		// Lets the app work until its UI thread is idle, no request to the backend has run for a second and the
+		// Lets the app work until its UI thread is idle, no request to the backend has run for quietMs and the
 		// screen has stopped changing, or the time is up.
-		public void Settle (int timeoutMs = 10000)
+		public void Settle (int timeoutMs = 10000, int quietMs = 1000)
 		{
 			var end = DateTime.UtcNow.AddMilliseconds (timeoutMs);
 			string last = null;
 			while (DateTime.UtcNow < end) {
 				Host.WaitIdle (Math.Max (1, (int) (end - DateTime.UtcNow).TotalMilliseconds));
 				string now = Host.RunOnUi (() => Snapshot ());
-				if (now == last && Server.ServerHost.Busy == 0 && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromSeconds (1))
+				if (now == last && Server.ServerHost.Busy == 0 && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
 					return;
 				last = now;
 				System.Threading.Thread.Sleep (300);

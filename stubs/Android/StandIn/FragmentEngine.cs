@@ -264,11 +264,13 @@ namespace StandIn
 					r.Children?.DispatchState (FragmentStates.ActivityCreated);
 					break;
 				case FragmentStates.ActivityCreated:
+					r.Children?.ExecutePending ();
 					f.DispatchStart ();
 					r.State = FragmentStates.Started;
 					r.Children?.DispatchState (FragmentStates.Started);
 					break;
 				case FragmentStates.Started:
+					r.Children?.ExecutePending ();
 					f.DispatchResume ();
 					r.State = FragmentStates.Resumed;
 					r.Children?.DispatchState (FragmentStates.Resumed);

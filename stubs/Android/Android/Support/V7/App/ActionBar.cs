@@ -132,7 +132,8 @@ namespace Android.Support.V7.App
 				if (value == NavigationModeTabs && toolbar != null)
 					throw new Java.Lang.IllegalArgumentException ("Tabs not supported in this configuration");
 				navigationMode = value;
-				tabStrip.Visibility = value == NavigationModeTabs ? ViewStates.Visible : ViewStates.Gone;
+				if (tabStrip != null)
+					tabStrip.Visibility = value == NavigationModeTabs ? ViewStates.Visible : ViewStates.Gone;
 			}
 		}
 
