@@ -61,7 +61,7 @@ namespace Launcher
 			while (DateTime.UtcNow < end) {
 				Host.WaitIdle (Math.Max (1, (int) (end - DateTime.UtcNow).TotalMilliseconds));
 				string now = Host.RunOnUi (() => Snapshot ());
-				if (now == last && Server.ServerHost.Busy == 0 && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
+				if (now == last && Server.ServerHost.Busy == 0 && Server.ServerHost.LastRequestEnd != default (DateTime) && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
 					return;
 				last = now;
 				System.Threading.Thread.Sleep (300);

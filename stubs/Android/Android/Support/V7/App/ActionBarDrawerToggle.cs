@@ -21,7 +21,7 @@ namespace Android.Support.V7.App
 				toolbar.SetNavigationHandler (() => {
 					if (DrawerIndicatorEnabled)
 						Toggle ();
-				}, activity.Resources.GetString (openDrawerContentDescRes));
+				}, "Open navigation drawer");
 		}
 
 		public bool DrawerIndicatorEnabled { get; set; } = true;
