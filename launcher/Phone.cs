@@ -25,6 +25,8 @@ namespace Launcher
 
 		public string BaseUrl { get; private set; }
 		public string DataDir { get; private set; }
+		// The backend stand-in itself, for what its staff do outside the app (expire or give a ticket).
+		public Server.Backend Backend { get { return Server.ServerHost.BackendOf (server); } }
 
 		// Starts the backend on a free loopback port, points the app at it through its "AppServerUrl" setting,
 		// then creates the application and starts the launcher activity. A given data folder is reused.
@@ -34,6 +36,7 @@ namespace Launcher
 			System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo ("en-GB");
 			System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo ("en-GB");
 			server = Server.ServerHost.Start (0);
+			Server.ServerHost.Reachable = () => Host.Online;
 			BaseUrl = Server.ServerHost.BaseUrlOf (server);
 			DataDir = Path.GetFullPath (dataDir ?? Path.Combine (Path.GetTempPath (), "core-app-" + Guid.NewGuid ().ToString ("N")));
 			SetSetting ("AppServerUrl", BaseUrl);
@@ -53,7 +56,8 @@ namespace Launcher
 		}
 
 		// Lets the app work until its UI thread is idle, no request to the backend has run for quietMs and the
-		// screen has stopped changing, or the time is up.
+		// screen has stopped changing, or the time is up. An activity that shows nothing yet (a splash at work) is
+		// still starting.
 		public void Settle (int timeoutMs = 10000, int quietMs = 1000)
 		{
 			var end = DateTime.UtcNow.AddMilliseconds (timeoutMs);
@@ -61,7 +65,8 @@ namespace Launcher
 			while (DateTime.UtcNow < end) {
 				Host.WaitIdle (Math.Max (1, (int) (end - DateTime.UtcNow).TotalMilliseconds));
 				string now = Host.RunOnUi (() => Snapshot ());
-				if (now == last && Server.ServerHost.Busy == 0 && Server.ServerHost.LastRequestEnd != default (DateTime) && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
+				bool starting = Host.RunOnUi (() => Host.TopActivity != null && Host.TopActivity.Window.ContentParent.ChildCount == 0);
+				if (now == last && !starting && Server.ServerHost.Busy == 0 && Server.ServerHost.LastRequestEnd != default (DateTime) && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
 					return;
 				last = now;
 				System.Threading.Thread.Sleep (300);
@@ -94,13 +99,24 @@ namespace Launcher
 			switch (command) {
 			case "tap":
 				var view = Find (rest) ?? throw new ArgumentException ("nothing shown is called " + rest);
-				return Host.RunOnUi (() => Host.Tap (view)) ? null : "(the tap did nothing)";
+				if (Host.RunOnUi (() => Host.Tap (view)))
+					return null;
+				var button = Host.RunOnUi (() => Host.VisibleViews (Host.TopActivity.Window.DecorView).OfType<Button> ()
+					.FirstOrDefault (b => b != view && string.Equals (b.Text, rest, StringComparison.OrdinalIgnoreCase) && Host.OnScreen (b))
+					?? (view.Parent is View parent ? Host.VisibleViews (parent).OfType<CompoundButton> ().FirstOrDefault () : null));
+				return button != null && Host.RunOnUi (() => Host.Tap (button)) ? null : "(the tap did nothing)";
 			case "type":
-				var field = Find (words [1]) ?? throw new ArgumentException ("no field " + words [1]);
-				Host.RunOnUi (() => Host.Type (field, rest.Substring (words [1].Length).Trim ()));
+				int named = Enumerable.Range (1, words.Length - 1).Reverse ().FirstOrDefault (n => FindField (string.Join (" ", words, 1, n)) != null);
+				var field = (named > 0 ? FindField (string.Join (" ", words, 1, named)) : Find (words [1])) ?? throw new ArgumentException ("no field " + words [1]);
+				string typed = string.Join (" ", words.Skip (1 + Math.Max (named, 1)));
+				Host.RunOnUi (() => Host.Type (field, typed));
 				return null;
 			case "back":
-				Host.PressBack ();
+				var shown = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == top);
+				if (shown != null)
+					Host.RunOnUi (() => shown.Cancel ());
+				else
+					Host.PressBack ();
 				return null;
 			case "menu":
 				if (top == null)
@@ -111,7 +127,7 @@ namespace Launcher
 					return Host.PressUp (top) ? null : "(up did nothing)";
 				return Host.SelectMenuItem (top, rest) ? null : "no menu item " + rest;
 			case "dialog":
-				var dialog = Host.Dialogs.LastOrDefault () ?? throw new ArgumentException ("no dialog is shown");
+				var dialog = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == top) ?? throw new ArgumentException ("no dialog is shown");
 				return Host.RunOnUi (() => dialog.Press (rest) || (int.TryParse (rest, out int i) && dialog.Choose (i))) ? null : "no dialog button " + rest;
 			case "start":
 				var intent = new Intent ();
@@ -166,12 +182,24 @@ namespace Launcher
 		View Find (string name)
 		{
 			var roots = new List<View> ();
-			var dialog = Host.Dialogs.LastOrDefault ();
+			var dialog = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == Host.TopActivity);
 			if (dialog?.View != null)
 				roots.Add (dialog.View);
 			if (Host.TopActivity != null)
 				roots.Add (Host.TopActivity.Window.DecorView);
 			return Host.RunOnUi (() => roots.Select (r => Host.FindByIdName (r, name) ?? Host.FindByText (r, name)).FirstOrDefault (v => v != null && Host.OnScreen (v)));
+		}
+
+		// A shown text field by its hint (which may be several words).
+		View FindField (string hint)
+		{
+			var roots = new List<View> ();
+			var dialog = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == Host.TopActivity);
+			if (dialog?.View != null)
+				roots.Add (dialog.View);
+			if (Host.TopActivity != null)
+				roots.Add (Host.TopActivity.Window.DecorView);
+			return Host.RunOnUi (() => roots.SelectMany (r => Host.VisibleViews (r)).OfType<EditText> ().FirstOrDefault (v => string.Equals (v.Hint, hint, StringComparison.OrdinalIgnoreCase) && Host.OnScreen (v)));
 		}
 
 		static string MenuText (Activity activity)
@@ -195,7 +223,7 @@ namespace Launcher
 				sb.Append ("== ").Append (top == null ? "(no activity)" : top.GetType ().Name).Append ('\n');
 				if (top != null)
 					sb.Append (Host.DumpViews (top.Window.DecorView));
-				foreach (var dialog in Host.Dialogs) {
+				foreach (var dialog in Host.Dialogs.Where (d => d.Owner == null || d.Owner == top)) {
 					sb.Append ("-- dialog: ").Append (dialog.Title).Append (" | ").Append (dialog.Message).Append ('\n');
 					foreach (var item in dialog.Items)
 						sb.Append ("   item \"").Append (item).Append ("\"\n");

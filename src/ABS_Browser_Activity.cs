@@ -2093,6 +2093,7 @@ namespace Core
 							{
 								if (isContentShareable)
 								{
+									HideProgress();
 									var nodeShare = NodeStore.NodeWithID(strNodeID);
 
 									if (nodeShare != null)
@@ -2898,7 +2899,7 @@ namespace Core
 						app.jsEngine.SetValue("saveNodeInternal", 
 							                      new Func<string, bool>(CoreApplication.SaveNode));
 						app.jsEngine.SetValue("activateVoucher", 
-							                      new Func<string, bool>(CoreApplication.ActivateVoucher));
+							                      new Func<object, bool>(CoreApplication.ActivateVoucher));
 					}
 					catch (Exception ex)
 					{

@@ -210,6 +210,7 @@ namespace Core
 
 					// Handle action
 					NavigationProcessor.GetNodeForNavAction (requestParams, this.activity, delegate(INode node) {
+						this.timerSlowRequestMessage?.Stop ();
 						if (node != null)
 						{
 

@@ -50,6 +50,8 @@ namespace Core
 			app = (CoreApplication)((Activity)activity).Application;
 
 			fragmentView = inflater.Inflate (Resource.Layout.Browser_Node_Info_Fragment, container, false);
+			flowLayoutView = new FlowLayout (activity);
+			((ViewGroup)fragmentView).AddView (flowLayoutView);
 
 			//Restore State after Orientation Change if there is nothing in the bundle
 			RestoreStateFromBundle(bundle, app);

@@ -203,7 +203,7 @@ namespace Core
         {
 
 
-            bool isOn = this.nodeToggle.State == false ? true : false;
+            bool isOn = this.nodeToggle.State;
 
             string valueToSave = app.FormValues.ContainsKey(nodeToggle.ID) ? app.FormValues[nodeToggle.ID] : string.Empty;
             if (!string.IsNullOrEmpty(valueToSave))

@@ -229,8 +229,8 @@ namespace Core
 
 				if (!isFullScreen)
 				{
-					parentListFragment = (CoreListFragment)ParentFragment;
-					parentScrollView = parentListFragment.scrollView;
+					parentListFragment = ParentFragment as CoreListFragment;
+					parentScrollView = parentListFragment?.scrollView;
 				}
 
 				try
@@ -643,10 +643,8 @@ namespace Core
 						else
 						{
 							listGeoPoints.AddRange(
-								GenerateGeoPoints(
-									true, 
-									_nodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()
-								)
+								_nodes.Where(n => n.Type == "Node.GeoTag").Skip(1)
+									.Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n))
 							);
 						}
 

@@ -213,14 +213,14 @@ namespace Core
 
 			this.timeToSet = new DateTime (1, 1, 1, hourOfDay, minOfDay, 0);
 
-			if ((this.pickerNode.MinValue != DateTime.MinValue) && (this.timeToSet < this.pickerNode.MinValue))
+			if ((this.pickerNode.MinValue != DateTime.MinValue) && (this.timeToSet.TimeOfDay < this.pickerNode.MinValue.TimeOfDay))
 			{
 				Toast.MakeText(activity,  app.Localisation.GetStringWithKey("DateInvalidFallsBeforeText") + " " + this.pickerNode.MinValue.ToShortTimeString(), ToastLength.Short).Show();
 				app.FormValues.Remove(this.pickerNode.ID);
 				return;
 			}
 
-			if ((this.pickerNode.MaxValue != DateTime.MinValue) && (this.timeToSet > this.pickerNode.MaxValue))
+			if ((this.pickerNode.MaxValue != DateTime.MinValue) && (this.timeToSet.TimeOfDay > this.pickerNode.MaxValue.TimeOfDay))
 			{
 				Toast.MakeText(activity, app.Localisation.GetStringWithKey("DateInvalidFallsAfterText") + " " + this.pickerNode.MaxValue.ToShortTimeString(), ToastLength.Short).Show();
 				app.FormValues.Remove(this.pickerNode.ID);

@@ -27,7 +27,9 @@ namespace Core
 	internal static class Communications
 	{
         private const string cstrHostRoot = "https://server.example/";
-        private static string HostRoot { get { string url = Settings.GetSetting(Application.Context, "AppServerUrl"); return string.IsNullOrEmpty(url) ? cstrHostRoot : url; } }
+        // The "AppServerUrl" setting, remembered once read: a logout clears every setting.
+        private static string appServerUrl;
+        private static string HostRoot { get { string url = Settings.GetSetting(Application.Context, "AppServerUrl"); if (!string.IsNullOrEmpty(url)) appServerUrl = url; return string.IsNullOrEmpty(appServerUrl) ? cstrHostRoot : appServerUrl; } }
 
 		private const string cstrLoginUri = "Galnora/Authentication/AuthenticateUser";
         private const string cstrRegisterUri = "ep/galnora/register-user?phonenumber={0}&pin={1}&name={2}&email={3}";

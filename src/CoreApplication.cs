@@ -2088,7 +2088,7 @@ namespace Core
 			// fills bucket B1. The first node parsed from the value is skipped, and only the rest
 			// are added.
 			foreach(KeyValuePair<string, string> kvp in nodeRoot.GetAllTags()) {
-				if (kvp.Key.StartsWith ("ClientAction.Bucket.Populate"))
+				if (kvp.Key.StartsWith ("ClientAction.Bucket.Populate") && !calledByActivityOnCreate)
 				{
 					string fullstring = kvp.Key;
 					int pos = fullstring.LastIndexOf('.');

@@ -331,6 +331,7 @@ namespace Core
                                 {
                                     Base_ActionBarActivity async_SimpleRequestActivity = (Base_ActionBarActivity)app.CurrentActivity;
 
+                                    activity.HideProgress();
                                     NavigationProcessor.HandleSimpleRequest(async_SimpleRequestActivity, listNodes);
 
                                     return null;

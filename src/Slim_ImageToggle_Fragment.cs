@@ -48,7 +48,7 @@ namespace Core
 
 				updateContentOnChange = node.HasTag ("Style.FormControl.UpdateContentOnChange");
 
-				imageToggle.Click += (sender, e) => {
+				fragmentView.Click += (sender, e) => {
 					SetToggleValue (!isOn);
 					if (updateContentOnChange)
 						ReevaluateJavascriptContentOnChange ();

@@ -223,7 +223,7 @@ namespace Core
                 return;
             }
 
-            var deviceLanguage = System.Threading.Thread.CurrentThread.CurrentCulture;
+            var deviceLanguage = System.Globalization.CultureInfo.CurrentUICulture;
 
             if (!string.IsNullOrEmpty(app.SettingsLastDeviceLanguageAndLocale) && app.SettingsLastDeviceLanguageAndLocale != deviceLanguage.ToString().ToLowerInvariant())
             {

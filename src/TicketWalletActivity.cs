@@ -1051,7 +1051,18 @@ namespace Core
         public static ProgressDialog pd = null;
 
 		public void ShowDialog(string title, string msg, bool finish = false) {
-                      
+			RunOnUiThread (() => {
+				Android.App.AlertDialog.Builder alert = new Android.App.AlertDialog.Builder (this);
+				alert.SetTitle (title);
+				alert.SetMessage (msg);
+				alert.SetNeutralButton (app.Localisation.GetStringWithKey ("OK"), (sender, e) => {
+					((Android.App.AlertDialog)sender).Dismiss ();
+					if (finish) {
+						this.Finish ();
+					}
+				});
+				alert.Show ();
+			});
 		}
 
 		public void ShowToast(string msg) {

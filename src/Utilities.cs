@@ -2227,7 +2227,7 @@ namespace Core
 						var pemReader = new PemReader(reader);
 						keyPair = (AsymmetricCipherKeyPair)pemReader.ReadObject();
 					}
-					var csp = (System.Security.Cryptography.RSACryptoServiceProvider)System.Security.Cryptography.RSA.Create();
+					var csp = new System.Security.Cryptography.RSACryptoServiceProvider();
 					RsaPrivateCrtKeyParameters privateCrtKeyParams = (RsaPrivateCrtKeyParameters)keyPair.Private;
 					System.Security.Cryptography.RSAParameters rsaParameters = DotNetUtilities.ToRSAParameters(privateCrtKeyParams);
 
@@ -2249,7 +2249,7 @@ namespace Core
 						var pemReader = new PemReader(reader);
 						publicKeyParam = (RsaKeyParameters)pemReader.ReadObject();
 					}
-					var csp = (System.Security.Cryptography.RSACryptoServiceProvider)System.Security.Cryptography.RSA.Create();
+					var csp = new System.Security.Cryptography.RSACryptoServiceProvider();
 					System.Security.Cryptography.RSAParameters rsaParameters = DotNetUtilities.ToRSAParameters(publicKeyParam);
 
 					//Import key parameters into RSA.

@@ -202,6 +202,8 @@ namespace Server
 			string text = (r.Control ("lchs_search_box") != string.Empty ? r.Control ("lchs_search_box") : r.Param ("k")).Trim ().ToLowerInvariant ();
 			var results = Node ("Node", "lchs_search_results", text == string.Empty ? "All stations" : "Stations matching \"" + text + "\"");
 			var list = One (results);
+			if (text == string.Empty)
+				list.Add (Child (Emit (r, "lchs_search_box", null), results, 0));
 			double lat = r.Latitude ?? Coordinate ("lchs_map", "Lat"), lon = r.Longitude ?? Coordinate ("lchs_map", "Long");
 			int i = 1;
 			foreach (string station in Graph.Children ("lchs_map").Where (s => Graph.Field (s, "Name").ToLowerInvariant ().Contains (text)))

@@ -119,15 +119,17 @@ namespace Server
 			var result = Node ("Node.QueryResult", "tickets_" + (r.User?.ID ?? "guest"), "My tickets");
 			result ["CommonChildType"] = "Node.Voucher";
 			var list = One (result);
+			// Without a login there is nothing to download; an error leaves the app's download time as it was.
 			if (r.User == null)
-				return list;
+				return One (Error ("Please log in to download your tickets."));
 			if (r.User.TicketDevice == null && !string.IsNullOrEmpty (r.DeviceID))
 				r.User.TicketDevice = r.DeviceID;
 			if (r.User.TicketDevice != null && r.DeviceID != null && r.User.TicketDevice != r.DeviceID) {
 				Tag (result, "ClientAction.ShowTicketUnlockRequest", "1");
 				return list;
 			}
-			DateTime since = (Request.ParseTime (r.Param ("since")) ?? DateTime.MinValue.AddDays (1)).AddSeconds (-5);
+			DateTime since = Request.ParseTime (r.Param ("since")) ?? DateTime.MinValue;
+			since = since > DateTime.MinValue.AddDays (1) ? since.AddSeconds (-5) : DateTime.MinValue;
 			string device = r.DeviceID ?? string.Empty;
 			foreach (var ticket in Tickets.Where (t => t.UserID == r.User.ID && (t.Modified >= since || !t.ServedTo.Contains (device))).OrderBy (t => t.Purchased)) {
 				ticket.ServedTo.Add (device);

@@ -68,6 +68,7 @@ namespace Server
 			case "barcodepicker":
 			case "vzero":
 			case "androidpay":
+			case "sociallogin":
 				return Picker (r, id);
 			case "scancode":
 				return ResolveCode (r, r.Control (id));
@@ -179,7 +180,7 @@ namespace Server
 			if (workflow == "androidpay" && !(r.Capabilities ?? string.Empty).ToLowerInvariant ().Contains ("androidpay"))
 				return One (Error ("Android Pay is not available on this device."));
 			var node = Emit (r, picker, null);
-			if (workflow != "barcodepicker") {
+			if (workflow == "vzero" || workflow == "androidpay") {
 				if (r.User == null)
 					return One (AuthenticationRequired ());
 				decimal total = BasketLines (r).Sum (l => l.Price);
@@ -355,7 +356,7 @@ namespace Server
 			if (lines.Count == 0)
 				return One (Error ("Your basket is empty."));
 			decimal total = lines.Sum (l => l.Price);
-			var page = Node ("Node", "checkout_" + bucketID, "Checkout");
+			var page = Node ("Node", NextID ("checkout_" + bucketID), "Checkout");
 			var list = One (page);
 			int i = 1;
 			foreach (var line in lines) {

@@ -75,6 +75,7 @@ namespace Server
 				{ "galnora/clientsupport/flagticketopened", FlagTicketOpened },
 				{ "galnora/clientsupport/settickettimeout", SetTicketTimeout },
 				{ "galnora/accounts/getaccounteditor", AccountEditor },
+				{ "ep/galnora/help", r => Page (r, "help", false) },
 				{ "ep/galnora/search-for-services", r => Search (r, r.Param ("k")) },
 				{ "ep/galnora/get-wallet-addition-form", WalletAdditionForm },
 				{ "ep/galnora/add-service-bookmark", r => Bookmark (r, true) },

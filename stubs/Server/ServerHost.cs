@@ -19,6 +19,9 @@ namespace Server
 		public static int Busy { get { return busy; } }
 		public static DateTime LastRequestEnd { get; private set; }
 
+		// Whether the phone reaches the network now (set by the host); a request from an offline phone never arrives.
+		public static Func<bool> Reachable { get; set; }
+
 		// Base URL (with a trailing slash) of the server started last.
 		public static string BaseUrl { get; private set; }
 
@@ -59,6 +62,10 @@ namespace Server
 			app.Use (async (context, next) => {
 				System.Threading.Interlocked.Increment (ref busy);
 				try {
+					if (Reachable != null && !Reachable ()) {
+						context.Abort ();
+						return;
+					}
 					await next ();
 				} finally {
 					LastRequestEnd = DateTime.UtcNow;

@@ -37,6 +37,7 @@ namespace Core.Tests
 		{
 			while (Host.Activities.Count > 1)
 				Phone.Run ("back");
+			Phone.Settle ();
 			if (Host.TopActivity?.GetType ().Name == "ABS_Login_Activity")
 				LogIn ();
 			return Phone.Run ("screen");

@@ -416,6 +416,11 @@ namespace StandIn
 					engine = activity.AppFragments;
 				}
 			}
+			var existing = id != -1 ? engine.FindById (id) : null;
+			if (existing != null && existing.Record.FromLayout && existing.Record.View == null && existing.Record.State >= FragmentStates.Created) {
+				engine.CreateView (existing, null);
+				return existing.Record.View ?? throw new Java.Lang.IllegalStateException ("Fragment " + name + " did not create a view.");
+			}
 			var f = (IHostedFragment) Activator.CreateInstance (type);
 			var r = f.Record;
 			r.FromLayout = true;

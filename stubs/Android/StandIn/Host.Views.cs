@@ -41,14 +41,14 @@ namespace StandIn
 		// The first view under root whose id is named so (Core.Resource.Id), or null.
 		public static View FindByIdName (View root, string idName)
 		{
-			return VisibleViews (root).FirstOrDefault (v => string.Equals (IdName (v), idName, StringComparison.OrdinalIgnoreCase));
+			return VisibleViews (root).FirstOrDefault (v => string.Equals (IdName (v), idName, StringComparison.OrdinalIgnoreCase) && OnScreen (v));
 		}
 
-		// The first shown view under root whose text (or hint) is the given text, or null.
+		// The first shown view under root (on the current page of a pager) whose text (or hint) is the given text, or null.
 		public static View FindByText (View root, string text)
 		{
-			return VisibleViews (root).OfType<TextView> ().FirstOrDefault (v => string.Equals (v.Text, text, StringComparison.OrdinalIgnoreCase))
-				?? (View) VisibleViews (root).OfType<TextView> ().FirstOrDefault (v => string.IsNullOrEmpty (v.Text) && string.Equals (v.Hint, text, StringComparison.OrdinalIgnoreCase));
+			return VisibleViews (root).OfType<TextView> ().FirstOrDefault (v => string.Equals (v.Text, text, StringComparison.OrdinalIgnoreCase) && OnScreen (v))
+				?? (View) VisibleViews (root).OfType<TextView> ().FirstOrDefault (v => string.IsNullOrEmpty (v.Text) && string.Equals (v.Hint, text, StringComparison.OrdinalIgnoreCase) && OnScreen (v));
 		}
 
 		// Taps a view as a finger would: a row of a list selects/clicks that row, otherwise the nearest

@@ -291,11 +291,42 @@ namespace StandIn
 			PressKey (Android.Views.Keycode.Back);
 		}
 
+		// The home button: the app's top activity goes to the background (paused, then stopped).
+		public static void PressHome ()
+		{
+			RunOnUi (() => {
+				var top = TopActivity;
+				if (top != null && top.State == ActivityState.Resumed) {
+					top.PerformPause ();
+					top.PerformStop ();
+				}
+			});
+		}
+
+		// The app chosen again from the launcher or recent apps: its top activity restarts and resumes.
+		public static void Reopen ()
+		{
+			RunOnUi (() => {
+				var top = TopActivity;
+				if (top != null && top.State == ActivityState.Stopped) {
+					top.PerformStart (true);
+					top.PerformResume ();
+				}
+			});
+		}
+
 		internal static void StartActivity (Context source, Intent intent, int requestCode, Activity caller)
 		{
 			var sent = new Intent (intent);
+			// No app on the phone opens a link of an unknown scheme (part://...): Android throws at once.
+			string scheme = sent.Data?.Scheme?.ToLowerInvariant ();
+			if (sent.ComponentType == null && scheme != null && Array.IndexOf (PhoneSchemes, scheme) < 0 && Resolve (sent, typeof (Activity), true) == null)
+				throw new ActivityNotFoundException ("No Activity found to handle " + sent);
 			Looper.MainLooper.Post (() => Launch (sent, requestCode, caller));
 		}
+
+		// Link schemes the phone's other apps (browser, dialler, mail, messages, store, maps, files) open.
+		static readonly string [] PhoneSchemes = { "http", "https", "tel", "mailto", "sms", "smsto", "market", "geo", "content", "file" };
 
 		static void Launch (Intent intent, int requestCode, Activity caller)
 		{

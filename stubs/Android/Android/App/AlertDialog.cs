@@ -13,10 +13,6 @@ namespace Android.App
 			alert = new AlertContent ();
 		}
 
-		protected AlertDialog (Context context, int themeResId) : this (context)
-		{
-		}
-
 		public virtual void SetMessage (string message)
 		{
 			alert.Message = message;
@@ -27,11 +23,6 @@ namespace Android.App
 			alert.SetButton (whichButton, text, handler);
 		}
 
-		public void SetView (View view)
-		{
-			alert.View = view;
-		}
-
 		public partial class Builder : Java.Lang.Object
 		{
 			readonly AlertParams p = new AlertParams ();
@@ -39,10 +30,6 @@ namespace Android.App
 			public Builder (Context context)
 			{
 				Context = context;
-			}
-
-			public Builder (Context context, int themeResId) : this (context)
-			{
 			}
 
 			public Context Context { get; private set; }
@@ -56,18 +43,6 @@ namespace Android.App
 			public Builder SetMessage (string message)
 			{
 				p.Message = message;
-				return this;
-			}
-
-			public Builder SetCancelable (bool cancelable)
-			{
-				p.Cancelable = cancelable;
-				return this;
-			}
-
-			public Builder SetView (View view)
-			{
-				p.View = view;
 				return this;
 			}
 
@@ -86,14 +61,6 @@ namespace Android.App
 			public Builder SetNeutralButton (string text, EventHandler<DialogClickEventArgs> handler)
 			{
 				p.Buttons.Add (Tuple.Create ((int) DialogButtonType.Neutral, text, handler));
-				return this;
-			}
-
-			public Builder SetSingleChoiceItems (IListAdapter adapter, int checkedItem, EventHandler<DialogClickEventArgs> handler)
-			{
-				p.Items = adapter;
-				p.CheckedItem = checkedItem;
-				p.ItemHandler = handler;
 				return this;
 			}
 

@@ -24,10 +24,6 @@ namespace Android.App
 			Context = context;
 		}
 
-		public Dialog (Context context, int themeResId) : this (context)
-		{
-		}
-
 		public Context Context { get; private set; }
 
 		public bool IsShowing { get; private set; }

@@ -31,22 +31,6 @@ namespace Android.App
 			get { return record.Activity; }
 		}
 
-		public View View {
-			get { return record.View; }
-		}
-
-		public string Tag {
-			get { return record.EffectiveTag; }
-		}
-
-		public int Id {
-			get { return record.Id; }
-		}
-
-		public FragmentManager FragmentManager {
-			get { return record.Manager != null ? (FragmentManager) record.Manager.Facade : null; }
-		}
-
 		public virtual void OnAttach (Context context)
 		{
 			if (record.Activity != null)
@@ -140,15 +124,6 @@ namespace Android.App
 			return engine.ExecutePending ();
 		}
 
-		public Fragment FindFragmentById (int id)
-		{
-			return (Fragment) engine.FindById (id);
-		}
-
-		public Fragment FindFragmentByTag (string tag)
-		{
-			return (Fragment) engine.FindByTag (tag);
-		}
 	}
 
 	public partial class FragmentTransaction

@@ -15,10 +15,6 @@ namespace Android.App
 		{
 		}
 
-		public ProgressDialog (Context context, int theme) : base (context, theme)
-		{
-		}
-
 		public bool Indeterminate { get; set; }
 
 		public void SetProgressStyle (ProgressDialogStyle style)

@@ -19,6 +19,8 @@ namespace Android.Content.Res
 		static Assembly appAssembly;
 		static readonly Dictionary<int, KeyValuePair<string, string>> byId = new Dictionary<int, KeyValuePair<string, string>> ();
 		static readonly Dictionary<string, int> byName = new Dictionary<string, int> (StringComparer.OrdinalIgnoreCase);
+		// Resource names are case-sensitive (viewPager and viewpager are two ids): an exact match comes first.
+		static readonly Dictionary<string, int> byExactName = new Dictionary<string, int> (StringComparer.Ordinal);
 		static readonly Dictionary<string, int> frameworkByName = new Dictionary<string, int> (StringComparer.OrdinalIgnoreCase);
 		static readonly Dictionary<string, string> values = new Dictionary<string, string> (StringComparer.OrdinalIgnoreCase);
 		static readonly Dictionary<string, string[]> arrays = new Dictionary<string, string[]> (StringComparer.OrdinalIgnoreCase);
@@ -101,6 +103,8 @@ namespace Android.Content.Res
 						continue;
 					int id = (int) f.GetValue (null);
 					names [Key (kind, f.Name)] = id;
+					if (app)
+						byExactName [Key (kind, f.Name)] = id;
 					if (!byId.ContainsKey (id) || app)
 						byId [id] = new KeyValuePair<string, string> (kind, f.Name);
 				}
@@ -252,7 +256,7 @@ namespace Android.Content.Res
 		{
 			Load ();
 			int id;
-			return byName.TryGetValue (Key (kind, name), out id) ? id : 0;
+			return byExactName.TryGetValue (Key (kind, name), out id) || byName.TryGetValue (Key (kind, name), out id) ? id : 0;
 		}
 
 		public static int GetFrameworkId (string kind, string name)

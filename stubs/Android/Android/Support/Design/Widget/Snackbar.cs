@@ -8,9 +8,6 @@ namespace Android.Support.Design.Widget
 	public sealed partial class Snackbar : Java.Lang.Object
 	{
 		public const int LengthIndefinite = -2;
-		public const int LengthShort = -1;
-		public const int LengthLong = 0;
-
 		Action<View> action;
 
 		Snackbar (View view, string text, int duration)

@@ -14,10 +14,6 @@ namespace Android.Support.V4.App
 		{
 		}
 
-		public Dialog Dialog {
-			get { return dialog; }
-		}
-
 		public virtual Dialog OnCreateDialog (Bundle savedInstanceState)
 		{
 			return new Dialog (Activity);

@@ -48,14 +48,6 @@ namespace Android.Support.V4.App
 			get { return record.EffectiveTag; }
 		}
 
-		public int Id {
-			get { return record.Id; }
-		}
-
-		public bool IsAdded {
-			get { return record.Added && record.Activity != null; }
-		}
-
 		public Bundle Arguments { get; set; }
 
 		public Fragment ParentFragment {

@@ -49,16 +49,6 @@ namespace Android.Support.V4.App
 			SupportFragments.ExecutePending ();
 		}
 
-		protected override void OnResume ()
-		{
-			base.OnResume ();
-			fragmentsResumed = false;
-			Android.OS.Looper.MainLooper.PostAtFront (() => {
-				if (State == ActivityState.Resumed)
-					SyncFragments ();
-			});
-		}
-
 		protected virtual void OnResumeFragments ()
 		{
 			SupportFragments.DispatchState (FragmentStates.Resumed);

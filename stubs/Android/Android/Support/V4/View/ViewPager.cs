@@ -98,11 +98,6 @@ namespace Android.Support.V4.View
 			}
 		}
 
-		public int CurrentItem {
-			get { return currentItem; }
-			set { SetCurrentItem (value, false); }
-		}
-
 		public int OffscreenPageLimit {
 			get { return offscreenPageLimit; }
 			set {

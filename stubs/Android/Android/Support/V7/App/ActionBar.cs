@@ -198,10 +198,6 @@ namespace Android.Support.V7.App
 
 			public Java.Lang.Object Tag { get; private set; }
 
-			public string Text {
-				get { return view.Text; }
-			}
-
 			public Tab SetTag (Java.Lang.Object obj)
 			{
 				Tag = obj;
@@ -220,10 +216,6 @@ namespace Android.Support.V7.App
 				return this;
 			}
 
-			public void Select ()
-			{
-				owner.SelectTab (this);
-			}
 		}
 
 		public interface ITabListener : IJavaObject

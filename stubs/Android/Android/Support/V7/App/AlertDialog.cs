@@ -13,9 +13,6 @@ namespace Android.Support.V7.App
 		{
 		}
 
-		public AppCompatDialog (Context context, int theme) : base (context, theme)
-		{
-		}
 	}
 
 	public partial class AlertDialog
@@ -25,11 +22,6 @@ namespace Android.Support.V7.App
 			alert = new AlertContent ();
 		}
 
-		public void SetMessage (string message)
-		{
-			alert.Message = message;
-		}
-
 		public partial class Builder : Java.Lang.Object
 		{
 			readonly AlertParams p = new AlertParams ();
@@ -37,10 +29,6 @@ namespace Android.Support.V7.App
 			public Builder (Context context)
 			{
 				Context = context;
-			}
-
-			public Builder (Context context, int themeResId) : this (context)
-			{
 			}
 
 			public Context Context { get; private set; }
@@ -60,12 +48,6 @@ namespace Android.Support.V7.App
 			public Builder SetCancelable (bool cancelable)
 			{
 				p.Cancelable = cancelable;
-				return this;
-			}
-
-			public Builder SetView (View view)
-			{
-				p.View = view;
 				return this;
 			}
 

@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Launcher;
+using StandIn;
+using Xunit;
+
+namespace Core.Tests
+{
+	[Collection ("app")]
+	public class SessionJobTests
+	{
+		readonly AppFixture app;
+		readonly Phone phone;
+
+		public SessionJobTests (AppFixture app)
+		{
+			this.app = app;
+			phone = app.Phone;
+		}
+
+		static int ExternalCount ()
+		{
+			lock (Host.ExternalIntents)
+				return Host.ExternalIntents.Count;
+		}
+
+		static Android.Content.Intent LastExternal ()
+		{
+			lock (Host.ExternalIntents)
+				return Host.ExternalIntents.Last ().Intent;
+		}
+
+		// The screen once the splash has handed on (it pings, checks in and reads the languages first).
+		string AfterSplash (string screen)
+		{
+			for (int i = 0; i < 20 && screen.StartsWith ("== SplashActivity"); i++)
+				screen = phone.Run ("wait 500");
+			return screen;
+		}
+
+		[Fact]
+		public void DeepLinksOpenHomeAndServerResolvedAppLinks ()
+		{
+			app.AtRoot ();
+			string screen = AfterSplash (phone.Run ("link c3gne://home"));
+			Assert.StartsWith ("== ABS_Browser_Activity", screen);
+			Assert.Contains ("\"Galnora Travel\"", screen);
+			Assert.Contains ("\"Buy tickets\"", screen);
+			screen = AfterSplash (phone.Run ("link c3gne://shop"));
+			Assert.Contains ("\"Choose a ticket, add it to your basket, then check out.\"", screen);
+			Assert.Contains ("\"Single journey\"", screen);
+		}
+
+		[Fact]
+		public void LoginScreenSignsUpANewUserAndSendsForgotPasswordToTheBrowser ()
+		{
+			app.AtRoot ();
+			phone.Run ("menu Logout");
+			string screen = phone.Run ("dialog Yes");
+			Assert.StartsWith ("== ABS_Login_Activity", screen);
+			int before = ExternalCount ();
+			phone.Run ("tap buttonForgotPassword");
+			Assert.Equal (before + 1, ExternalCount ());
+			Assert.StartsWith ("http://password-reset.example/reset", LastExternal ().DataString);
+			phone.Run ("tap Sign up");
+			screen = phone.Run ("tap buttonSignupConfirm");
+			Assert.Contains ("A valid phone number", screen);
+			phone.Run ("dialog OK");
+			phone.Run ("type textSignupPhone 07700900777");
+			phone.Run ("type textSignupPIN 4321");
+			phone.Run ("type textSignupName Sam Signup");
+			phone.Run ("type textSignupEmail sam@example.com");
+			screen = phone.Run ("tap buttonSignupConfirm");
+			Assert.StartsWith ("== ABS_Browser_Activity", screen);
+			Assert.Contains ("toast: Welcome Sam Signup!", screen);
+			// back to the test user
+			phone.Run ("menu Logout");
+			phone.Run ("dialog Yes");
+			app.AtRoot ();
+		}
+
+		[Fact]
+		public void SocialLoginPostsTheTwitterAccountToTheServer ()
+		{
+			app.AtRoot ();
+			phone.Run ("tap Account and session");
+			Host.SupplySocialAccount ("galnora_rider", new Dictionary<string, string> {
+				{ "user_id", "tw1001" }, { "oauth_token", "token-1" }, { "oauth_token_secret", "secret-1" }
+			});
+			string screen = phone.Run ("tap Link your Twitter account");
+			Assert.Contains ("toast: You have been logged in", screen);
+			Assert.DoesNotContain ("SocialLoginActivity", string.Join (",", Host.Activities.Select (a => a.GetType ().Name)));
+		}
+
+		[Fact]
+		public void LogoutFromTheMenuReturnsToTheLoginScreen ()
+		{
+			app.AtRoot ();
+			string screen = phone.Run ("menu");
+			Assert.Contains ("[Logout]", screen);
+			screen = phone.Run ("menu Logout");
+			Assert.Contains ("dialog: Logout | Do you want to log out?", screen);
+			screen = phone.Run ("dialog Yes");
+			Assert.StartsWith ("== ABS_Login_Activity", screen);
+			Assert.Contains ("toast: You have been logged out.", screen);
+			Assert.Contains ("#buttonLogin", screen);
+			screen = app.AtRoot ();
+			Assert.StartsWith ("== ABS_Browser_Activity", screen);
+		}
+
+		[Fact]
+		public void BackFromTheBackgroundChecksIn ()
+		{
+			app.AtRoot ();
+			Host.PressHome ();
+			phone.Run ("wait 2500");
+			// the app writes each request's address to the console
+			var console = Console.Out;
+			var requests = new System.IO.StringWriter ();
+			Console.SetOut (System.IO.TextWriter.Synchronized (requests));
+			string screen;
+			try {
+				Host.Reopen ();
+				screen = phone.Run ("screen");
+			} finally {
+				Console.SetOut (console);
+			}
+			Assert.Contains ("Galnora/ClientSupport/CheckIn", requests.ToString ());
+			Assert.StartsWith ("== ABS_Browser_Activity", screen);
+			Assert.Contains ("\"Buy tickets\"", screen);
+		}
+
+		[Fact]
+		public void NavigationKindsLinkAliasWebBackAndHome ()
+		{
+			app.AtRoot ();
+			string screen = phone.Run ("tap Information");
+			Assert.Contains ("\"Information\"", screen);
+			int before = ExternalCount ();
+			phone.Run ("tap Our website");
+			Assert.Equal ("https://galnora.example/", LastExternal ().DataString);
+			Assert.Equal (before + 1, ExternalCount ());
+			screen = phone.Run ("tap Old timetable (withdrawn)");
+			Assert.Contains ("dialog: Sorry | Please reinstall the app. Err ID: withdrawn_timetable", screen);
+			phone.Run ("dialog OK");
+			phone.Run ("back");
+			app.AtRoot ();
+			screen = phone.Run ("tap Help and offers");
+			Assert.Contains ("\"Go back\"", screen);
+			screen = phone.Run ("tap Go back");
+			Assert.Contains ("\"Galnora Travel\"", screen);
+			Assert.Single (Host.Activities);
+			phone.Run ("tap Help and offers");
+			screen = phone.Run ("tap Back to the start");
+			Assert.Contains ("\"Galnora Travel\"", screen);
+			Assert.Single (Host.Activities);
+		}
+
+		[Fact]
+		public void ScrollingToTheEndPagesInTheNextNodesAndTheAliasOpensItsPage ()
+		{
+			app.AtRoot ();
+			string screen = phone.Run ("tap Information");
+			Assert.DoesNotContain ("\"Fares (shortcut)\"", screen);
+			var scroll = (Android.Widget.ScrollView) Host.RunOnUi (() => Host.FindByIdName (Host.TopActivity.Window.DecorView, "scrollView"));
+			Host.RunOnUi (() => scroll.ScrollTo (0, 100000));
+			screen = phone.Run ("screen");
+			Assert.Contains ("\"Fares (shortcut)\"", screen);
+			screen = phone.Run ("tap Fares (shortcut)");
+			Assert.Contains ("#textview_custom_tab \"Timetable\"", screen);
+		}
+
+		[Fact]
+		public void DrawerOpensFromTheUpButtonAndTabsShowTheirPages ()
+		{
+			app.AtRoot ();
+			string screen = phone.Run ("menu up");
+			Assert.Contains ("#drawer_linear", screen);
+			Assert.Contains ("\"Active ticket\"", screen);
+			Assert.Contains ("\"About us\"", screen);
+			phone.Run ("menu up");
+			screen = phone.Run ("tap Timetable and fares");
+			Assert.Contains ("#textview_custom_tab \"Timetable\"", screen);
+			Assert.Contains ("#textview_custom_tab \"Fares\"", screen);
+			Assert.Contains ("\"First bus\"", screen);
+			Assert.Contains ("\"£2.50\"", screen);
+			phone.Run ("tap Fares");
+			screen = phone.Run ("tap Buy tickets");
+			Assert.Contains ("\"Single journey\"", screen);
+		}
+
+		[Fact]
+		public void PullToRefreshAndMenuRefreshFetchThePageAgain ()
+		{
+			app.AtRoot ();
+			phone.Run ("tap Account and session");
+			var before = Server.ServerHost.LastRequestEnd;
+			Assert.True (Host.PullToRefresh (Host.TopActivity.Window.DecorView));
+			string screen = phone.Run ("screen");
+			Assert.True (Server.ServerHost.LastRequestEnd > before);
+			Assert.Contains ("\"Log out\"", screen);
+			Assert.DoesNotContain ("-- dialog", screen);
+			app.AtRoot ();
+			before = Server.ServerHost.LastRequestEnd;
+			screen = phone.Run ("menu Refresh");
+			Assert.True (Server.ServerHost.LastRequestEnd > before);
+			Assert.Contains ("\"Buy tickets\"", screen);
+			Assert.DoesNotContain ("-- dialog", screen);
+		}
+
+		[Fact]
+		public void MenusShareTheRootOpenConfigItemsAndTheDeveloperMenu ()
+		{
+			app.AtRoot ();
+			int before = ExternalCount ();
+			string screen = phone.Run ("menu Share");
+			Assert.Equal (before + 1, ExternalCount ());
+			Assert.Equal (Android.Content.Intent.ActionChooser, LastExternal ().Action);
+			Assert.DoesNotContain ("-- dialog", screen);
+			screen = phone.Run ("menu Help");
+			Assert.Contains ("\"Help and offers\"", screen);
+			Assert.Contains ("\"Call us\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("menu My account");
+			Assert.Contains ("\"My account\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("menu Tickets");
+			Assert.Contains ("== TicketWalletActivity", screen);
+			app.AtRoot ();
+			screen = phone.Run ("menu Development");
+			Assert.Contains ("item \"1. Row based Fragments\"", screen);
+			screen = phone.Run ("dialog 0");
+			Assert.StartsWith ("== ActivityRowFragments", screen);
+			Assert.Contains ("\"Travel with Galnora\"", screen);
+		}
+
+		[Fact]
+		public void ScanACodeOpensTheScannerAndItsResultPage ()
+		{
+			app.AtRoot ();
+			phone.Run ("tap Scan a code");
+			string screen = phone.Run ("tap Scan a code");
+			Assert.StartsWith ("== BarcodeScanActivity", screen);
+			screen = phone.Run ("scan STATION-KGX");
+			Assert.Contains ("\"King's Cross\"", screen);
+			Assert.Contains ("\"12 bikes available\"", screen);
+		}
+
+		[Fact]
+		public void HostStartedNodeViewsShowTheNodesChildren ()
+		{
+			app.AtRoot ();
+			string screen = phone.Run ("start ActivityFragmentView NodeID=brand_root");
+			Assert.StartsWith ("== ActivityFragmentView", screen);
+			Assert.Contains ("#title \"Travel with Galnora\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("start ActivityNodeView NodeID=brand_root");
+			Assert.StartsWith ("== ActivityNodeView", screen);
+			Assert.Contains ("#cellText \"Travel with Galnora\"", screen);
+		}
+
+		[Fact]
+		public void WebPageRunsItsRulesAndItsInternalLinkOpensTheShop ()
+		{
+			app.AtRoot ();
+			phone.Run ("tap Information");
+			string screen = phone.Run ("tap About us (in the app)");
+			Assert.StartsWith ("== WebViewActivity", screen);
+			Assert.Contains ("/web/about.html", screen);
+			var web = (Android.Webkit.WebView) Host.RunOnUi (() => Host.FindByIdName (Host.TopActivity.Window.DecorView, "webview_activity_webview"));
+			Assert.Contains ("document.title = 'About Galnora';", web.ExecutedScripts);
+			Host.RunOnUi (() => web.NavigateFromPage ("internal://part/content.shop"));
+			screen = phone.Run ("screen");
+			Assert.Contains ("\"Single journey\"", screen);
+		}
+	}
+}
