@@ -8,8 +8,11 @@ namespace Launcher
 	{
 		public static int Main (string[] args)
 		{
-			string dataDir = args.Length > 1 && args [0] == "--data" ? args [1] : null;
-			using (var phone = new Phone (dataDir)) {
+			// --data <folder> reuses an app data folder, --locale xx-XX sets the phone's language, --server-login runs the
+			// app's server-login-at-launch variant.
+			int data = Array.IndexOf (args, "--data"), locale = Array.IndexOf (args, "--locale");
+			string dataDir = data >= 0 && data + 1 < args.Length ? args [data + 1] : null;
+			using (var phone = new Phone (dataDir, locale >= 0 && locale + 1 < args.Length ? args [locale + 1] : "en-GB", Array.IndexOf (args, "--server-login") >= 0)) {
 				Console.WriteLine ("backend stand-in at " + phone.BaseUrl + ", app data in " + phone.DataDir);
 				Console.WriteLine (phone.Screen ());
 				string line;

@@ -1,5 +1,5 @@
 // Stands in for the device's radios, sensors and storage as the launcher and the tests set and read them:
-// network on/off, the location fix, incoming SMS, sounds played, the device id, database files.
+// network on/off, the location fix, incoming SMS, sounds played, the device id, database files, assets of a build variant.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,6 +102,21 @@ namespace StandIn
 			lock (playedSounds)
 				playedSounds.Add (source);
 			SoundPlayed?.Invoke (source);
+		}
+
+		static readonly Dictionary<string, byte []> replacedAssets = new Dictionary<string, byte []> ();
+
+		// An asset as another build variant of the app ships it: Assets.Open answers these bytes instead of the file.
+		public static void ReplaceAsset (string name, byte [] data)
+		{
+			lock (replacedAssets)
+				replacedAssets [name] = data;
+		}
+
+		internal static byte [] ReplacedAsset (string name)
+		{
+			lock (replacedAssets)
+				return replacedAssets.TryGetValue (name, out var data) ? data : null;
 		}
 
 		// Settings.Secure.ANDROID_ID: 16 hex digits, fixed for the package.

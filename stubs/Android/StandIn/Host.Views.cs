@@ -117,25 +117,40 @@ namespace StandIn
 		}
 
 		// An indented dump of the shown views under root (containers without an id or text are skipped).
+		// Tappable views with neither id nor text are marked *1, *2... (see Unnamed).
 		public static string DumpViews (View root)
 		{
 			var sb = new StringBuilder ();
-			Dump (root, 0, sb);
+			Dump (root, 0, sb, Unnamed (root));
 			return sb.ToString ();
 		}
 
-		static void Dump (View view, int depth, StringBuilder sb)
+		// The shown views under root that take a tap but have no id name and no text (in them or under them), in layout order.
+		public static List<View> Unnamed (View root)
+		{
+			return VisibleViews (root).Where (v => (v.HasOnClickListeners || v is CompoundButton) && IdName (v) == null && OnScreen (v)
+				&& !VisibleViews (v).OfType<TextView> ().Any (t => !string.IsNullOrEmpty (t.Text) || !string.IsNullOrEmpty (t.Hint))).ToList ();
+		}
+
+		static void Dump (View view, int depth, StringBuilder sb, List<View> unnamed)
 		{
 			if (view == null || view.Visibility != ViewStates.Visible)
 				return;
 			bool plainGroup = view is ViewGroup && !(view is AdapterView) && !(view is Android.Webkit.WebView) && IdName (view) == null && !view.HasOnClickListeners;
 			if (!plainGroup) {
-				sb.Append (' ', depth * 2).Append (Describe (view)).Append ('\n');
+				sb.Append (' ', depth * 2).Append (Describe (view));
+				int mark = unnamed.IndexOf (view);
+				if (mark >= 0)
+					sb.Append (" *").Append (mark + 1);
+				sb.Append ('\n');
 				depth++;
+				if (view is Android.Webkit.WebView web)
+					foreach (string script in web.ExecutedScripts)
+						sb.Append (' ', depth * 2).Append ("script: ").Append (script.Replace ("\n", "\\n")).Append ('\n');
 			}
 			if (view is ViewGroup group)
 				foreach (var child in group.Children.ToArray ())
-					Dump (child, depth, sb);
+					Dump (child, depth, sb, unnamed);
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stands in for Mono.Android: Android.Content.Res.AssetManager (reads <AppContext.BaseDirectory>/Assets/).
+// Stands in for Mono.Android: Android.Content.Res.AssetManager (reads <AppContext.BaseDirectory>/Assets/, or an asset the host replaced for a build variant).
 using System;
 using System.IO;
 using System.Linq;
@@ -18,6 +18,9 @@ namespace Android.Content.Res
 
 		public Stream Open (string fileName)
 		{
+			byte[] replaced = StandIn.Host.ReplacedAsset (fileName.TrimStart ('/'));
+			if (replaced != null)
+				return new MemoryStream (replaced, false);
 			string path = PathOf (fileName);
 			if (!File.Exists (path))
 				throw new FileNotFoundException ("Asset " + fileName + " is not in " + ResourceTable.AssetsDirectory, path);
