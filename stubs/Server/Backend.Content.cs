@@ -191,7 +191,7 @@ namespace Server
 			link ["Subtitle"] = km.ToString ("0.0", CultureInfo.InvariantCulture) + " km, " + Graph.Field (station, "Subtitle");
 			var tags = (JObject)Emit (r, station, null) ["Tags"];
 			link ["Uri"] = (string)tags ["ClickLinkUri"] ?? string.Empty;
-			Tag (link, "Style.Cell.Width", "100");
+			Tag (link, "Style.Cell.Width", "100%");
 			if (tags ["Style.Icon"] != null)
 				Tag (link, "Style.Icon", (string)tags ["Style.Icon"]);
 			return link;

@@ -96,6 +96,8 @@ namespace Server
 				return Reminder (r, id);
 			case "cancelreminder":
 				return CancelReminder (r);
+			case "clientaction":
+				return ClientAction (r, id);
 			case "actions":
 				var response = Response (Graph.ServerValue (id, "Message"));
 				foreach (var action in (Graph.Server (id) ["Actions"] as JObject ?? new JObject ()).Properties ())

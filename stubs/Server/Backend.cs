@@ -101,6 +101,7 @@ namespace Server
 				Part ("checkout/pay", (r, rest) => PayWithPicker (r)),
 				Part ("scan/result", (r, rest) => ResolveCode (r, r.Control ("scan_picker"))),
 				Part ("wallet/card", (r, rest) => AddCard (r, "card_picker")),
+				Part ("actions/", ActionsPart),
 			};
 		}
 
@@ -330,6 +331,7 @@ namespace Server
 				node ["ParentID"] = parent;
 				node ["AncestorIDArray"] = new JArray (Graph.Ancestors (id).ToArray ());
 			}
+			LiveDeparture (node, id);
 			SetBase (node, r.BaseUrl);
 			return node;
 		}
