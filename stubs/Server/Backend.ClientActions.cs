@@ -181,7 +181,7 @@ namespace Server
 				return;
 			DateTime now = DateTime.UtcNow;
 			int wait = every - (int)now.TimeOfDay.TotalMinutes % every;
-			node ["Subtitle"] = "Next in " + wait + " min (checked " + now.ToString ("HH:mm:ss", CultureInfo.InvariantCulture) + " UTC)";
+			node ["Name"] = Graph.Field (id, "Name") + ": next in " + wait + " min (checked " + now.ToString ("HH:mm:ss", CultureInfo.InvariantCulture) + " UTC)";
 		}
 	}
 }

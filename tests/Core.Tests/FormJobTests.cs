@@ -350,6 +350,15 @@ namespace Core.Tests
 				Assert.Equal (before + 1, Host.ExternalIntents.Count);
 				Assert.Equal (Android.Content.Intent.ActionChooser, Host.ExternalIntents.Last ().Intent.Action);
 			}
+			phone.Run ("tap Help and offers");
+			screen = phone.Run ("tap Check my account");
+			Assert.Contains ("-- dialog: Information | You are logged in as Test User", screen);
+			phone.Run ("dialog OK");
+			phone.Run ("tap Share this help page");
+			lock (Host.ExternalIntents) {
+				Assert.Equal (before + 2, Host.ExternalIntents.Count);
+				Assert.Equal (Android.Content.Intent.ActionChooser, Host.ExternalIntents.Last ().Intent.Action);
+			}
 		}
 
 		[Fact]
@@ -368,6 +377,23 @@ namespace Core.Tests
 			screen = phone.Run ("tap Cancel my reminder");
 			Assert.Contains ("Your reminder has been cancelled.", screen);
 			phone.Run ("dialog OK");
+			phone.Run ("tap Server actions");
+			phone.Run ("type Your postcode N1 9GU");
+			phone.Run ("tap Find my zone");
+			screen = phone.Run ("tap Done");
+			Assert.Contains ("text \"Your fare zone\"\n            field \"1\"", screen);
+			screen = phone.Run ("tap Count my tickets");
+			Assert.Contains ("-- dialog: Information | You have ", screen);
+			app.AtRoot ();
+			phone.Run ("tap Help and offers");
+			phone.Run ("tap Help topics");
+			phone.Run ("tap Refunds");
+			screen = phone.Run ("tap That answers my question");
+			Assert.Contains ("\"Help and offers\"", screen);
+			phone.Run ("tap Help topics");
+			phone.Run ("tap Refunds");
+			phone.Run ("tap Close help");
+			Assert.Single (Host.Activities);
 		}
 	}
 }

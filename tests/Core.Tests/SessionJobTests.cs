@@ -107,6 +107,13 @@ namespace Core.Tests
 			Assert.Contains ("#buttonLogin", screen);
 			screen = app.AtRoot ();
 			Assert.StartsWith ("== ABS_Browser_Activity", screen);
+			phone.Run ("tap Account and session");
+			phone.Run ("tap Sign out everywhere");
+			screen = phone.Run ("dialog OK");
+			Assert.StartsWith ("== ABS_Login_Activity", screen);
+			Assert.Contains ("-- dialog: Sorry | Your session was ended on every device, Test User.", screen);
+			phone.Run ("back");
+			Assert.StartsWith ("== ABS_Browser_Activity", app.AtRoot ());
 		}
 
 		[Fact]
@@ -169,6 +176,14 @@ namespace Core.Tests
 			Assert.Contains ("\"Fares (shortcut)\"", screen);
 			screen = phone.Run ("tap Fares (shortcut)");
 			Assert.Contains ("#textview_custom_tab \"Timetable\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("tap Information");
+			Assert.DoesNotContain ("\"Phone\"", screen);
+			screen = phone.Run ("tap Contact us");
+			Assert.Contains ("\"Phone\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("tap Help and offers");
+			Assert.Contains ("#layoutFooter\n          LinearLayout #layoutNoWidthContent\n            text #txtBrowserLabel \"Call us on 0300 000 0000, 8am to 8pm.\"", screen);
 		}
 
 		[Fact]
@@ -185,9 +200,21 @@ namespace Core.Tests
 			Assert.Contains ("#textview_custom_tab \"Fares\"", screen);
 			Assert.Contains ("\"First bus\"", screen);
 			Assert.Contains ("\"£2.50\"", screen);
+			Assert.Contains ("#layoutRow\n                RelativeLayout\n                  text \"First bus\"\n                  text \"05:30\"\n                RelativeLayout\n                  text \"Last bus\"", screen);
 			phone.Run ("tap Fares");
 			screen = phone.Run ("tap Buy tickets");
 			Assert.Contains ("\"Single journey\"", screen);
+			app.AtRoot ();
+			phone.Run ("tap Information");
+			app.AtRoot ();
+			phone.Run ("tap Account and session");
+			screen = phone.Run ("tap Use the simple home page");
+			Assert.Contains ("\"Galnora Travel (simple) for Test User\"", screen);
+			phone.Run ("tap Back to the full home page");
+			screen = phone.Run ("menu up");
+			Assert.Contains ("\"About us\"", screen);
+			Assert.DoesNotContain ("\"Take the tour\"", screen);
+			phone.Run ("menu up");
 		}
 
 		[Fact]
@@ -201,6 +228,13 @@ namespace Core.Tests
 			Assert.True (Server.ServerHost.LastRequestEnd > before);
 			Assert.Contains ("\"Log out\"", screen);
 			Assert.DoesNotContain ("-- dialog", screen);
+			app.AtRoot ();
+			phone.Run ("tap Help and offers");
+			screen = phone.Run ("tap Live departures");
+			Assert.Contains ("\"Bus 10 to the station: next in", screen);
+			before = Server.ServerHost.LastRequestEnd;
+			phone.Run ("wait 16000");
+			Assert.True (Server.ServerHost.LastRequestEnd > before);
 			app.AtRoot ();
 			before = Server.ServerHost.LastRequestEnd;
 			screen = phone.Run ("menu Refresh");
