@@ -115,6 +115,8 @@ namespace Launcher
 				var shown = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == top);
 				if (shown != null)
 					Host.RunOnUi (() => shown.Cancel ());
+				else if (Host.ScanningScanner != null)
+					Host.CancelScan (); // the scanner's own back: the scan ends with no result
 				else
 					Host.PressBack ();
 				return null;

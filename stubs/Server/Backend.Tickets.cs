@@ -49,9 +49,9 @@ namespace Server
 		{
 			var template = (JObject)ticketTemplates [ticket.Template];
 			var values = new Dictionary<string, string> {
-				{ "{ref}", ticket.Ref }, { "{seed}", ticket.Seed }, { "{price}", Money (ticket.Price) },
+				{ "{id}", ticket.ID }, { "{ref}", ticket.Ref }, { "{seed}", ticket.Seed }, { "{price}", Money (ticket.Price) },
 				{ "{purchased}", ticket.Purchased.ToString ("u") }, { "{zones}", ticket.Zones },
-				{ "{instance}", ticket.Instance.ToString (CultureInfo.InvariantCulture) }, { "{instances}", ticket.Instances.ToString (CultureInfo.InvariantCulture) }
+				{ "{route}", ticket.Route ?? "not scanned yet" }, { "{instance}", ticket.Instance.ToString (CultureInfo.InvariantCulture) }, { "{instances}", ticket.Instances.ToString (CultureInfo.InvariantCulture) }
 			};
 			var voucher = Fill ((JObject)template.DeepClone (), values);
 			voucher.Remove ("Children");
@@ -160,6 +160,9 @@ namespace Server
 				ticket.Expiry = Request.ParseTime (r.Param ("todt")) ?? ticket.Activated.Value.AddMinutes (TemplateLifetime (ticket.Template));
 				if (r.Param ("Ticket_ExpiryReason") != string.Empty)
 					ticket.ExpiryReason = r.Param ("Ticket_ExpiryReason");
+				// The route scanned by the ticket's activation script (route_scan in tickets.json).
+				if (r.Param ("route") != string.Empty)
+					ticket.Route = r.Param ("route");
 				ticket.Modified = DateTime.UtcNow;
 			}
 			return One (Response ("OK"));

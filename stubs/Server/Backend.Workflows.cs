@@ -80,6 +80,12 @@ namespace Server
 				return new [] { "promo_request", "promo_code", "promo_redeem", "promo_cancel" }.Select (p => Emit (r, p, null)).ToList ();
 			case "fillbasket":
 				return FillBasket (r, id);
+			case "travelcardbalance":
+				return TravelcardBalance (r, id);
+			case "findstation":
+				return FindStation (r, id);
+			case "spendlimit":
+				return SpendLimit (r, id);
 			case "account":
 				return AccountEditor (r);
 			case "saveaccount":
@@ -221,10 +227,13 @@ namespace Server
 			string value = Regex.Replace (r.Control (Graph.ServerValue (button, "Value")), "[\"\\\\]", "").Trim ();
 			if (desc == string.Empty || value == string.Empty)
 				return One (Error ("Please fill in both fields."));
-			return WalletResult (desc, new JObject {
+			var result = WalletResult (desc, new JObject {
 				["desc"] = desc, ["type"] = type, ["value"] = value,
 				["expires"] = DateTime.UtcNow.AddYears (1).ToString ("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
 			});
+			// Done goes back past the addition form to the picker.
+			Tag (result [0], "ClientAction.Navigate.Back", "1");
+			return result;
 		}
 
 		// A page carrying ClientAction.Wallet.Add, applied when the page opens.
@@ -396,6 +405,8 @@ namespace Server
 			var lines = BasketLines (r);
 			if (lines.Count == 0)
 				return One (Error ("Your basket is empty."));
+			if (r.User.SpendLimit != null && SpentToday (r.User) + lines.Sum (l => l.Price) > r.User.SpendLimit.Value)
+				return One (Error ("This would take you over your daily spending limit of " + Money (r.User.SpendLimit.Value) + "."));
 			if (paidWith == null) {
 				paidWith = "your account";
 				try {

@@ -128,6 +128,9 @@ namespace Server
 					reply = new JArray (Error ("The server could not handle " + r.Path + ": " + ex.Message)).ToString (Formatting.None);
 				}
 			}
+			// A slow workflow answers late (the button's Server.DelaySeconds), without holding up other requests.
+			if (r.DelaySeconds > 0)
+				await Task.Delay (r.DelaySeconds * 1000);
 			context.Response.StatusCode = status;
 			context.Response.ContentType = "application/json; charset=utf-8";
 			await context.Response.WriteAsync (reply);
@@ -311,6 +314,9 @@ namespace Server
 			node ["ContentRoot"] = (string)settings ["BrandRoot"];
 			node ["Approved"] = "1";
 			node ["Blocked"] = "0";
+			string reached = SpendLimitReached (user);
+			if (reached != null)
+				Tag (node, "ClientConfig.DisableBucketActions", reached);
 			return Tag (node, "ClientConfig.AllowScreengrabs", "1");
 		}
 

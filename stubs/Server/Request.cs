@@ -33,6 +33,7 @@ namespace Server
 		public double? Latitude;
 		public double? Longitude;
 		public DateTime? ClientTime;
+		public int DelaySeconds;
 		List<BucketContent> buckets;
 
 		public static async Task<Request> Read (HttpContext context)

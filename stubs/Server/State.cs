@@ -16,6 +16,7 @@ namespace Server
 		public string TicketDevice;
 		public HashSet<string> UsedPromos = new HashSet<string> (StringComparer.OrdinalIgnoreCase);
 		public List<string> PendingRemoteExpiry = new List<string> ();
+		public decimal? SpendLimit;
 	}
 
 	public class SocialLink
@@ -42,6 +43,7 @@ namespace Server
 		public DateTime? Activated;
 		public DateTime? Expiry;
 		public string ExpiryReason;
+		public string Route;
 		public string Timeout;
 		public bool ForceExpired;
 		public List<string> Opened = new List<string> ();
