@@ -135,6 +135,17 @@ namespace Core.Tests
 			phone.Run ("type Your name Ann");
 			screen = phone.Run ("tap Send");
 			Assert.Contains ("\"Saved card\"\n              text #txtViewValueString \"VISA ending 1111\"", screen);
+			// An item that is not a card is added through the backend's wallet addition form.
+			app.AtRoot ();
+			phone.Run ("tap Travelcards and extras");
+			screen = phone.Run ("tap Add new");
+			Assert.Contains ("text \"Add to your wallet: Travelcard\"", screen);
+			phone.Run ("type Description Work travelcard");
+			phone.Run ("type Number 0012345678");
+			phone.Run ("tap Add");
+			screen = phone.Run ("tap Done");
+			Assert.Contains ("text \"Travelcards and extras\"", screen);
+			Assert.Contains ("text #android:Text1 \"Work travelcard\"", screen);
 		}
 
 		static ExternalStart LastExternal ()
@@ -193,6 +204,23 @@ namespace Core.Tests
 			screen = phone.Run ("tap Back to home");
 			Assert.Contains ("text \"Galnora Travel\"", screen);
 			Assert.DoesNotContain ("Still sending", screen);
+			// A slow reply shows the slow-request message; its ReEnableControl lets the disabled button send again.
+			Host.RunOnUi (() => ((CoreApplication) Application.Context).SecureWalletItemRepository.AddWalletItem ("Test travelcard", "Travelcard", "{\"desc\":\"Test travelcard\",\"type\":\"Travelcard\",\"value\":\"0087654321\"}"));
+			phone.Run ("tap Travelcards and extras");
+			phone.Run ("tap Test travelcard");
+			for (int i = 0; i < 2; i++) {
+				screen = phone.Run ("tap Check my travelcard balance");
+				Assert.Contains ("Still asking the card office, please wait", screen);
+				screen = phone.Run ("wait 3000");
+				Assert.Contains ("\"Your balance is £0.80.\"", screen);
+				phone.Run ("tap Done");
+			}
+			// A reply that is a link opens its page.
+			phone.Run ("type Station name russell");
+			screen = phone.Run ("tap Find the station");
+			Assert.Contains ("text \"Russell Square\"", screen);
+			screen = phone.Run ("back");
+			Assert.Contains ("\"Last station you looked for: russell\"", screen);
 		}
 
 		[Fact]
@@ -203,6 +231,10 @@ namespace Core.Tests
 			string screen = phone.Run ("tap Redeem a promo code");
 			Assert.Contains ("-- dialog: Redeem a promo code | Enter the code from your leaflet.", screen);
 			Assert.DoesNotContain ("Loading content", screen);
+			screen = phone.Run ("dialog Cancel");
+			Assert.DoesNotContain ("-- dialog:", screen);
+			Assert.DoesNotContain ("Loading content", screen);
+			phone.Run ("tap Redeem a promo code");
 			phone.Run ("type Promo code DAYOUT");
 			screen = phone.Run ("dialog Redeem");
 			Assert.Contains ("\"Code accepted\"", screen);
@@ -282,6 +314,15 @@ namespace Core.Tests
 			screen = phone.Run ("tap Back to the shop");
 			Assert.Contains ("\"3 item(s)\"", screen);
 			Assert.Contains ("\"£14.50\"", screen);
+			// An image and a node cell under an orderable add it too.
+			app.AtRoot ();
+			phone.Run ("tap Travelcards and extras");
+			phone.Run ("tap Bus route single");
+			screen = phone.Run ("tap imgView");
+			Assert.Contains ("\"4 item(s)\"", screen);
+			screen = phone.Run ("tap Add a route single to the basket");
+			Assert.Contains ("\"5 item(s)\"", screen);
+			Assert.Contains ("\"£18.10\"", screen);
 			PayForTheBasket ();
 		}
 
@@ -312,17 +353,24 @@ namespace Core.Tests
 		{
 			AtRootWithEmptyBasket ();
 			var core = (CoreApplication) Application.Context;
-			core.DisableBucketSubmission = "Sales are closed tonight.";
 			try {
-				string screen = phone.Run ("tap Buy tickets");
+				// A spending limit already reached: the reply carries ClientConfig.DisableBucketActions.
+				phone.Run ("tap Travelcards and extras");
+				phone.Run ("type Daily spending limit in pounds (empty for none) 0");
+				string screen = phone.Run ("tap Set my spending limit");
+				Assert.Contains ("-- dialog: Information | Your daily spending limit is £0.00.", screen);
+				phone.Run ("dialog OK");
+				phone.Run ("back");
+				screen = phone.Run ("tap Buy tickets");
 				Assert.Contains ("text #bucketDisabledTextView", screen);
 				screen = phone.Run ("tap bucketDisabledBtn");
-				Assert.Contains ("-- dialog: Information | Sales are closed tonight.", screen);
+				Assert.Contains ("-- dialog: Information | You have reached your daily spending limit of £0.00.", screen);
 				phone.Run ("dialog OK");
 				phone.Run ("tap Day rider");
 				screen = phone.Run ("tap btnAddToBucket");
 				Assert.DoesNotContain ("added to your basket", screen);
 			} finally {
+				phone.Backend.FindUser ("u1001").SpendLimit = null;
 				core.DisableBucketSubmission = string.Empty;
 			}
 		}

@@ -73,6 +73,13 @@ namespace Core.Tests
 			Assert.DoesNotContain ("#btnActivateTicket", screen);
 			Assert.Contains ("image #imgVoucherCode bitmap", screen);
 			Assert.NotNull (phone.Backend.Tickets.Single (t => t.ID == id).Activated);
+			// A day rider while another is active: the similar-ticket check (ComparisonHash) refuses it.
+			string day = NewTicket ("day_countdown");
+			Link ("c3gne://tickets/" + day);
+			screen = phone.Run ("tap btnActivateTicket");
+			Assert.Contains ("-- dialog: Sorry | You already have a similar active ticket.", screen);
+			phone.Run ("dialog OK");
+			Assert.Null (phone.Backend.Tickets.Single (t => t.ID == day).Activated);
 		}
 
 		[Fact]
@@ -164,6 +171,23 @@ namespace Core.Tests
 			Assert.Contains ("text #node__title \"Viewed ", screen);
 			Assert.Contains (" time(s), contacts parent\"", screen);
 			Assert.Contains ("text #node__title \"Ticket signature verified\"", screen);
+			// A route ticket: byteProcessor over its data, then an activation script that scans, alerts, confirms,
+			// sets and reads a tag, saves a node and toasts.
+			string id = NewTicket ("route_scan");
+			screen = Link ("c3gne://tickets/" + id);
+			Assert.Contains ("text #node__title \"Ticket data ", screen);
+			Assert.Contains (" signed, a wrong signature is refused\"", screen);
+			phone.Run ("tap btnActivateTicket");
+			screen = phone.Run ("back");
+			Assert.Contains ("No code was read, so your ticket has not started.", screen);
+			phone.Run ("dialog Close");
+			phone.Run ("tap btnActivateTicket");
+			screen = phone.Run ("scan 73");
+			Assert.Contains ("Start your ticket on route 73?", screen);
+			screen = phone.Run ("dialog OK");
+			Assert.Contains ("toast: Your ticket is valid on route 73", screen);
+			Assert.Contains ("\"Route: 73\"", screen);
+			Assert.Equal ("73", phone.Backend.Tickets.Single (t => t.ID == id).Route);
 		}
 	}
 }
