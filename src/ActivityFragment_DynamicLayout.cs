@@ -12,20 +12,15 @@ using Core;
 namespace Core
 {
 	[Activity(Label = "ActivityFragmentView")]
-	public class ActivityFragment_DynamicLayout : Android.Support.V7.App.ActionBarActivity, ICoreActivity	
+	public class ActivityFragment_DynamicLayout : DynamicFragmentHost, ICoreActivity	
 	{
 		public INode nodeRoot;
 		CoreApplication app;
-		public ProgressDialog pd;
 
 		public IEnumerable<INode> listNodes = null;
 		public IEnumerable<INode> listChildren = null;
 
 		IDictionary<string, Android.Graphics.Bitmap> _dictBitmapCache = new Dictionary<string, Android.Graphics.Bitmap>();
-		public string styleBodyForegroundColor = string.Empty;
-
-		public bool activityRemovableItemRefreshCheckout = false;
-		public bool activityHideDividers = false;
 
 		IDictionary<string, Android.Graphics.Typeface> _dictTypefaceCache = new Dictionary<string, Android.Graphics.Typeface>();
 

@@ -32,7 +32,7 @@ using Android.Webkit;
 namespace Core
 {
 	[Activity (Label = "ActivityRowFragments")]
-	public class ActivityRowFragments : ActionBarActivity, ICoreActivity
+	public class ActivityRowFragments : DynamicFragmentHost, ICoreActivity
 	{
 		CoreApplication app;
 
@@ -40,8 +40,6 @@ namespace Core
 
 		ScrollView scrollView;
 		LinearLayout layoutHost;
-
-		public ProgressDialog pd;
 
 		public IEnumerable<INode> listNodes = null;
 
@@ -54,10 +52,6 @@ namespace Core
 		/// is the row's container. List order is the on-screen order.
 		/// </summary>
 		public List<KeyValuePair<string, Android.Widget.LinearLayout>> listRowLayouts = new List<KeyValuePair<string, Android.Widget.LinearLayout>>();
-
-		public string styleBodyForegroundColor = string.Empty;
-		public bool activityRemovableItemRefreshCheckout = false;
-		public bool activityHideDividers = false;
 
 		IDictionary<string, Typeface> _dictTypefaceCache = new Dictionary<string, Typeface>();
 

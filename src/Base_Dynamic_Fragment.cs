@@ -20,7 +20,7 @@ namespace Core
 	public abstract class Base_Dynamic_Fragment : Android.Support.V4.App.Fragment
 	{
 		public CoreApplication app;
-		public ActivityRowFragments activity;
+		public DynamicFragmentHost activity;
 		public INode node;
 		public string tagName;
 		public string foregroundColour = string.Empty;
@@ -54,7 +54,7 @@ namespace Core
 		public override void OnAttach(Activity _activity)
 		{
 			base.OnAttach(_activity);
-			this.activity = (ActivityRowFragments)_activity;
+			this.activity = (DynamicFragmentHost)_activity;
 		}
 
 		public override void OnSaveInstanceState(Bundle savedInstanceState)
@@ -241,7 +241,7 @@ namespace Core
 						}
 
 						Task backgroundImageTask = new Task(async () => {
-							await GetViewBackgroundImage(this.activity, layoutMarginAndBackground, this.node.Tags["Style.Cell.BackgroundImage"], imageWidthPx, strStyleCellBackgroundImageSizeX);
+							await GetViewBackgroundImage((ICoreActivity)this.activity, layoutMarginAndBackground, this.node.Tags["Style.Cell.BackgroundImage"], imageWidthPx, strStyleCellBackgroundImageSizeX);
 						});
 						backgroundImageTask.Start();
 					}
@@ -624,7 +624,7 @@ namespace Core
 				strStyleCellBackgroundOpacity = this.node.Tags["Style.Cell.BackgroundOpacity"];
 			}
 
-			GradientDrawable aShapeDrawable = GetBackgroundGradientDrawable(this.activity, viewGroup, viewOuterWidthPx, strStyleCellBackgroundColor, strStyleCellBorderColor, strStyleCellBackgroundOpacity,
+			GradientDrawable aShapeDrawable = GetBackgroundGradientDrawable((ICoreActivity)this.activity, viewGroup, viewOuterWidthPx, strStyleCellBackgroundColor, strStyleCellBorderColor, strStyleCellBackgroundOpacity,
 				strStyleCellBackgroundBorderRadius, strStyleCellBackgroundBorderCorners, strStyleCellBorderWidth);
 			viewGroup.SetBackgroundDrawable(aShapeDrawable);
 

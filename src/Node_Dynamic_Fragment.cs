@@ -392,6 +392,7 @@ namespace Core
 			deleteDialog.SetMessage(app.Localisation.GetStringWithKey("ConfirmBucketItemDelete"));
 			deleteDialog.SetPositiveButton(app.Localisation.GetStringWithKey("OK"), delegate(object btn, DialogClickEventArgs e)
 			{
+				RowInnerFragment.RemoveBucketItem(this, this.activity, this.node, this.bucketRemovableItemBucketID);
 			});
 			deleteDialog.SetNegativeButton("Cancel", delegate(object btn, DialogClickEventArgs e)
 			{
@@ -464,7 +465,7 @@ namespace Core
 				nodeParams.Add("InitType", "HandleControlClickEvent");
 				nodeParams.Add("ControlNodeID", this.node.ID);
 
-				NavigationProcessor.GetNodeForNavAction(nodeParams, this.activity, (node) =>
+				NavigationProcessor.GetNodeForNavAction(nodeParams, (ICoreActivity)this.activity, (node) =>
 				{
 					if(node != null)
 					{

@@ -117,60 +117,7 @@ namespace Core
 					var RemoveItemAlertDialog = new Android.App.AlertDialog.Builder (this.activity);
 					RemoveItemAlertDialog.SetTitle(app.Localisation.GetStringWithKey("Confirm"));
 					RemoveItemAlertDialog.SetMessage (app.Localisation.GetStringWithKey ("ConfirmBucketItemDelete"));
-					RemoveItemAlertDialog.SetPositiveButton (app.Localisation.GetStringWithKey ("OK"), (object btn, DialogClickEventArgs e) => {
-						var appBucket = app.Buckets.FirstOrDefault(b => b.ID == this.bucketRemovableItemBucketID);
-						if (appBucket != null)
-						{
-							appBucket.removeItem(this.node.ID);
-							app.NodeStore.Remove(this.node.ID);
-							if (appBucket.Items.Count == 0)
-							{
-								this.activity.Finish();
-							}
-
-							CoreListFragment parentListFragment = (CoreListFragment)this.ParentFragment;
-							if (activity.activityRemovableItemRefreshCheckout) {
-						
-								if (Utilities.DeviceIsConnected(this.activity) == Utilities.DeviceConnectionStatus.Connected)
-								{
-									if (appBucket.Items.Count > 0)
-									{
-										Dictionary<string, string> navArgs = new Dictionary<string, string>()
-										{
-											{"InitType", "RefreshCheckout"}, 
-											{"BucketID",appBucket.ID}
-										};
-
-										NavigationProcessor.GetNodeIDForNavAction(navArgs, this.activity, delegate(string strNodeID) {
-										
-											//Hide progress view.
-											activity.HideProgress();
-
-											//Update view data.
-											parentListFragment.UpdateViewData();
-										});
-
-									}
-									
-								}
-								else if (Utilities.DeviceIsConnected(this.activity) == Utilities.DeviceConnectionStatus.Connecting) {
-									Toast.MakeText(this.activity, app.Localisation.GetStringWithKey("NetworkConnecting"), ToastLength.Short).Show();
-							
-								} else {
-									Toast.MakeText(this.activity, app.Localisation.GetStringWithKey("NetworkNotConnected"), ToastLength.Short).Show();
-							
-								}
-							}
-
-							else
-							{
-								Android.Support.V4.App.FragmentTransaction ft = parentListFragment.ChildFragmentManager.BeginTransaction();
-								ft.SetTransition((int)global::Android.App.FragmentTransit.FragmentFade);
-								ft.Remove(this);
-								ft.Commit();
-							}
-						}
-					});
+					RemoveItemAlertDialog.SetPositiveButton (app.Localisation.GetStringWithKey ("OK"), (object btn, DialogClickEventArgs e) => RemoveBucketItem (this, this.activity, this.node, this.bucketRemovableItemBucketID));
 
 					RemoveItemAlertDialog.SetNegativeButton ("Cancel", (object btn, DialogClickEventArgs e) => {
 						((AlertDialog)btn).Dismiss ();
@@ -198,6 +145,64 @@ namespace Core
 			var fvt = new FragmentViewTag(node, tagName);
             fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(fvt);
 			return this.fragmentView;
+		}
+
+		// The bucket-delete flow, shared with Node_Dynamic_Fragment (ActivityRowFragments, ActivityFragment_DynamicLayout); the cell may be added straight to the activity.
+		public static void RemoveBucketItem (Android.Support.V4.App.Fragment cell, DynamicFragmentHost activity, INode node, string bucketID)
+		{
+			CoreApplication app = (CoreApplication)activity.Application;
+			var appBucket = app.Buckets.FirstOrDefault(b => b.ID == bucketID);
+			if (appBucket != null)
+			{
+				appBucket.removeItem(node.ID);
+				app.NodeStore.Remove(node.ID);
+				if (appBucket.Items.Count == 0)
+				{
+					activity.Finish();
+				}
+
+				CoreListFragment parentListFragment = (CoreListFragment)cell.ParentFragment;
+				if (activity.activityRemovableItemRefreshCheckout) {
+			
+					if (Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connected)
+					{
+						if (appBucket.Items.Count > 0)
+						{
+							Dictionary<string, string> navArgs = new Dictionary<string, string>()
+							{
+								{"InitType", "RefreshCheckout"}, 
+								{"BucketID",appBucket.ID}
+							};
+
+							NavigationProcessor.GetNodeIDForNavAction(navArgs, (ICoreActivity)activity, delegate(string strNodeID) {
+							
+								//Hide progress view.
+								((ICoreActivity)activity).HideProgress();
+
+								//Update view data.
+								parentListFragment.UpdateViewData();
+							});
+
+						}
+						
+					}
+					else if (Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connecting) {
+						Toast.MakeText(activity, app.Localisation.GetStringWithKey("NetworkConnecting"), ToastLength.Short).Show();
+				
+					} else {
+						Toast.MakeText(activity, app.Localisation.GetStringWithKey("NetworkNotConnected"), ToastLength.Short).Show();
+				
+					}
+				}
+
+				else
+				{
+					Android.Support.V4.App.FragmentTransaction ft = cell.FragmentManager.BeginTransaction();
+					ft.SetTransition((int)global::Android.App.FragmentTransit.FragmentFade);
+					ft.Remove(cell);
+					ft.Commit();
+				}
+			}
 		}
 
 		void btnFormControlButton_Click (object sender, EventArgs e)

@@ -206,11 +206,27 @@ namespace Server
 				list.Add (Child (Emit (r, "lchs_search_box", null), results, 0));
 			double lat = r.Latitude ?? Coordinate ("lchs_map", "Lat"), lon = r.Longitude ?? Coordinate ("lchs_map", "Long");
 			int i = 1;
-			foreach (string station in Graph.Children ("lchs_map").Where (s => Graph.Field (s, "Name").ToLowerInvariant ().Contains (text)))
-				list.Add (Child (StationLink (r, station, lat, lon, "found_"), results, i++));
+			// A result picks its station on the map behind (CycleHirePick), as the station pages show only in the map's context view.
+			foreach (string station in Graph.Children ("lchs_map").Where (s => Graph.Field (s, "Name").ToLowerInvariant ().Contains (text))) {
+				var link = StationLink (r, station, lat, lon, "found_");
+				link ["Uri"] = "part://cyclehire.pick." + station;
+				list.Add (Child (link, results, i++));
+			}
 			if (i == 1)
 				list.Add (Child (Node ("Node.FormControls.Label", "lchs_search_none", "No stations match."), results, 1));
 			return list;
+		}
+
+		// The station as a geotag that takes the app back to the map with its marker selected (NavigationProcessor, CycleHireActivity).
+		List<JObject> CycleHirePick (Request r, string station)
+		{
+			if (!Graph.Children ("lchs_map").Contains (station))
+				return One (Error ("Sorry, this station is not available."));
+			var pick = Node ("Node.GeoTag", "pick_" + station, Graph.Field (station, "Name"));
+			pick ["Lat"] = Graph.Field (station, "Lat");
+			pick ["Long"] = Graph.Field (station, "Long");
+			Tag (pick, "ClientAction.Navigate.Back", "1");
+			return One (Tag (pick, "ClientAction.SelectGeoTag", station));
 		}
 
 		#endregion

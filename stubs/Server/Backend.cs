@@ -95,6 +95,7 @@ namespace Server
 				Part ("search/", (r, scope) => Search (r, SearchText (r))),
 				Part ("cyclehire/root", (r, rest) => CycleHireRoot (r)),
 				Part ("cyclehire/search", (r, rest) => CycleHireSearch (r)),
+				Part ("cyclehire/pick/", CycleHirePick),
 				Part ("auth/signup", (r, rest) => Page (r, "auth_signup", false)),
 				Part ("auth/social", (r, rest) => SocialLogin (r)),
 				Part ("promo/redeem", (r, rest) => RedeemPromo (r)),

@@ -131,6 +131,9 @@ namespace Core.Tests
 			Assert.Contains ("Stations matching \"russ\"", screen);
 			Assert.Contains ("\"Russell Square\"", screen);
 			Assert.DoesNotContain ("\"Euston Square\"", screen);
+			screen = phone.Run ("tap Russell Square");
+			Assert.DoesNotContain ("Stations matching", screen);
+			Assert.Contains ("\"9 bikes available\"", screen);
 		}
 
 		[Fact]

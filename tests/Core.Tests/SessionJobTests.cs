@@ -233,6 +233,23 @@ namespace Core.Tests
 			screen = phone.Run ("dialog 0");
 			Assert.StartsWith ("== ActivityRowFragments", screen);
 			Assert.Contains ("\"Travel with Galnora\"", screen);
+			// The developer menu on the checkout page: a basket row's delete removes it.
+			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
+			app.AtRoot ();
+			phone.Run ("tap Buy tickets");
+			phone.Run ("tap Single journey");
+			phone.Run ("tap btnAddToBucket");
+			phone.Run ("back");
+			phone.Run ("tap Day rider");
+			phone.Run ("tap btnAddToBucket");
+			phone.Run ("tap btnComplete");
+			phone.Run ("menu Development");
+			phone.Run ("dialog 0");
+			Host.RunOnUi (() => Host.Tap (Host.VisibleViews (Host.TopActivity.Window.DecorView).OfType<Android.Widget.ImageView> ().First (v => v.ImageResourceId == Resource.Drawable.icon_BucketDelete)));
+			screen = phone.Run ("dialog OK");
+			Assert.DoesNotContain ("\"Single journey\"", screen);
+			Assert.Contains ("\"Day rider\"", screen);
+			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
 		}
 
 		[Fact]
@@ -258,6 +275,10 @@ namespace Core.Tests
 			screen = phone.Run ("start ActivityNodeView NodeID=brand_root");
 			Assert.StartsWith ("== ActivityNodeView", screen);
 			Assert.Contains ("#cellText \"Travel with Galnora\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("start ActivityFragment_DynamicLayout NodeID=brand_root");
+			Assert.StartsWith ("== ActivityFragment_DynamicLayout", screen);
+			Assert.Contains ("toast: 45 nodes rendered", screen);
 		}
 
 		[Fact]
