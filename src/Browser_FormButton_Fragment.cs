@@ -356,7 +356,6 @@ namespace Core
 					if (app.ControlsToReEnableByClientAction.Contains(this.node.ID))
 					{
 						this.btnFormControlButton.Enabled = true;
-						this.btnFormControlButton.Click += this.btnFormControlButton_Click;
 						app.ControlsToReEnableByClientAction.Remove(this.node.ID);
 						this.buttonIsDisabled = false;
 					}

@@ -458,7 +458,7 @@ namespace Core
 					//Add the nodes the new nodes to our point list
 					listGeoPointNodes.AddRange (nodes); 
 
-					var newGeoPoints = GenerateGeoPoints (true, nodes.Where (n => n.Type == "Node.GeoTag").ToList ());
+					var newGeoPoints = GenerateGeoPoints (false, nodes.Where (n => n.Type == "Node.GeoTag").ToList ());
 					listGeoPoints.AddRange (newGeoPoints);
 	
 					for (int i = 0; i < newGeoPoints.Count; i++) {

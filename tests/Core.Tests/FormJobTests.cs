@@ -193,6 +193,17 @@ namespace Core.Tests
 			screen = phone.Run ("tap Back to home");
 			Assert.Contains ("text \"Galnora Travel\"", screen);
 			Assert.DoesNotContain ("Still sending", screen);
+			// Re-enabled by ClientAction.Controls.ReEnableControl, the button still sends once and stops its slow message.
+			phone.Run ("tap Forms and controls");
+			phone.Run ("type Your name Bob");
+			phone.Run ("tap Send");
+			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).ControlsToReEnableByClientAction.Add ("form_submit"));
+			phone.Run ("back");
+			phone.Run ("type Your name Ann");
+			phone.Run ("tap Send");
+			phone.Run ("back");
+			screen = phone.Run ("wait 3500");
+			Assert.DoesNotContain ("Still sending", screen);
 		}
 
 		[Fact]

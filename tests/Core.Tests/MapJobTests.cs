@@ -56,6 +56,10 @@ namespace Core.Tests
 			GoogleMap drawerMap;
 			lock (Host.Maps)
 				drawerMap = Host.Maps.Last (m => m.Fragment.Activity == Host.TopActivity);
+			drawerMap.MoveCameraTo (51.5194, -0.127, 16);
+			phone.Run ("wait 500");
+			Assert.Equal ("City museum", Markers (drawerMap));
+			Assert.StartsWith ("default:", drawerMap.Markers.Single ().Icon.Source);
 			drawerMap.ClickMap (51.53, -0.125);
 			screen = phone.Run ("wait 500");
 			Assert.StartsWith ("== MapActivity", screen);
