@@ -262,6 +262,11 @@ namespace Core.Tests
 			screen = phone.Run ("scan STATION-KGX");
 			Assert.Contains ("\"King's Cross\"", screen);
 			Assert.Contains ("\"12 bikes available\"", screen);
+			phone.Run ("back");
+			phone.Run ("tap Scan a code");
+			screen = phone.Run ("scan NOPE-123");
+			Assert.Contains ("-- dialog: Sorry | We don't recognise this code.", screen);
+			phone.Run ("dialog OK");
 		}
 
 		[Fact]
