@@ -221,6 +221,18 @@ namespace Core.Tests
 			Assert.Contains ("text \"Russell Square\"", screen);
 			screen = phone.Run ("back");
 			Assert.Contains ("\"Last station you looked for: russell\"", screen);
+			app.AtRoot ();
+			// Re-enabled by ClientAction.Controls.ReEnableControl, the button still sends once and stops its slow message.
+			phone.Run ("tap Forms and controls");
+			phone.Run ("type Your name Bob");
+			phone.Run ("tap Send");
+			Host.RunOnUi (() => ((CoreApplication) Application.Context).ControlsToReEnableByClientAction.Add ("form_submit"));
+			phone.Run ("back");
+			phone.Run ("type Your name Ann");
+			phone.Run ("tap Send");
+			phone.Run ("back");
+			screen = phone.Run ("wait 3500");
+			Assert.DoesNotContain ("Still sending", screen);
 		}
 
 		[Fact]

@@ -267,6 +267,23 @@ namespace Core.Tests
 			screen = phone.Run ("dialog 0");
 			Assert.StartsWith ("== ActivityRowFragments", screen);
 			Assert.Contains ("\"Travel with Galnora\"", screen);
+			// The developer menu on the checkout page: a basket row's delete removes it.
+			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
+			app.AtRoot ();
+			phone.Run ("tap Buy tickets");
+			phone.Run ("tap Single journey");
+			phone.Run ("tap btnAddToBucket");
+			phone.Run ("back");
+			phone.Run ("tap Day rider");
+			phone.Run ("tap btnAddToBucket");
+			phone.Run ("tap btnComplete");
+			phone.Run ("menu Development");
+			phone.Run ("dialog 0");
+			Host.RunOnUi (() => Host.Tap (Host.VisibleViews (Host.TopActivity.Window.DecorView).OfType<Android.Widget.ImageView> ().First (v => v.ImageResourceId == Resource.Drawable.icon_BucketDelete)));
+			screen = phone.Run ("dialog OK");
+			Assert.DoesNotContain ("\"Single journey\"", screen);
+			Assert.Contains ("\"Day rider\"", screen);
+			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
 		}
 
 		[Fact]
@@ -279,6 +296,11 @@ namespace Core.Tests
 			screen = phone.Run ("scan STATION-KGX");
 			Assert.Contains ("\"King's Cross\"", screen);
 			Assert.Contains ("\"12 bikes available\"", screen);
+			phone.Run ("back");
+			phone.Run ("tap Scan a code");
+			screen = phone.Run ("scan NOPE-123");
+			Assert.Contains ("-- dialog: Sorry | We don't recognise this code.", screen);
+			phone.Run ("dialog OK");
 		}
 
 		[Fact]
@@ -292,6 +314,10 @@ namespace Core.Tests
 			screen = phone.Run ("start ActivityNodeView NodeID=brand_root");
 			Assert.StartsWith ("== ActivityNodeView", screen);
 			Assert.Contains ("#cellText \"Travel with Galnora\"", screen);
+			app.AtRoot ();
+			screen = phone.Run ("start ActivityFragment_DynamicLayout NodeID=brand_root");
+			Assert.StartsWith ("== ActivityFragment_DynamicLayout", screen);
+			Assert.Contains ("toast: 45 nodes rendered", screen);
 		}
 
 		[Fact]
