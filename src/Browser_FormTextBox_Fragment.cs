@@ -133,16 +133,19 @@ namespace Core
 			}
 		}
 
-		// The form value wins over the node's own Value, and a shown value is always in the form.
+		// The form value wins over the node's own Value, and a shown value is always in the form;
+		// a form value that is gone (Forms.ClearCache) clears the box.
 		public void PopulateEditText ()
 		{
 			string value;
-			if (!app.FormValues.TryGetValue (nodeTextBox.ID, out value) || string.IsNullOrWhiteSpace (value))
+			bool stored = app.FormValues.TryGetValue (nodeTextBox.ID, out value);
+			if (!stored || string.IsNullOrWhiteSpace (value))
 				value = nodeTextBox.Value;
 			if (!string.IsNullOrWhiteSpace (value)) {
 				editText.Text = value;
 				app.FormValues [nodeTextBox.ID] = value;
-			}
+			} else if (!stored)
+				editText.Text = string.Empty;
 		}
 
 		public override void OnResume ()

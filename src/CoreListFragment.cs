@@ -1487,7 +1487,7 @@ namespace Core
 			{
                 if (!activity.activityUpdatingDisabled)
 				{
-					SwipeRefreshLayout pullToRefreshLayout = activity.FindViewById<SwipeRefreshLayout>(Resource.Id.pullToRefreshLayout);
+					SwipeRefreshLayout pullToRefreshLayout = activity.FindViewById<SwipeRefreshLayout>(Resource.Id.swipe_container);
 
                     scrollView = listFragmentView.FindViewById<EndlessScrollView>(Resource.Id.scrollView);
 					if (scrollView.ScrollY == 0)

@@ -15,6 +15,40 @@ namespace Core
 		{
 		}
 
+		// Iterator cells and side-by-side rows are added after the rest: each goes before the first cell
+		// that sorts after it, by the sort-order tags in the views' FragmentViewTag
+		public override void AddView (View child, int index, LayoutParams @params)
+		{
+			INode node = NodeOf (child);
+			if (index < 0 && node != null && (node.HasTag ("IteratorParentSortOrder") || node.Type == "Node.Layout.Row")) {
+				var place = Place (node);
+				index = 0;
+				while (index < ChildCount && Place (NodeOf (GetChildAt (index))).CompareTo (place) <= 0)
+					index++;
+			}
+			base.AddView (child, index, @params);
+		}
+
+		static INode NodeOf (View view)
+		{
+			var tag = view.Tag as Utilities.JavaLangObjectWrapper<FragmentViewTag>;
+			return tag == null ? null : tag.Value.node;
+		}
+
+		// The cell's place: its iterator's, group's or own sort order, then its place inside that
+		(int, int) Place (INode node)
+		{
+			var activity = Context as Base_ActionBarActivity;
+			if (node == null || (activity != null && activity.nodeRoot != null && node.ID == activity.nodeRoot.ID))
+				return (int.MinValue, int.MinValue);
+			if (node.HasTag ("IteratorParentSortOrder") && node.HasTag ("IteratorChildIndex"))
+				return (int.Parse (node.Tags ["IteratorParentSortOrder"]), int.Parse (node.Tags ["IteratorChildIndex"]));
+			if (node.HasTag ("ParentGroupSortOrder"))
+				return (int.Parse (node.Tags ["ParentGroupSortOrder"]), node.SortOrder);
+			INode parent = ((CoreApplication) Android.App.Application.Context).NodeStore.NodeWithID (node.ParentID);
+			return parent != null && parent.Type == "Node.Group" ? (parent.SortOrder, node.SortOrder) : (node.SortOrder, int.MinValue);
+		}
+
 		protected override void OnMeasure (int widthMeasureSpec, int heightMeasureSpec)
 		{
 			int width = MeasureSpec.GetSize (widthMeasureSpec);

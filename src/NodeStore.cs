@@ -47,7 +47,9 @@ namespace Core
 				expired = nodes.Values.Where (n => !(n is Node.Voucher) && !string.IsNullOrEmpty (n ["CacheExpires"]) && n.CacheExpires < DateTime.UtcNow && HasChildren (n.ID)).ToList ();
 			}
 			foreach (INode node in expired) {
-				var results = Communications.QueryWithNode (this, node).ToList ();
+				// Asked by type and ID, so the reply's primary comes without a parent, as OnRefreshNode expects
+				var query = NodeFactory.GetNode (new Newtonsoft.Json.Linq.JObject { ["Type"] = node.Type, ["ID"] = node.ID });
+				var results = Communications.QueryWithNode (this, query).ToList ();
 				if (results.Count == 0 || results [0] is Node.Internal.Error)
 					continue;
 				Add (results);
@@ -58,8 +60,23 @@ namespace Core
 		public Task Add (IEnumerable<INode> nodes, bool serialize = false, bool available = false, bool cache = false, bool cacheimmediately = false, bool allowOverwrite = true)
 		{
 			lock (this.nodes) {
-				foreach (INode node in nodes) {
-					if (node != null && !string.IsNullOrEmpty (node.ID) && (allowOverwrite || !this.nodes.ContainsKey (node.ID)))
+				var list = nodes.Where (n => n != null && !string.IsNullOrEmpty (n.ID)).ToList ();
+				var ids = new HashSet<string> (list.Select (n => n.ID));
+				// A parent that comes back with children drops its old ones; tickets come only when new, so they stay
+				var parents = new HashSet<string> (list.Where (n => n.ParentID != null && ids.Contains (n.ParentID)).Select (n => n.ParentID));
+				if (allowOverwrite)
+					foreach (INode old in this.nodes.Values.Where (n => n.ParentID != null && parents.Contains (n.ParentID) && !ids.Contains (n.ID) && !(n is Node.Voucher)).ToList ())
+						this.nodes.Remove (old.ID);
+				foreach (INode node in list) {
+					INode stored;
+					if (!allowOverwrite && this.nodes.ContainsKey (node.ID))
+						continue;
+					// A reply's primary comes without its parent: it keeps the place it was stored in
+					if (string.IsNullOrEmpty (node.ParentID) && this.nodes.TryGetValue (node.ID, out stored) && !string.IsNullOrEmpty (stored.ParentID)) {
+						INode kept = node.JSONCopy ();
+						kept.ParentID = stored.ParentID;
+						this.nodes [node.ID] = kept;
+					} else
 						this.nodes [node.ID] = node;
 				}
 			}

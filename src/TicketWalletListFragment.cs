@@ -180,6 +180,7 @@ namespace Core
                 bool error = false;
 
                 List<Node.Voucher> listVoucher = new List<Node.Voucher>();
+                orderAsc = 0; // each reload (the 30 s timer too) shows the same order
 
                 if (tabTag == "active")
                 {

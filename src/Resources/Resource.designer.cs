@@ -279,7 +279,6 @@ namespace Core
 			public const int node__separator = 0x7f0a0081;
 			public const int node__subtitle_1 = 0x7f0a0082;
 			public const int node__title = 0x7f0a0083;
-			public const int pullToRefreshLayout = 0x7f0a0084;
 			public const int right_icon = 0x7f0a0085;
 			public const int rl_MapTransparentForZoom = 0x7f0a0086;
 			public const int row_layouts_container = 0x7f0a0087;

@@ -75,6 +75,7 @@ namespace Core.Tests
 			Assert.StartsWith ("== ABS_Login_Activity", app.WrongPinScreen);
 			Assert.StartsWith ("== ABS_Browser_Activity", app.RootScreen);
 			Assert.Contains ("\"Buy tickets\"", app.RootScreen);
+			Assert.Contains ("#node__subtitle_1 \"Singles, day and weekly tickets\"", app.RootScreen);
 		}
 
 		[Fact]

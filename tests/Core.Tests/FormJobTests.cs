@@ -57,7 +57,8 @@ namespace Core.Tests
 			screen = phone.Run ("tap Send (cell style)");
 			Assert.Contains ("\"Thanks Ann, we have your answers.\"", screen);
 			Assert.DoesNotContain ("not-an-address", screen);
-			phone.Run ("back");
+			screen = phone.Run ("back");
+			Assert.DoesNotContain ("field \"Ann\"", screen);
 			phone.Run ("type Your name Ann");
 			phone.Run ("type Email ann@example.org");
 			screen = phone.Run ("tap Send (cell style)");
@@ -297,6 +298,7 @@ namespace Core.Tests
 			phone.Run ("tap btnAddToBucket");
 			string screen = phone.Run ("tap btnComplete");
 			Assert.Contains ("\"Total to pay: £8.50\"", screen);
+			Assert.Contains ("#node__subtitle_1 \"Zone 1, £2.50\"", screen);
 			screen = phone.Run ("tap node__icon_right");
 			Assert.Contains ("Remove this item from your basket?", screen);
 			screen = phone.Run ("dialog OK");

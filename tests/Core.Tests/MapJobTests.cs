@@ -131,6 +131,11 @@ namespace Core.Tests
 			Assert.Contains ("Stations matching \"russ\"", screen);
 			Assert.Contains ("\"Russell Square\"", screen);
 			Assert.DoesNotContain ("\"Euston Square\"", screen);
+			phone.Run ("back");
+			phone.Run ("type Search stations eus");
+			screen = phone.Run ("menu search");
+			Assert.Contains ("\"Euston Square\"", screen);
+			Assert.DoesNotContain ("\"Russell Square\"", screen);
 		}
 
 		[Fact]

@@ -23,6 +23,11 @@ namespace Core.Tests
 			store.Add (new [] { N ("a", "root", name: "third") }, allowOverwrite: false);
 			Assert.Equal ("second", store.NodeWithID ("a").Name);
 			Assert.Equal (1, store.Count ());
+			// A reply's primary, without a parent, keeps its place; its new children replace the old, tickets aside.
+			store.Add (new [] { N ("old", "a"), N ("v", "a", "Node.Voucher") });
+			store.Add (new [] { N ("a", "", name: "fourth"), N ("new", "a") });
+			Assert.Equal ("root", store.NodeWithID ("a").ParentID);
+			Assert.Equal (new [] { "new", "v" }, store.Children ("a").Select (n => n.ID).OrderBy (s => s));
 		}
 
 		[Fact]

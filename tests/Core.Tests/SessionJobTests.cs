@@ -50,6 +50,8 @@ namespace Core.Tests
 			screen = AfterSplash (phone.Run ("link c3gne://shop"));
 			Assert.Contains ("\"Choose a ticket, add it to your basket, then check out.\"", screen);
 			Assert.Contains ("\"Single journey\"", screen);
+			screen = AfterSplash (phone.Run ("link c3gne://home"));
+			Assert.Contains ("\"Buy tickets\"", screen);
 		}
 
 		[Fact]
@@ -113,6 +115,10 @@ namespace Core.Tests
 		public void BackFromTheBackgroundChecksIn ()
 		{
 			app.AtRoot ();
+			AfterSplash (phone.Run ("link c3gne://home"));
+			phone.Run ("wait 2500");
+			Assert.False (((CoreApplication) Host.Application).WasInBackground);
+			app.AtRoot ();
 			Host.PressHome ();
 			phone.Run ("wait 2500");
 			// the app writes each request's address to the console
@@ -161,7 +167,12 @@ namespace Core.Tests
 		public void ScrollingToTheEndPagesInTheNextNodesAndTheAliasOpensItsPage ()
 		{
 			app.AtRoot ();
-			string screen = phone.Run ("tap Information");
+			phone.Run ("tap Buy tickets");
+			string screen = phone.Run ("back");
+			int cell = Math.Max (screen.IndexOf ("\"Active until "), screen.IndexOf ("\"You have no active tickets.\""));
+			Assert.InRange (cell, 0, screen.IndexOf ("\"TRAVEL\""));
+			screen = phone.Run ("tap Information");
+			Assert.InRange (screen.IndexOf ("#browser_row_container_linearlayout"), screen.IndexOf ("\"Contact us\""), screen.IndexOf ("\"Quick links\""));
 			Assert.DoesNotContain ("\"Fares (shortcut)\"", screen);
 			var scroll = (Android.Widget.ScrollView) Host.RunOnUi (() => Host.FindByIdName (Host.TopActivity.Window.DecorView, "scrollView"));
 			Host.RunOnUi (() => scroll.ScrollTo (0, 100000));
@@ -207,6 +218,25 @@ namespace Core.Tests
 			Assert.True (Server.ServerHost.LastRequestEnd > before);
 			Assert.Contains ("\"Buy tickets\"", screen);
 			Assert.DoesNotContain ("-- dialog", screen);
+			// Scrolled down the page can't be pulled; back at the top it can.
+			phone.Run ("tap Information");
+			var decor = Host.TopActivity.Window.DecorView;
+			var scroll = (Android.Widget.ScrollView) Host.RunOnUi (() => Host.FindByIdName (decor, "scrollView"));
+			var swipe = Host.RunOnUi (() => Host.FindByIdName (decor, "swipe_container"));
+			Host.RunOnUi (() => scroll.ScrollTo (0, 100000));
+			Assert.False (swipe.Enabled);
+			Host.RunOnUi (() => scroll.ScrollTo (0, 0));
+			Assert.True (swipe.Enabled);
+			// The periodic refresh redraws an expired page from the server, without the cells it no longer has.
+			app.AtRoot ();
+			var store = ((CoreApplication) Host.Application).NodeStore;
+			store.Add (NodeFactory.FromJson ("{\"ID\":\"stale_cell\",\"Type\":\"Node\",\"Name\":\"Stale cell\",\"ParentID\":\"shop\"}"));
+			Assert.Contains ("\"Stale cell\"", phone.Run ("tap Buy tickets"));
+			store.ForceExpiry ("shop");
+			screen = phone.Run ("wait 6000");
+			Assert.DoesNotContain ("\"Stale cell\"", screen);
+			Assert.Contains ("\"Single journey\"", screen);
+			Assert.Contains ("\"Buy tickets\"", app.AtRoot ());
 		}
 
 		[Fact]

@@ -58,6 +58,11 @@ namespace Core.Tests
 			// Downloaded again, a ticket that starts by itself is activated.
 			Assert.Contains ("-- toast: Your Event day ticket ticket has been activated automatically.", screen);
 			Assert.NotNull (phone.Backend.Tickets.Single (t => t.ID == id).Activated);
+			// Reloaded (as the 30 s timer does), the lists keep their order.
+			string order = string.Join ("|", System.Text.RegularExpressions.Regex.Matches (screen, "listItemName \"[^\"]*\"").Select (m => m.Value));
+			phone.Run ("menu Reset tickets");
+			screen = phone.Run ("dialog OK");
+			Assert.Equal (order, string.Join ("|", System.Text.RegularExpressions.Regex.Matches (screen, "listItemName \"[^\"]*\"").Select (m => m.Value)));
 		}
 
 		[Fact]

@@ -365,8 +365,12 @@ namespace StandIn
 				return;
 			}
 
-			if (top != null && top.State == ActivityState.Resumed)
-				top.PerformPause ();
+			// The screen shown is paused first, as on Android, even when it is finishing (StartActivity then Finish)
+			Activity shown;
+			lock (stack)
+				shown = stack.LastOrDefault (a => a.State == ActivityState.Resumed);
+			if (shown != null)
+				shown.PerformPause ();
 
 			var activity = (Activity) Create (type);
 			activity.Intent = intent;
