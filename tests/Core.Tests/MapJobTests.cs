@@ -135,7 +135,12 @@ namespace Core.Tests
 			Assert.Contains ("Stations matching \"russ\"", screen);
 			Assert.Contains ("\"Russell Square\"", screen);
 			Assert.DoesNotContain ("\"Euston Square\"", screen);
-			screen = phone.Run ("tap Russell Square");
+			phone.Run ("back");
+			phone.Run ("type Search stations eus");
+			screen = phone.Run ("menu search");
+			Assert.Contains ("\"Euston Square\"", screen);
+			Assert.DoesNotContain ("\"Russell Square\"", screen);
+			screen = phone.Run ("tap Euston Square");
 			Assert.DoesNotContain ("Stations matching", screen);
 			Assert.Contains ("\"9 bikes available\"", screen);
 		}
