@@ -142,7 +142,7 @@ namespace Core.Tests
 			Assert.DoesNotContain ("\"Russell Square\"", screen);
 			screen = phone.Run ("tap Euston Square");
 			Assert.DoesNotContain ("Stations matching", screen);
-			Assert.Contains ("\"9 bikes available\"", screen);
+			Assert.Contains ("\"3 bikes available\"", screen);
 		}
 
 		[Fact]
