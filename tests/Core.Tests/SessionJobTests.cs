@@ -246,6 +246,8 @@ namespace Core.Tests
 			before = Server.ServerHost.LastRequestEnd;
 			phone.Run ("wait 16000");
 			Assert.True (Server.ServerHost.LastRequestEnd > before);
+			// Its 10 s time to live would have every later page redrawn by the periodic refresh.
+			((CoreApplication) Host.Application).NodeStore.Remove ("help_departures");
 			app.AtRoot ();
 			before = Server.ServerHost.LastRequestEnd;
 			screen = phone.Run ("menu Refresh");
