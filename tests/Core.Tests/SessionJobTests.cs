@@ -115,6 +115,9 @@ namespace Core.Tests
 		public void BackFromTheBackgroundChecksIn ()
 		{
 			app.AtRoot ();
+			phone.Run ("wait 2500");
+			phone.Run ("tap Buy tickets");
+			app.AtRoot ();
 			AfterSplash (phone.Run ("link c3gne://home"));
 			phone.Run ("wait 2500");
 			Assert.False (((CoreApplication) Host.Application).WasInBackground);
@@ -214,6 +217,7 @@ namespace Core.Tests
 			Assert.DoesNotContain ("-- dialog", screen);
 			app.AtRoot ();
 			before = Server.ServerHost.LastRequestEnd;
+			phone.Run ("menu");
 			screen = phone.Run ("menu Refresh");
 			Assert.True (Server.ServerHost.LastRequestEnd > before);
 			Assert.Contains ("\"Buy tickets\"", screen);
