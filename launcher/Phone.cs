@@ -68,8 +68,8 @@ namespace Launcher
 		}
 
 		// Lets the app work until its UI thread is idle, no request to the backend has run for quietMs and the
-		// screen has stopped changing, or the time is up. An activity that shows nothing yet (a splash at work) is
-		// still starting.
+		// screen has stopped changing, or the time is up. An activity that shows nothing yet (a splash at work), or
+		// its progress dialog, is still working.
 		public void Settle (int timeoutMs = 10000, int quietMs = 1000)
 		{
 			var end = DateTime.UtcNow.AddMilliseconds (timeoutMs);
@@ -77,7 +77,8 @@ namespace Launcher
 			while (DateTime.UtcNow < end) {
 				Host.WaitIdle (Math.Max (1, (int) (end - DateTime.UtcNow).TotalMilliseconds));
 				string now = Host.RunOnUi (() => Snapshot ());
-				bool starting = Host.RunOnUi (() => Host.TopActivity != null && Host.TopActivity.Window.ContentParent.ChildCount == 0);
+				bool starting = Host.RunOnUi (() => Host.TopActivity != null && (Host.TopActivity.Window.ContentParent.ChildCount == 0
+					|| Host.Dialogs.Any (d => d.Dialog is ProgressDialog && d.Owner == Host.TopActivity)));
 				if (now == last && !starting && Server.ServerHost.Busy == 0 && Server.ServerHost.LastRequestEnd != default (DateTime) && DateTime.UtcNow - Server.ServerHost.LastRequestEnd > TimeSpan.FromMilliseconds (quietMs))
 					return;
 				last = now;
@@ -332,12 +333,7 @@ namespace Launcher
 		// A shown view by its id name, or by its text, or by its *n mark in the screen print.
 		View Find (string name)
 		{
-			var roots = new List<View> ();
-			var dialog = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == Host.TopActivity);
-			if (dialog?.View != null)
-				roots.Add (dialog.View);
-			if (Host.TopActivity != null)
-				roots.Add (Host.TopActivity.Window.DecorView);
+			var roots = Roots ();
 			if (name.StartsWith ("*") && int.TryParse (name.Substring (1), out int mark))
 				return Host.RunOnUi (() => roots.Select (r => Host.Unnamed (r)).Select (u => mark >= 1 && mark <= u.Count ? u [mark - 1] : null).FirstOrDefault (v => v != null));
 			return Host.RunOnUi (() => roots.Select (r => Host.FindByIdName (r, name) ?? Host.FindByText (r, name)).FirstOrDefault (v => v != null && Host.OnScreen (v)));
@@ -346,13 +342,20 @@ namespace Launcher
 		// A shown text field by its hint (which may be several words).
 		View FindField (string hint)
 		{
+			var roots = Roots ();
+			return Host.RunOnUi (() => roots.SelectMany (r => Host.VisibleViews (r)).OfType<EditText> ().FirstOrDefault (v => string.Equals (v.Hint, hint, StringComparison.OrdinalIgnoreCase) && Host.OnScreen (v)));
+		}
+
+		// Where shown views are looked for: the dialog on top, then the top activity.
+		static List<View> Roots ()
+		{
 			var roots = new List<View> ();
 			var dialog = Host.Dialogs.LastOrDefault (d => d.Owner == null || d.Owner == Host.TopActivity);
 			if (dialog?.View != null)
 				roots.Add (dialog.View);
 			if (Host.TopActivity != null)
 				roots.Add (Host.TopActivity.Window.DecorView);
-			return Host.RunOnUi (() => roots.SelectMany (r => Host.VisibleViews (r)).OfType<EditText> ().FirstOrDefault (v => string.Equals (v.Hint, hint, StringComparison.OrdinalIgnoreCase) && Host.OnScreen (v)));
+			return roots;
 		}
 
 		static string MenuText (Activity activity)
