@@ -1243,10 +1243,6 @@ namespace Core
                     {
                         // Any calls here to something on the UI thread can cause a NullReferenceException => 
                         // You must call Looper.prepare() to run the handler in this thread
-                        if (IsDestroyed) {
-                            timerRefreshUI.Stop();
-                            return;
-                        }
                         ReplaceCoreListFragment();
 					};
 				}

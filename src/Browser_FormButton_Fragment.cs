@@ -155,7 +155,7 @@ namespace Core
 			if (Utilities.DeviceIsConnected (this.activity) == Utilities.DeviceConnectionStatus.Connected)
 			{
 
-				if (!string.IsNullOrEmpty(this.strSlowRequestMessage))
+				if (!string.IsNullOrEmpty(this.strSlowRequestMessage) && this.buttonIsDisabled == false)
 				{
 					this.timerSlowRequestMessage = new System.Timers.Timer();
 					this.timerSlowRequestMessage.Interval = 3000;

@@ -503,6 +503,8 @@ namespace Core
 				app = (CoreApplication)Android.App.Application.Context;
             else if (Caller.GetType().BaseType == typeof(Android.Support.V7.App.ActionBarActivity))
                 app = (CoreApplication)((Android.Support.V7.App.ActionBarActivity)Caller).Application;
+            else if (Caller.GetType().BaseType == typeof(DynamicFragmentHost))
+                app = (CoreApplication)((DynamicFragmentHost)Caller).Application;
             else if (Caller.GetType().BaseType == typeof(Activity))
                 app = (CoreApplication)((Activity)Caller).Application;
             else if (Caller.GetType().BaseType == typeof(Android.Support.V4.App.Fragment))

@@ -202,6 +202,9 @@ namespace Core
 		public void DeleteAllNodes (bool includeTickets)
 		{
 			var tickets = includeTickets ? new List<INode> () : Tickets ().SelectMany (t => Descendants (t.ID)).Concat (Tickets ()).ToList ();
+			// Tickets gone: the next download asks for all of them, as the app does where it deletes them itself
+			if (includeTickets)
+				((CoreApplication) Android.App.Application.Context).ClientActions.LastTicketDownloadTimeStamp = new DateTime (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			lock (nodes) {
 				nodes.Clear ();
 				tickets.ForEach (n => nodes [n.ID] = n);

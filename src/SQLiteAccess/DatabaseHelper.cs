@@ -14,7 +14,7 @@ namespace Core.SQLiteAccess
 
 		public override void OnCreate (SQLiteDatabase db)
 		{
-			db.ExecSQL ("CREATE TABLE SECUREWALLETITEMS (_id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type TEXT, JSON TEXT)");
+			db.ExecSQL ("CREATE TABLE SECUREWALLETITEMS (_id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type TEXT, JSON TEXT UNIQUE)");
 		}
 
 		public override void OnUpgrade (SQLiteDatabase db, int oldVersion, int newVersion)

@@ -119,6 +119,8 @@ namespace Core.Tests
 			screen = phone.Run ("tap Send");
 			Assert.Contains ("\"How do you travel?\"\n              text #txtViewValueString \"Bike\"", screen);
 			Assert.Contains ("\"Rate your journey\"\n              text #txtViewValueString \"choice 2\"", screen);
+			// The reply cleared the form: the list box starts again from its first option.
+			Assert.DoesNotContain ("= \"Bike\"", phone.Run ("back"));
 		}
 
 		[Fact]
@@ -147,6 +149,14 @@ namespace Core.Tests
 			screen = phone.Run ("tap Done");
 			Assert.Contains ("text \"Travelcards and extras\"", screen);
 			Assert.Contains ("text #android:Text1 \"Work travelcard\"", screen);
+			// Each added item is stored once, so the chosen one is what the form holds.
+			phone.Run ("tap Add new");
+			phone.Run ("type Description Home travelcard");
+			phone.Run ("type Number 0087654321");
+			phone.Run ("tap Add");
+			phone.Run ("tap Done");
+			phone.Run ("tap Home travelcard");
+			Assert.Contains ("0087654321", ((CoreApplication) Host.Application).FormValues ["extras_travelcard"]);
 		}
 
 		static ExternalStart LastExternal ()
@@ -234,6 +244,9 @@ namespace Core.Tests
 			phone.Run ("back");
 			screen = phone.Run ("wait 3500");
 			Assert.DoesNotContain ("Still sending", screen);
+			// Disabled again, a tap neither sends nor shows the slow message.
+			phone.Run ("tap Send");
+			Assert.DoesNotContain ("Still sending", phone.Run ("wait 3500"));
 		}
 
 		[Fact]

@@ -229,6 +229,8 @@ namespace Core.Tests
 			Assert.Contains ("\"About us\"", screen);
 			Assert.DoesNotContain ("\"Take the tour\"", screen);
 			phone.Run ("menu up");
+			screen = phone.Run ("tap My tickets");
+			Assert.DoesNotContain ("\"Expired (0)\"", screen);
 		}
 
 		[Fact]
@@ -276,6 +278,9 @@ namespace Core.Tests
 			screen = phone.Run ("wait 6000");
 			Assert.DoesNotContain ("\"Stale cell\"", screen);
 			Assert.Contains ("\"Single journey\"", screen);
+			// One pinned intro and one basket bar, however often the list is rebuilt.
+			Assert.Equal (2, screen.Split ("\"Choose a ticket").Length);
+			Assert.Equal (2, screen.Split ("#layoutBasketHolder").Length);
 			Assert.Contains ("\"Buy tickets\"", app.AtRoot ());
 		}
 
@@ -298,11 +303,13 @@ namespace Core.Tests
 			screen = phone.Run ("menu Tickets");
 			Assert.Contains ("== TicketWalletActivity", screen);
 			app.AtRoot ();
+			phone.Run ("tap Account and session");
 			screen = phone.Run ("menu Development");
 			Assert.Contains ("item \"1. Row based Fragments\"", screen);
 			screen = phone.Run ("dialog 0");
 			Assert.StartsWith ("== ActivityRowFragments", screen);
-			Assert.Contains ("\"Travel with Galnora\"", screen);
+			screen = phone.Run ("tap Send me a message");
+			Assert.Contains ("toast: Hello from Galnora Travel", screen);
 			// The developer menu on the checkout page: a basket row's delete removes it.
 			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
 			app.AtRoot ();
@@ -354,6 +361,11 @@ namespace Core.Tests
 			screen = phone.Run ("start ActivityFragment_DynamicLayout NodeID=brand_root");
 			Assert.StartsWith ("== ActivityFragment_DynamicLayout", screen);
 			Assert.Contains ("toast: 45 nodes rendered", screen);
+			app.AtRoot ();
+			phone.Run ("tap Account and session");
+			phone.Run ("start ActivityFragment_DynamicLayout NodeID=session");
+			screen = phone.Run ("tap My account details");
+			Assert.Contains ("\"My account\"", screen);
 		}
 
 		[Fact]

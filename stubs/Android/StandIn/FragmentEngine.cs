@@ -232,6 +232,9 @@ namespace StandIn
 			State = state;
 			foreach (var f in Added.ToArray ())
 				MoveToState (f, state);
+			// A destroyed host holds no fragments: FindFragmentByTag/ById find none
+			if (state == FragmentStates.Initializing)
+				Added.Clear ();
 		}
 
 		internal void MoveToState (IHostedFragment f, int target)

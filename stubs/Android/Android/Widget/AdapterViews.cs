@@ -151,6 +151,12 @@ namespace Android.Widget
 			}
 		}
 
+		internal void ResetSelection ()
+		{
+			selected = InvalidPosition;
+			notifiedSelection = InvalidPosition;
+		}
+
 		void CheckSelectionChanged ()
 		{
 			selectionCheckPosted = false;
@@ -423,9 +429,13 @@ namespace Android.Widget
 		{
 		}
 
+		// A new adapter starts at its first item and reports it, as on a phone.
 		public ISpinnerAdapter Adapter {
 			get { return RawAdapter as ISpinnerAdapter; }
-			set { RawAdapter = value; }
+			set {
+				ResetSelection ();
+				RawAdapter = value;
+			}
 		}
 
 		public string Prompt { get; set; }
