@@ -458,7 +458,8 @@ namespace Core
 					//Add the nodes the new nodes to our point list
 					listGeoPointNodes.AddRange (nodes); 
 
-					var newGeoPoints = GenerateGeoPoints (false, nodes.Where (n => n.Type == "Node.GeoTag").ToList ());
+					//The parent keeps the first place so the children keep their own colour, then its point is dropped
+					var newGeoPoints = GenerateGeoPoints (false, _nodes.Where (n => n.Type == "Node.GeoTag").ToList ()).Skip (1).ToList ();
 					listGeoPoints.AddRange (newGeoPoints);
 	
 					for (int i = 0; i < newGeoPoints.Count; i++) {

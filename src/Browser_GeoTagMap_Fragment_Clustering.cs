@@ -1494,9 +1494,7 @@ namespace Core
 		{
 			markerClicked.Remove();
 
-			string clusterNodeID = listGeoPoints.Where(g => g.marker != null).Where(g => markerClicked.Id.Equals(g.marker.Id)).FirstOrDefault().nodeID;
-
-			listGeoPoints.Remove(listGeoPoints.Where(item => item.nodeID == clusterNodeID).FirstOrDefault() );
+			listGeoPoints.Remove(listGeoPoints.Where(g => g.marker != null).Where(g => markerClicked.Id.Equals(g.marker.Id)).FirstOrDefault());
 			listGeoPoints.AddRange(GenerateGeoPoints(true, _nodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()));
 
 			activity.RunOnUiThread(() =>
@@ -1550,9 +1548,7 @@ namespace Core
 		{
 			markerClicked.Remove();
 
-			string clusterNodeID = listGeoPoints.Where(g => g.marker != null).Where(g => markerClicked.Id.Equals(g.marker.Id)).FirstOrDefault().nodeID;
-
-			listGeoPoints.Remove(listGeoPoints.Where(item => item.nodeID == clusterNodeID).FirstOrDefault());
+			listGeoPoints.Remove(listGeoPoints.Where(g => g.marker != null).Where(g => markerClicked.Id.Equals(g.marker.Id)).FirstOrDefault());
 
 			List<GeoPoint> listClusteredGeoPointsToShow = new List<GeoPoint>();
 			listNodes.ForEach(node =>

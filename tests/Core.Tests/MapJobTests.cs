@@ -59,7 +59,7 @@ namespace Core.Tests
 			drawerMap.MoveCameraTo (51.5194, -0.127, 16);
 			phone.Run ("wait 500");
 			Assert.Equal ("City museum", Markers (drawerMap));
-			Assert.StartsWith ("default:", drawerMap.Markers.Single ().Icon.Source);
+			Assert.Equal ("default:120", drawerMap.Markers.Single ().Icon.Source);
 			drawerMap.ClickMap (51.53, -0.125);
 			screen = phone.Run ("wait 500");
 			Assert.StartsWith ("== MapActivity", screen);
@@ -77,11 +77,14 @@ namespace Core.Tests
 			var clusters = map.Markers.Where (m => m.Snippet == "system:cluster").ToList ();
 			Assert.NotEmpty (clusters);
 			Assert.Equal (56, clusters.Sum (c => int.Parse (c.Title)));
-			var cluster = clusters.First ();
+			var cluster = clusters.Last ();
 			map.ClickMarker (cluster);
 			phone.Run ("wait 500");
 			Assert.Equal (int.Parse (cluster.Title), map.Markers.Count (m => m.Title.StartsWith ("Bus stop ")));
 			Assert.DoesNotContain (map.Markers, m => m.Id == cluster.Id);
+			map.ClickMarker (clusters.First ());
+			phone.Run ("wait 500");
+			Assert.Equal (int.Parse (cluster.Title) + int.Parse (clusters.First ().Title), map.Markers.Count (m => m.Title.StartsWith ("Bus stop ")));
 		}
 
 		[Fact]

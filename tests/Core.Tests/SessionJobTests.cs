@@ -224,8 +224,10 @@ namespace Core.Tests
 			phone.Run ("tap Account and session");
 			screen = phone.Run ("tap Use the simple home page");
 			Assert.Contains ("\"Galnora Travel (simple) for Test User\"", screen);
+			int errors = Host.UnhandledExceptions.Count;
 			phone.Run ("tap Back to the full home page");
 			screen = phone.Run ("menu up");
+			Assert.Equal (errors, Host.UnhandledExceptions.Count);
 			Assert.Contains ("\"About us\"", screen);
 			Assert.DoesNotContain ("\"Take the tour\"", screen);
 			phone.Run ("menu up");

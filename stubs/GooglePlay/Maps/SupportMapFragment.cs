@@ -1,5 +1,5 @@
 // Stands in for Google Play services (Xamarin.GooglePlayServices.Maps): Android.Gms.Maps.SupportMapFragment, a support
-// fragment whose view is a plain frame and whose map is handed out on the UI thread.
+// fragment whose view is a plain frame and whose map is handed out on the UI thread while that view lives.
 using System.Collections.Generic;
 using Android.OS;
 using Android.Views;
@@ -34,7 +34,10 @@ namespace Android.Gms.Maps
 
 		public void GetMapAsync (IOnMapReadyCallback callback)
 		{
-			Looper.MainLooper.Post (() => callback.OnMapReady (Map));
+			Looper.MainLooper.Post (() => {
+				if (View != null)
+					callback.OnMapReady (Map);
+			});
 		}
 
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
