@@ -736,17 +736,7 @@ namespace Core
                             }
 
                             listNodes = Communications.SubmitAppLinkString(_activityGeneric, url, postData);
-                            if (listNodes != null && listNodes.Count() > 0 && listNodes.First() is Node.Internal.Error)
-                            {
-                                // as the barcode picker result below: the server's message on the current screen, not a page
-                                var currentActivity = app.CurrentActivity;
-                                currentActivity.RunOnUiThread(() =>
-                                {
-                                    ((ICoreActivity)currentActivity).HideProgress();
-                                    ((ICoreActivity)currentActivity).ShowDialog(app.Localisation.GetStringWithKey("Sorry"), listNodes.First().Name);
-                                });
-                            }
-                            else if (listNodes != null && listNodes.Count() > 0)
+                            if (listNodes != null && listNodes.Count() > 0)
                             {
                                 await nodeStore.Add(listNodes, true, false);
                                 NavigationProcessor.ProcessImagesAndPrefetch(listNodes, _activityGeneric);

@@ -41,6 +41,8 @@ namespace Server
 				return Page (r, id, whole);
 			if (id == "account_editor")
 				return AccountEditor (r);
+			if (Messages.ContainsKey (id))
+				return One (Messages [id]);
 			var ticket = Tickets.FirstOrDefault (t => t.ID == id);
 			if (ticket != null)
 				return TicketNodes (r, ticket, null);
@@ -72,9 +74,16 @@ namespace Server
 			return Graph.Contains (uri) ? Page (r, uri, true) : null;
 		}
 
+		// An app link's reply opens as a page, where an Error reads as a broken app: a code that can't be resolved comes as a
+		// message, kept so that the page can fetch it again by its ID (NodesWithNode).
 		List<JObject> ScannedCode (Request r)
 		{
-			return ResolveCode (r, r.Param ("value"));
+			var reply = ResolveCode (r, r.Param ("value"));
+			if ((string)reply [0] ["Type"] != "Node.Internal.Error")
+				return reply;
+			var message = Response ((string)reply [0] ["Name"]);
+			Messages [(string)message ["ID"]] = message;
+			return One (message);
 		}
 
 		// A scanned or linked code: a node's Server.Codes, a c3gne://node/<id> (or galnora://) link, or a ticket reference.

@@ -122,11 +122,12 @@ namespace Server
 			var controls = Graph.Descendants (form).Where (c => formControlTypes.Contains (Graph.Type (c))).ToList ();
 			foreach (string c in controls) {
 				string value = r.Control (c);
+				// A refusal re-enables the button (it may be disabled on click), so the user can send again.
 				if (Graph.ServerValue (c, "Required") == "1" && value.Trim () == string.Empty)
-					return One (Error ("Please fill in: " + Graph.Field (c, "Name")));
+					return One (Tag (Error ("Please fill in: " + Graph.Field (c, "Name")), "ClientAction.Controls.ReEnableControl", button));
 				string regex = Graph.Field (c, "ValidationRegex");
 				if (value != string.Empty && regex != string.Empty && !Regex.IsMatch (value, regex))
-					return One (Error ("Please check: " + Graph.Field (c, "Name")));
+					return One (Tag (Error ("Please check: " + Graph.Field (c, "Name")), "ClientAction.Controls.ReEnableControl", button));
 			}
 			var page = Tag (Node ("Node", NextID ("form_result"), "Thank you"), "ClientAction.Forms.ClearCache", "1");
 			string name = controls.Where (c => Graph.Type (c) == "Node.FormControls.TextBox").Select (r.Control).FirstOrDefault (v => v != string.Empty);
@@ -482,10 +483,11 @@ namespace Server
 				return One (AuthenticationRequired ());
 			string code = r.Control ("promo_code").Trim ().ToUpperInvariant ();
 			string template = (string)(settings ["Promos"] as JObject)? [code];
+			// The app opens this reply as a page, so a refused code comes as a message (an Error page reads as a broken app).
 			if (template == null)
-				return One (Error ("This code is not valid."));
+				return One (Response ("This code is not valid."));
 			if (r.User.UsedPromos.Contains (code))
-				return One (Error ("You have already used this code."));
+				return One (Response ("You have already used this code."));
 			r.User.UsedPromos.Add (code);
 			IssueTickets (r.User, template, null, 0m, "1", DateTime.UtcNow);
 			var page = Node ("Node", NextID ("promo_result"), "Code accepted");

@@ -35,6 +35,8 @@ namespace Server
 		public Dictionary<string, DeviceRecord> Devices { get; } = new Dictionary<string, DeviceRecord> ();
 		public List<RegionEvent> RegionEvents { get; } = new List<RegionEvent> ();
 		public List<string> Bookmarks { get; } = new List<string> ();
+		// Messages sent as app-link replies, by ID: the app opens such a reply as a page and fetches its node again.
+		public Dictionary<string, JObject> Messages { get; } = new Dictionary<string, JObject> ();
 
 		// When set, brand content needs a logged-in user (the app's server-login-at-launch variant).
 		public bool RequireServerLogin { get; set; }

@@ -197,6 +197,11 @@ namespace Core.Tests
 		{
 			app.AtRoot ();
 			phone.Run ("tap Forms and controls");
+			// A refusal re-enables the disabled button when its page shows again.
+			Assert.Contains ("-- dialog: Sorry | Please fill in: Your name", phone.Run ("tap Send"));
+			phone.Run ("dialog OK");
+			phone.Run ("menu Tickets");
+			phone.Run ("back");
 			phone.Run ("type Your name Ann");
 			string screen = phone.Run ("tap Send");
 			Assert.Contains ("text \"Thank you\"", screen);
@@ -247,6 +252,10 @@ namespace Core.Tests
 			screen = phone.Run ("dialog Cancel");
 			Assert.DoesNotContain ("-- dialog:", screen);
 			Assert.DoesNotContain ("Loading content", screen);
+			phone.Run ("tap Redeem a promo code");
+			phone.Run ("type Promo code NOPE99");
+			Assert.Contains ("-- dialog: Information | This code is not valid.", phone.Run ("dialog Redeem"));
+			Assert.Contains ("text \"Help and offers\"", phone.Run ("dialog OK"));
 			phone.Run ("tap Redeem a promo code");
 			phone.Run ("type Promo code DAYOUT");
 			screen = phone.Run ("dialog Redeem");

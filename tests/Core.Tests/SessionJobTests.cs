@@ -52,14 +52,27 @@ namespace Core.Tests
 			Assert.Contains ("\"Single journey\"", screen);
 			screen = AfterSplash (phone.Run ("link c3gne://home"));
 			Assert.Contains ("\"Buy tickets\"", screen);
+			screen = AfterSplash (phone.Run ("link c3gne://nowhere/xyz"));
+			Assert.Contains ("-- dialog: Information | We don't recognise this code.", screen);
+			Assert.Contains ("\"Buy tickets\"", phone.Run ("dialog OK"));
 		}
 
 		[Fact]
 		public void LoginScreenSignsUpANewUserAndSendsForgotPasswordToTheBrowser ()
 		{
 			app.AtRoot ();
+			// In French the login screen reads the server's French strings.
+			phone.Run ("menu Select language");
+			phone.Run ("dialog Français");
+			phone.Run ("menu Déconnexion");
+			string screen = phone.Run ("dialog Oui");
+			Assert.Contains ("#buttonForgotPassword \"Mot de passe oublié\"", screen);
+			Assert.Contains ("text \"Inscription\"", screen);
+			app.LogIn ();
+			phone.Run ("menu Select language");
+			phone.Run ("dialog English");
 			phone.Run ("menu Logout");
-			string screen = phone.Run ("dialog Yes");
+			screen = phone.Run ("dialog Yes");
 			Assert.StartsWith ("== ABS_Login_Activity", screen);
 			int before = ExternalCount ();
 			phone.Run ("tap buttonForgotPassword");
@@ -93,6 +106,19 @@ namespace Core.Tests
 			string screen = phone.Run ("tap Link your Twitter account");
 			Assert.Contains ("toast: You have been logged in", screen);
 			Assert.DoesNotContain ("SocialLoginActivity", string.Join (",", Host.Activities.Select (a => a.GetType ().Name)));
+			// The server-login page (as the splash opens it) signs in with Twitter too, then opens the root.
+			var core = (CoreApplication) Host.Application;
+			Host.RunOnUi (() => { core.ServerLaunchLoginActivityTracker = new List<ICoreActivity> (); core.ServerLaunchLogin = true; });
+			var form = new System.Threading.Tasks.TaskCompletionSource<IEnumerable<INode>> ();
+			NodeFactory.FetchWithQuery (Host.TopActivity, "auth_form", form.SetResult, form.SetException);
+			core.NodeStore.Add (form.Task.Result, true).Wait ();
+			phone.Run ("start ABS_Browser_Activity NodeID=auth_form");
+			Host.SupplySocialAccount ("galnora_rider", new Dictionary<string, string> {
+				{ "user_id", "tw1001" }, { "oauth_token", "token-1" }, { "oauth_token_secret", "secret-1" }
+			});
+			screen = phone.Run ("tap Log in with Twitter");
+			Assert.Contains ("toast: You have been logged in", screen);
+			Assert.Contains ("\"Buy tickets\"", screen);
 		}
 
 		[Fact]
@@ -246,6 +272,9 @@ namespace Core.Tests
 			phone.Run ("tap Help and offers");
 			screen = phone.Run ("tap Live departures");
 			Assert.Contains ("\"Bus 10 to the station: next in", screen);
+			// Each timed UI refresh works its clock line out afresh.
+			string shown = screen.Split ('\n').First (l => l.Contains ("\"Board shown at "));
+			Assert.DoesNotContain (shown, phone.Run ("wait 6000"));
 			before = Server.ServerHost.LastRequestEnd;
 			phone.Run ("wait 16000");
 			Assert.True (Server.ServerHost.LastRequestEnd > before);
@@ -336,6 +365,10 @@ namespace Core.Tests
 			phone.Run ("tap Scan a code");
 			screen = phone.Run ("scan NOPE-123");
 			Assert.Contains ("-- dialog: Sorry | We don't recognise this code.", screen);
+			phone.Run ("dialog OK");
+			// The menu's scanner sends the code as an app link, whose reply opens as a page: a message.
+			phone.Run ("menu Scan barcode");
+			Assert.Contains ("-- dialog: Information | We don't recognise this code.", phone.Run ("scan NOPE-123"));
 			phone.Run ("dialog OK");
 		}
 
