@@ -49,6 +49,7 @@ namespace Core
 		public Task taskLoadContent;
 		public System.Timers.Timer timerRefreshBarCode;
 		public System.Timers.Timer timerFetchVouchers;
+		System.Timers.Timer timerRefreshUI;
 		public List<NodeVoucherBarCodeFragment> listBarCodeFragments;
 		public LocationManager locationManager;
 		public GeoLocationListener locationListener;
@@ -788,7 +789,7 @@ namespace Core
                     {
                         var widthPercentageValue = nodeRoot.Tags["Style.Header.Image.Width"];
 
-                        if(float.TryParse(widthPercentageValue.Remove(widthPercentageValue.Length - 1), out percentageWidth))
+                        if(float.TryParse(widthPercentageValue.TrimEnd('%'), out percentageWidth))
                         {}
                     }
 
@@ -928,7 +929,14 @@ namespace Core
 			{
 				var taskBody = new Task(async () =>
 				{
-                    await BrowserViewHelper.GetActivityBodyBackground(this, mainViewGroupLayout, styleBodyBackgroundImage);
+                    try
+                    {
+                        await BrowserViewHelper.GetActivityBodyBackground(this, mainViewGroupLayout, styleBodyBackgroundImage);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utilities.ConsoleLog("body background image: " + ex.Message);
+                    }
 				});
 
 				taskBody.Start();
@@ -1065,6 +1073,11 @@ namespace Core
 				}
 
 				// Fetch new Vouchers every 30 seconds.
+				if (timerFetchVouchers != null)
+				{
+					timerFetchVouchers.Stop();
+					timerFetchVouchers.Dispose();
+				}
 				timerFetchVouchers = new System.Timers.Timer();
 
 				timerFetchVouchers.Interval = 30000;
@@ -1077,6 +1090,8 @@ namespace Core
 					NodeFactory.FetchAndStoreVouchers(this, ((CoreApplication)Application).NodeStore,
 					                                  () =>
 					                                  {
+						                                  RunOnUiThread(() =>
+						                                  {
 						                                  Node.Voucher nodeVoucher = (Node.Voucher)NodeStore.NodeWithID(_node.ID);
 
 						                                  DateTime dtNowUTC = DateTime.UtcNow;
@@ -1098,6 +1113,7 @@ namespace Core
 
 															  UpdateListFragment();
 														  }
+						                                  });
 					                                  }, false,
 					                                  null
 					                                 );
@@ -1235,7 +1251,12 @@ namespace Core
 
 				if(int.TryParse(_node.Tags["Style.Page.RefreshUIInterval"], out refreshUIInterval))
 				{
-					System.Timers.Timer timerRefreshUI = new System.Timers.Timer();
+					if (timerRefreshUI != null)
+					{
+						timerRefreshUI.Stop();
+						timerRefreshUI.Dispose();
+					}
+					timerRefreshUI = new System.Timers.Timer();
 					timerRefreshUI.Interval = refreshUIInterval * 1000;
 					timerRefreshUI.Start();
 
@@ -1756,7 +1777,7 @@ namespace Core
 				if (!app.AppIsExitting && app.ActivityReferenceTracker.Count > 0)
 				{
 					var trackedActivity = app.ActivityReferenceTracker
-						.SingleOrDefault(a => a.activityRefTrackingID == activityRefTrackingID);
+						.SingleOrDefault(a => ReferenceEquals(a, this));
 
 					if (trackedActivity != null)
 					{
@@ -1814,6 +1835,18 @@ namespace Core
 				{
 					timerFetchVouchers.Stop();
 					timerFetchVouchers.Dispose();
+				}
+
+				if (timerRefreshUI != null)
+				{
+					timerRefreshUI.Stop();
+					timerRefreshUI.Dispose();
+				}
+
+				if (mp != null)
+				{
+					mp.Release();
+					mp = null;
 				}
 			}
 			catch {}
@@ -2061,6 +2094,7 @@ namespace Core
 						}
 
 						app.CurrentActivity.Finish();
+						return base.OnOptionsItemSelected(item);
 					}
 
 					var connectionStatus = Utilities.DeviceIsConnected(this);
@@ -2234,6 +2268,8 @@ namespace Core
 							}, false,
 							ex =>
 							{
+								HideProgress();
+
 								RunOnUiThread(() =>
 								{
 									ShowDialog(app.Localisation.GetStringWithKey("Sorry"),
@@ -2652,15 +2688,15 @@ namespace Core
 				return;
 			}
 
-			app.Localisation.SetCurrentLanguage(language.ISO);
-			app.Localisation.SetCurrentLocale(language.Locale);
-
-			ShowProgressWithTitle(app.Localisation.GetStringWithKey("SwitchingLanguage"), app.Localisation.GetStringWithKey("PleaseWait"));
-
 			var connectionStatus = Utilities.DeviceIsConnected(this);
 
 			if (connectionStatus == Utilities.DeviceConnectionStatus.Connected)
 			{
+				app.Localisation.SetCurrentLanguage(language.ISO);
+				app.Localisation.SetCurrentLocale(language.Locale);
+
+				ShowProgressWithTitle(app.Localisation.GetStringWithKey("SwitchingLanguage"), app.Localisation.GetStringWithKey("PleaseWait"));
+
 				string assetsJson = app.Localisation.GetAssetsStringsAsJson();
 
 				Communications.GetLocalisedResources(this, assetsJson, language.ISO, SwitchLanguage, SwitchLanguage_Failed);
@@ -2765,11 +2801,15 @@ namespace Core
 
 								NavigationProcessor.ProcessImagesAndPrefetch(listNodes, this);
 
-								nodeRoot = listNodes.Where(n => n.ID == nodeRoot.ID)
-									.SingleOrDefault().Copy();
+								var refreshedRoot = listNodes.Where(n => n.ID == nodeRoot.ID)
+									.SingleOrDefault();
 
-								SetActivityProperties(nodeRoot);
-								ReplaceCoreListFragment();
+								if (refreshedRoot != null)
+								{
+									nodeRoot = refreshedRoot.Copy();
+									SetActivityProperties(nodeRoot);
+									ReplaceCoreListFragment();
+								}
 
 								RunOnUiThread(() =>
 								{
@@ -2779,6 +2819,13 @@ namespace Core
 						},
 						(ex) =>
 						{
+							RunOnUiThread(() =>
+							{
+								if (refresher != null)
+								{
+									refresher.Refreshing = false;
+								}
+							});
 						});
 				}
 			}
@@ -2977,14 +3024,17 @@ namespace Core
 							{
 								try
 								{
-									mp = MediaPlayer.Create(this, Resource.Raw.steamtrain_whistle);
-
-									// If already playing - stop and reset
-									if (mp != null && mp.IsPlaying)
+									// Release any previous player, stopping it if still playing
+									if (mp != null)
 									{
-										mp.Stop();
-										mp.Reset();
+										if (mp.IsPlaying)
+										{
+											mp.Stop();
+										}
+										mp.Release();
 									}
+
+									mp = MediaPlayer.Create(this, Resource.Raw.steamtrain_whistle);
  
 									mp.Start();
 								}
