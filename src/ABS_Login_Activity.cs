@@ -369,6 +369,11 @@ namespace Core
 
         protected override void OnDestroy()
         {
+            if (pd != null)
+            {
+                pd.Dismiss();
+            }
+
             base.OnDestroy();
 
             try
