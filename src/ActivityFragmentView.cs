@@ -42,7 +42,7 @@ namespace Core
 				select n).ToList ().DistinctBy(n => n.ID);
 
 			// pageControl
-			if (Intent.GetStringExtra ("NodeID") == "Flow)") {
+			if (Intent.GetStringExtra ("NodeID") == "Flow") {
 				// set content
 				SetContentView (Resource.Layout.NodeViewFragmentsPageController);
 			} else {
