@@ -49,7 +49,7 @@ namespace Core
 
 			listChildren = (from n in listNodes where n.ParentID == nodeRoot.ID orderby n.SortOrder, n.Name select n).ToList().DistinctBy(n => n.ID);
 
-			if (this.Intent.GetStringExtra("NodeID") == "Flow)") 
+			if (this.Intent.GetStringExtra("NodeID") == "Flow") 
 				this.SetContentView(Resource.Layout.ActivityView_Flow);
 			else
 				this.SetContentView(Resource.Layout.ActivityView_Form);
