@@ -46,7 +46,7 @@ namespace Core
                 .ToList()
                 .DistinctBy(n => n.ID);
 
-			if (Intent.GetStringExtra("NodeID") == "Flow)")
+			if (Intent.GetStringExtra("NodeID") == "Flow")
 			{
 				SetContentView(Resource.Layout.Frame_NodeViewFlow);
 			}
