@@ -123,7 +123,7 @@ namespace Core
 
 			pd = new ProgressDialog(this);
 
-			string styleBodyForegroundColor = string.Empty;
+			styleBodyForegroundColor = string.Empty;
 			if(nodeRoot.Tags.ContainsKey("Style.Body.ForegroundColor")) {
 				styleBodyForegroundColor = nodeRoot.Tags["Style.Body.ForegroundColor"];
 			}
@@ -144,20 +144,23 @@ namespace Core
 					int siblingWidth = 0;
 
 					string percentageWidth = child.Tags ["Style.Cell.Width"];
-					// The last character, the percent sign, is removed before parsing. If parsing
+					// The percent sign, if present, is removed before parsing. If parsing
 					// fails, TryParse leaves siblingWidth at 0.
-					if (int.TryParse (percentageWidth.Remove (percentageWidth.Length - 1), out siblingWidth)) {
+					if (int.TryParse (percentageWidth.TrimEnd ('%'), out siblingWidth)) {
 					}
 
 					if (siblingWidth != 100) {
 						// Work out if the current node is at the end of the row.
+						if (widthRunningTotal + siblingWidth > 100) {
+							ClosePendingRow (ref nodeRow, ref nodeChildrenRow, ref widthRunningTotal, ref rowNumber);
+						}
 						widthRunningTotal += siblingWidth;
 
-						// A row closes when the running total reaches exactly 100. For example, on
+						// A row closes when the running total reaches 100. For example, on
 						// a 1080 px screen, widths of 30%, 30% and 40% give 324, 324 and 432 px.
 						// The row key becomes "A~324|B~324|C~432", and only the closing entry has
 						// no trailing '|'.
-						if (widthRunningTotal == 100) {
+						if (widthRunningTotal >= 100) {
 							// activityWidthPx is a float, so activityWidthPx / 100 keeps its
 							// fraction. For example, 1080 / 100 = 10.8, and 30 × 10.8 = 324.
 							int actualWidth = (int)System.Math.Round ((double)(siblingWidth * (activityWidthPx / 100)), 0);
@@ -180,10 +183,17 @@ namespace Core
 							nodeChildrenRow = nodeChildrenRow + child.Name + "|";
 						}
 					}
+					else {
+						ClosePendingRow (ref nodeRow, ref nodeChildrenRow, ref widthRunningTotal, ref rowNumber);
+						nodeRow = child.ID + "~" + activityWidthPx;
+						nodeChildrenRow = child.Name;
+						ClosePendingRow (ref nodeRow, ref nodeChildrenRow, ref widthRunningTotal, ref rowNumber);
+					}
 				}
 				else {
 					// A child with no width tag fills a row by itself at full screen width, as in
 					// "C~1080".
+					ClosePendingRow (ref nodeRow, ref nodeChildrenRow, ref widthRunningTotal, ref rowNumber);
 					nodeRow = child.ID + "~" + activityWidthPx;
 					nodeChildrenRow = child.Name;
 
@@ -198,10 +208,23 @@ namespace Core
 				}
 			}
 
+			ClosePendingRow (ref nodeRow, ref nodeChildrenRow, ref widthRunningTotal, ref rowNumber);
+
 			// Show a toast.
 			RunOnUiThread (() => 
 				Toast.MakeText(this, "row count: " + rowNumber, ToastLength.Long).Show()
 			);
+		}
+
+		private void ClosePendingRow (ref string nodeRow, ref string nodeChildrenRow, ref int widthRunningTotal, ref int rowNumber) {
+			if (nodeRow == string.Empty)
+				return;
+			nodeRow = nodeRow.TrimEnd ('|');
+			listRowLayouts.Add (new KeyValuePair<string, LinearLayout> (nodeRow, CreateRowLayout (nodeRow, nodeChildrenRow)));
+			nodeRow = string.Empty;
+			nodeChildrenRow = string.Empty;
+			widthRunningTotal = 0;
+			rowNumber = rowNumber + 1;
 		}
 
 		public LinearLayout CreateRowLayout(string rowID, string rowText) {
