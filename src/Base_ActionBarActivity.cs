@@ -138,7 +138,7 @@ namespace Core
 					}
 					else
 					{
-						Xamarin.Insights.Identify("User", new Dictionary<String, String> { { "name", Settings.GetSetting(Android.App.Application.Context, "Guest User") } });
+						Xamarin.Insights.Identify("User", new Dictionary<String, String> { { "name", "Guest User" } });
 					}
 				}
 				catch
@@ -348,8 +348,11 @@ namespace Core
 					if (app.LocationLatitude != 0 && app.LocationLongitude != 0)
 					{
 						var lastLocation = LocationServices.FusedLocationApi.GetLastLocation(mGoogleApiClient);
-						app.LocationLatitude = lastLocation.Latitude;
-						app.LocationLongitude = lastLocation.Longitude;
+						if (lastLocation != null)
+						{
+							app.LocationLatitude = lastLocation.Latitude;
+							app.LocationLongitude = lastLocation.Longitude;
+						}
 					}
 					StartLocationUpdates();
 				}
@@ -585,7 +588,7 @@ namespace Core
 			if (data != null)
 			{
 				Card.IO.CreditCard scanResult = data.GetParcelableExtra(Card.IO.CardIOActivity.ExtraScanResult).JavaCast<Card.IO.CreditCard>();
-				if ((!String.IsNullOrEmpty(PaymentCardPickerID)) && (!String.IsNullOrEmpty(PaymentCardPickerTargetUri)))
+				if (scanResult != null && (!String.IsNullOrEmpty(PaymentCardPickerID)) && (!String.IsNullOrEmpty(PaymentCardPickerTargetUri)))
 				{
 					app.FormValues[PaymentCardPickerID + "_" + "CardNo"] = scanResult.CardNumber;
 					app.FormValues[PaymentCardPickerID + "_" + "CardExpiryMonth"] = scanResult.ExpiryMonth.ToString();
@@ -688,7 +691,7 @@ namespace Core
 						{
 							alert.SetPositiveButton(child.Name, (object btn, DialogClickEventArgs e) =>
 							{
-								if (link.Uri == String.Empty)
+								if (link.Uri == String.Empty || link.Uri == "internal://null")
 								{
 									((AlertDialog)btn).Dismiss();
 								}
