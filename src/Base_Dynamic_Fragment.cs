@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Net;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 
 namespace Core
@@ -106,9 +107,10 @@ namespace Core
 
 				this.SetUpCommonView ();
 				this.SetUpCustomView ();
+
+				FragmentViewTag aFragmentViewTag = new FragmentViewTag(this.node, this.tagName);
+				this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(aFragmentViewTag);
 			}
-			FragmentViewTag aFragmentViewTag = new FragmentViewTag(this.node, this.tagName);
-			this.fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(aFragmentViewTag);
 
 			return this.fragmentView;
 		}
@@ -380,15 +382,21 @@ namespace Core
 
 			string strUnitSuffix = string.Empty;
 			int intBorderWidth = 1;
+			float floatBorderWidthValue = 1;
 			if (!string.IsNullOrEmpty(strStyleCellBorderWidth))
 			{
-				string strNumericComponent = new string(strStyleCellBorderWidth.ToCharArray().Where(c => char.IsDigit(c)).ToArray());
+				string strNumericComponent = new string(strStyleCellBorderWidth.ToCharArray().Where(c => char.IsDigit(c) || c == '.').ToArray());
 				Utilities.ConsoleLog(strNumericComponent);
 
-				string strNonNumericComponent = new string(strStyleCellBorderWidth.ToCharArray().Where(c => !Char.IsDigit(c)).ToArray()).ToLowerInvariant();
+				string strNonNumericComponent = new string(strStyleCellBorderWidth.ToCharArray().Where(c => !Char.IsDigit(c) && c != '.').ToArray()).ToLowerInvariant();
 				Utilities.ConsoleLog(strNonNumericComponent);
 
-				intBorderWidth = int.Parse(strNumericComponent);
+				float floatParsedWidth;
+				if (float.TryParse(strNumericComponent, NumberStyles.Float, CultureInfo.InvariantCulture, out floatParsedWidth))
+				{
+					floatBorderWidthValue = floatParsedWidth;
+					intBorderWidth = (int)Math.Round(floatParsedWidth);
+				}
 
 				strUnitSuffix = strNonNumericComponent;
 
@@ -396,7 +404,7 @@ namespace Core
 
 			if (!string.IsNullOrEmpty(strUnitSuffix) && strUnitSuffix == "dp")
 			{
-				float floatBorderWidth = (intBorderWidth * activityDensity);
+				float floatBorderWidth = (floatBorderWidthValue * activityDensity);
 				intBorderWidth = (int)floatBorderWidth;
 			}
 
@@ -415,15 +423,15 @@ namespace Core
 			try
 			{
 				// post-process images at the media processing service
-				float density = (float) activity.activityDensity + 0.5f;
+				float density = (float) activity.activityDensity;
 
 				if (!string.IsNullOrEmpty(styleCellBackgroundImageSizeX))
 				{
 					imageWidthPx = int.Parse (styleCellBackgroundImageSizeX);
 
-					imageWidthPx = (int)(imageWidthPx * density);
+					imageWidthPx = (int)(imageWidthPx * density + 0.5f);
 				}
-				string url = "http://mediaprocessing.imageservice.example/cropthumb?u=" + Uri.EscapeUriString (styleCellBackgroundImage) + "&w=" + imageWidthPx + "&enp=true";
+				string url = "http://mediaprocessing.imageservice.example/cropthumb?u=" + Uri.EscapeDataString (styleCellBackgroundImage) + "&w=" + imageWidthPx + "&enp=true";
 				string folderPath = System.Environment.GetFolderPath (System.Environment.SpecialFolder.Personal);
 				string hashedFilename = Utilities.Security.GenerateMD5(url) + ".png";
 				string strCachedFilePath = System.IO.Path.Combine (folderPath, hashedFilename);
@@ -446,13 +454,20 @@ namespace Core
 						return;
 					} catch (Exception) {
 						return;
+					} finally {
+						webClient.Dispose ();
 					}
 
-					var myImageFile = new FileStream (strCachedFilePath, FileMode.OpenOrCreate);
+					try {
+						using (var myImageFile = new FileStream (strCachedFilePath, FileMode.OpenOrCreate)) {
+							await myImageFile.WriteAsync(bytes, 0, bytes.Length);
 
-					await myImageFile.WriteAsync(bytes, 0, bytes.Length);
-
-					myImageFile.Close ();
+							myImageFile.Close ();
+						}
+					} catch (Exception) {
+						File.Delete (strCachedFilePath);
+						return;
+					}
 
 					Console.WriteLine ();
 					await SetViewBackgroundImage (activity, viewGroup, styleCellBackgroundImage, imageWidthPx, strCachedFilePath, hashedFilename);
@@ -577,8 +592,12 @@ namespace Core
 
 			float floatWidthPercentage = 100;
 			// remove the percentage symbol from the end of the value, if present
-			if (float.TryParse(strStyleWidth.Remove(strStyleWidth.Length-1), out floatWidthPercentage))
+			if (float.TryParse(strStyleWidth.TrimEnd('%'), out floatWidthPercentage))
 			{
+			}
+			else
+			{
+				floatWidthPercentage = 100;
 			}
 
 			floatOuterWidthPx = ((floatWidthPercentage) * (this.parentWidthPx / 100f));
