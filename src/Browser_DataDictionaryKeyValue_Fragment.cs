@@ -132,7 +132,7 @@ namespace Core
 					DateTime dt;
 					string dateVal = keyValueNode.Value;
 
-					if(DateTime.TryParse(dateVal, out dt))
+					if(DateTime.TryParse(dateVal, out dt) && dateVal.Contains(dt.Year.ToString("D4", CultureInfo.InvariantCulture)))
 					{
 						DateTime localTime = dt.ToLocalTime();
 						txtViewValue.Text = localTime.ToString("ddd d MMM", CultureInfo.CurrentCulture) + " " + this.app.Localisation.GetStringWithKey("At") + " " + localTime.ToString ("HH:mm", CultureInfo.CurrentCulture);
