@@ -69,6 +69,10 @@ namespace Core
 				Android.Support.V4.App.FragmentTransaction fragmentTransaction = this.ChildFragmentManager.BeginTransaction ();
 				this.listChildKeyValueFragments.ForEach (delegate(Browser_Base_Fragment childFragment) {
 
+					Android.Support.V4.App.Fragment existingFragment = this.ChildFragmentManager.FindFragmentByTag (childFragment.tagName);
+					if (existingFragment != null) {
+						fragmentTransaction.Remove (existingFragment);
+					}
 					fragmentTransaction.Add (this.fragmentView.Id, childFragment, childFragment.tagName);
 				});
 				fragmentTransaction.Commit ();
