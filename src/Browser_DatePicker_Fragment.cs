@@ -224,7 +224,8 @@ namespace Core
 
 				// Set Text
 				this.Activity.RunOnUiThread (delegate { 
-					editTextDateDialog.Text = this.dateToSet.ToString ("dd/MM/yyyy");
+					editTextDateDialog.Text = app.FormValues.ContainsKey (this.pickerNode.ID) ? this.dateToSet.ToString ("dd/MM/yyyy") : String.Empty;
+					editTextDateDialog.Hint = "click here";
 					editTextDateDialog.Invalidate ();
 					view.Invalidate();
 				});
