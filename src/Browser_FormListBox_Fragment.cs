@@ -229,7 +229,7 @@ namespace Core
 					});
 				}
 
-				if (!string.IsNullOrEmpty (this.nodeListBox.Value)) 
+				else if (!string.IsNullOrEmpty (this.nodeListBox.Value)) 
 				{
 					itemNames.ForEach((name) => {
 						Node.Data.Dictionary.KeyValuePair kv = (Node.Data.Dictionary.KeyValuePair)this.listChildNodes[v];
