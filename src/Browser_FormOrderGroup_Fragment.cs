@@ -19,6 +19,7 @@ namespace Core
 		float parentWidthPx;
 		public Android.Views.ViewGroup fragmentView;
 		Dictionary<string,string> dictOptions;
+		List<View> optionViews = new List<View> ();
 
 		public static Browser_FormOrderGroup_Fragment newInstance (INode _node,
 			string _tagName,
@@ -62,6 +63,9 @@ namespace Core
 		public void PopulateOrderOptions (BrowserViewHelper.CellStyle cellStyles)
 		{
 			dictOptions = new Dictionary<string,string> ();
+			foreach (var oldView in optionViews)
+				fragmentView.RemoveView (oldView);
+			optionViews.Clear ();
 			var strIconOnUri = string.Empty;
 			var strIconOffUri = string.Empty;
 			var strOffColor = string.Empty;
@@ -99,6 +103,7 @@ namespace Core
 					var state = arrayStates [i] == "1" ? true : false;
 					var childView = OrderOptionView (cellStyles, arrayOptions [i], strIconOnUri, strIconOffUri, strOffColor, state);
 					fragmentView.AddView (childView);
+					optionViews.Add (childView);
 				}
 			}
 		}
