@@ -99,10 +99,12 @@ namespace Core
 							else if (Utilities.DeviceIsConnected(this.activity) == Utilities.DeviceConnectionStatus.Connecting)
 							{
 								Toast.MakeText(this.activity, app.Localisation.GetStringWithKey("NetworkConnecting"), ToastLength.Short).Show();
+								this.spinnerFormSecureWalletPicker.SetSelection(0);
 							}
 							else
 							{
 								Toast.MakeText(this.activity, app.Localisation.GetStringWithKey("NetworkNotConnected"), ToastLength.Short).Show();
+								this.spinnerFormSecureWalletPicker.SetSelection(0);
 							}
 						} 
 						else if (this.secureWalletItems != null)
@@ -213,6 +215,9 @@ namespace Core
 			this.secureWalletItems = this.app.SecureWalletItemRepository.GetAllWalletItems(this.nodeSecureWalletPicker.ItemType);
 
 			// Add wallet items
+			this.dictAdapterWalletItems.Clear();
+			this.dictAdapterWalletItems.Add (this.app.Localisation.GetStringWithKey ("PleaseSelect"), string.Empty);
+			this.dictAdapterWalletItems.Add (this.app.Localisation.GetStringWithKey ("AddNew"), string.Empty);
 			this.secureWalletItems.ForEach(item => {
 				if (!this.dictAdapterWalletItems.ContainsValue(item.JSON))
 				{
@@ -222,7 +227,9 @@ namespace Core
 
 			// Populate the picker
 			var itemNames = new List<string>();
-			itemNames.AddRange(this.dictAdapterWalletItems.Keys);
+			itemNames.Add (this.app.Localisation.GetStringWithKey ("PleaseSelect"));
+			itemNames.Add (this.app.Localisation.GetStringWithKey ("AddNew"));
+			this.secureWalletItems.ForEach(item => itemNames.Add(item.Name));
 
 			// Bind items to the list
 			SpinnerAdapter<string> adaptor = new SpinnerAdapter<string>(itemNames, activity, Resource.Layout.FormSpinner_View);
