@@ -58,7 +58,7 @@ namespace Core
                         var location = GeoLocationListener.GetLastKnownLocation();
                         if (location != null)
                         {
-                            string uri = "http://maps.google.com/maps?saddr=" + location.Latitude.ToString() + "," + location.Longitude.ToString() + "&daddr=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long;
+                            string uri = string.Format(System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", location.Latitude, location.Longitude, nodeGeoTag.Lat, nodeGeoTag.Long);
                             Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(uri));
                             activity.StartActivity(intent);    
                         }
@@ -106,7 +106,8 @@ namespace Core
 			imgView = fragmentView.FindViewById(Resource.Id.imageView_geoTag) as ImageView;
 			btnNavigate = fragmentView.FindViewById(Resource.Id.button_geoTag_navigate) as Button;
 
-			string strUri = "http://maps.google.com/maps/api/staticmap?center=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long + "&zoom=16&size=320x160&maptype=roadmap&mobile=true&markers=color:green|label:" + nodeGeoTag.Name.Substring(0,1) + "|" + nodeGeoTag.Lat + "," + nodeGeoTag.Long + "&sensor=false&shadow=false";
+			string label = string.IsNullOrEmpty(nodeGeoTag.Name) ? "" : nodeGeoTag.Name.Substring(0,1);
+			string strUri = string.Format(System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps/api/staticmap?center={0},{1}&zoom=16&size=320x160&maptype=roadmap&mobile=true&markers=color:green|label:{2}|{0},{1}&sensor=false&shadow=false", nodeGeoTag.Lat, nodeGeoTag.Long, label);
 
 			imgView.LayoutParameters.Width = innerWidthPx;
 			imgView.LayoutParameters.Height = innerWidthPx / 2;
