@@ -118,6 +118,9 @@ namespace Core
 					listGeoPointNodes = new List<INode>();
 					listGeoPoints = new List<GeoPointV2>();
 
+					if (nodeGeoTag == null)
+						nodeGeoTag = node as Node.GeoTag;
+
 					if (nodeGeoTag != null)
 					{
 						if (nodeGeoTag.Tags!=null)
@@ -397,7 +400,7 @@ namespace Core
 					// Navigate to grandfather of this node
 					INode grandFatherNode = null;
 					if (parent != null)
-						grandFatherNode = app.NodeStore.NodeWithID (parent.ID);
+						grandFatherNode = app.NodeStore.NodeWithID (parent.ParentID);
 
 					if (geoTagRelationshipToNode == GeoTagRelationshipToNode.child)
 					{
