@@ -228,7 +228,7 @@ namespace Core
                                         var bucket = app.Buckets.FirstOrDefault(b => b.ID == activity.nodeRoot.Tags["Bucket.ID"]);
                                         var bucketCount = bucket.Count();
 
-                                        if ((bucketCount + activity.orderableToAddCount) <= app.MaximumBucketItems)
+                                        if ((bucketCount + activity.orderableToAddCount) < app.MaximumBucketItems)
                                         {
                                             Bucket.IncrementOrderableToAdd((Node.Orderable)orderableToAdd, coreList, app, activity);
                                         }
@@ -407,11 +407,11 @@ namespace Core
                 nodeImage = node as Node.Media.Image;
 
                 FragmentViewTag tag = new FragmentViewTag(node, tagName);
-                fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
 
                 Activity.RunOnUiThread(() =>
                 {
-                    SetUpView(true);
+                    SetUpView(false);
+                    fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
                 });
             }
             catch { }
