@@ -225,6 +225,8 @@ namespace Core
                             fromString = app.Localisation.GetStringWithKey("From") + " ";
                         }
 
+                        text += fromString;
+
 
                         try
                         {
