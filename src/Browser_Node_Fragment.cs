@@ -81,7 +81,7 @@ namespace Core {
 				if(node.Tags != null && node.Tags.ContainsKey("SlowRequestMessage")){
 					strSlowRequestMessage = node.Tags["SlowRequestMessage"];
 				}
-				if(node.HasTags() && node.HasTag("Style.Cell.Collapse.SetID") && node.HasTag("Style.Cell.Collapse.Type") && node.GetTag("Style.Cell.Collapse.Type") == "parent" || node.GetTag("Style.Cell.Collapse.Type") == "hybrid"){
+				if(node.HasTags() && node.HasTag("Style.Cell.Collapse.SetID") && node.HasTag("Style.Cell.Collapse.Type") && (node.GetTag("Style.Cell.Collapse.Type") == "parent" || node.GetTag("Style.Cell.Collapse.Type") == "hybrid")){
 					isCollapseTrigger = true;
 				}
                 if (isBucketRemovableItem) {
@@ -229,7 +229,7 @@ namespace Core {
                                 if (app.MaximumBucketItems != 0) {
                                     IBucket targetBucket = app.Buckets.FirstOrDefault(b => b.ID == activity.nodeRoot.Tags["Bucket.ID"]);
                                     int targetBucketCount = targetBucket.Count();
-                                    if (targetBucketCount + activity.orderableToAddCount <= app.MaximumBucketItems) {
+                                    if (targetBucketCount + activity.orderableToAddCount < app.MaximumBucketItems) {
 										Bucket.IncrementOrderableToAdd((Node.Orderable)parentNodeCountIncrement, fragmentCollection, app, activity);
 									}
                                 }else{
@@ -332,10 +332,13 @@ namespace Core {
 						{"ControlNodeID",this.node.ID}
 					};
 					NavigationProcessor.GetNodeForNavAction(dict, activity, node => {
+						if(timerSlowRequestMessage != null){
+							timerSlowRequestMessage.Stop();
+						}
 						if (node != null) {
 							activity.RunOnUiThread(() => {
                                 if (node as Node.Link != null) {
-                                    NavigationProcessor.StartNavigationIntent(this.node, activity);
+                                    NavigationProcessor.StartNavigationIntent(node, activity);
                                 } else {
                                     Intent prevScreenIntent = new Intent();
                                     prevScreenIntent.SetClass(activity, typeof(ABS_Browser_Activity));
@@ -595,8 +598,8 @@ namespace Core {
 				case "right":
 					txtTitle.Gravity = GravityFlags.Right;
 					txtSubtitleOne.Gravity = GravityFlags.Right;
-					txtTitle.Gravity = GravityFlags.CenterVertical;
-					txtSubtitleOne.Gravity = GravityFlags.CenterVertical;
+					txtTitle.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
+					txtSubtitleOne.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
 					RelativeLayout.LayoutParams alignRightParams = (RelativeLayout.LayoutParams) layoutTextHolder.LayoutParameters;
 					alignRightParams.AddRule (LayoutRules.AlignParentRight);
 					layoutTextHolder.LayoutParameters = alignRightParams;
@@ -614,7 +617,7 @@ namespace Core {
 						strWidth = strWidth.Remove (strWidth.Length - 1);
 						if (float.TryParse (strWidth, out floatPercent)) {
 						}
-						rightIconImageViewWidth = (int) ((innerWidthPx / 100) * floatPercent);
+						rightIconImageViewWidth = (int) ((innerWidthPx / 100f) * floatPercent);
 					} else {
 						var scale = activity.activityDensity;
 						int intWidth = int.Parse (strWidth);
@@ -709,6 +712,10 @@ namespace Core {
 		{
 			base.OnDestroy ();
 			try {
+				if(timerInternalUpdate != null){
+					timerInternalUpdate.Stop ();
+					timerInternalUpdate.Dispose ();
+				}
 				if (node != null) {
 					if (node.Type == "Node.FormControls.Button") {
 						if(fragmentView != null){
