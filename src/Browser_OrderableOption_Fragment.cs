@@ -295,6 +295,10 @@ namespace Core
                                         {
                                             SetCheckBoxOptionItem_ToChecked(chkCheckboxOrderableOptionItem);
                                         }
+                                        else
+                                        {
+                                            SetCheckBoxOptionItem_ToUnchecked(chkCheckboxOrderableOptionItem);
+                                        }
                                     }
                                     else
                                     {
