@@ -88,6 +88,9 @@ namespace Core
 			if (listChildRowNodeDataViews != null && listChildRowNodeDataViews.Count > 0) {
 				listChildRowNodeDataViews.ForEach ((Browser_Base_Fragment childFragment) => {
 
+					if (childFragment.IsAdded)
+						return;
+
 					this.layoutRoot.SetMinimumHeight (0);
 
 					fragmentTransaction.Add (this.layoutRoot.Id, childFragment, childFragment.tagName);
