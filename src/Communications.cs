@@ -5,6 +5,7 @@ using System.Net;
 using System.IO;
 using System.Text;
 using System.Web;
+using System.Globalization;
 
 using Android.Content;
 using Android.Widget;
@@ -81,7 +82,7 @@ namespace Core
 					throw new Exception("Unable to connect to server");
 				}
 
-				if (str.Substring(0, 9).Equals("<!doctype", StringComparison.OrdinalIgnoreCase))
+				if (str.StartsWith("<!doctype", StringComparison.OrdinalIgnoreCase))
 				{
 					throw new Exception("There was a problem getting content from the server - please check your network connection");
 				}
@@ -114,7 +115,7 @@ namespace Core
                             return;
                         }
 
-                        if (str.Substring(0, 9).Equals("<!doctype", StringComparison.OrdinalIgnoreCase))
+                        if (str.StartsWith("<!doctype", StringComparison.OrdinalIgnoreCase))
                         {
                             OnFailure(new Exception("There was a problem getting content from the server - please check your network connection"));
                             return;
@@ -182,7 +183,7 @@ namespace Core
 				if (Parameters == null)
 					Parameters = new Dictionary<string, string>();
 
-                Parameters["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString();
+                Parameters["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString(CultureInfo.InvariantCulture);
 
 				CoreApplication app = null;
 				if (Caller != null)
@@ -228,7 +229,7 @@ namespace Core
 
 					if (app != null)
 					{
-                        string strNodeStoreUsage = "{\"nodestore\":\"count\":\"" + app.NodeStore.Count().ToString() + "\",\"bytelength\":\"" + app.NodeStore.NodeStoreByteLength.ToString() + "\"}";
+                        string strNodeStoreUsage = "{\"nodestore\":{\"count\":\"" + app.NodeStore.Count().ToString() + "\",\"bytelength\":\"" + app.NodeStore.NodeStoreByteLength.ToString() + "\"}}";
                         httpRequest.Headers["c3-diagnostics"] = strNodeStoreUsage;
                     }
 
@@ -278,8 +279,8 @@ namespace Core
 
                     if (app.LocationLatitude != 0 && app.LocationLongitude != 0)
                     {
-                        Parameters["c3-userlat"] = app.LocationLatitude.ToString();
-                        Parameters["c3-userlong"] = app.LocationLongitude.ToString();
+                        Parameters["c3-userlat"] = app.LocationLatitude.ToString(CultureInfo.InvariantCulture);
+                        Parameters["c3-userlong"] = app.LocationLongitude.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -291,8 +292,8 @@ namespace Core
                                 Android.Locations.Location location = GeoLocation.GeoLocationListener.GetLastKnownLocation();
                                 if (location != null)
                                 {
-                                    Parameters["c3-userlat"] = location.Latitude.ToString();
-                                    Parameters["c3-userlong"] = location.Longitude.ToString();
+                                    Parameters["c3-userlat"] = location.Latitude.ToString(CultureInfo.InvariantCulture);
+                                    Parameters["c3-userlong"] = location.Longitude.ToString(CultureInfo.InvariantCulture);
                                 }
                             }
                         }
@@ -321,7 +322,15 @@ namespace Core
 				_stream.Write(strPostData, 0, strPostData.Length);
 				_stream.Close();
 
-				var response = (HttpWebResponse)httpRequest.GetResponse();
+				HttpWebResponse response;
+				try
+				{
+					response = (HttpWebResponse)httpRequest.GetResponse();
+				}
+				catch (WebException wex) when ((wex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Forbidden)
+				{
+					response = (HttpWebResponse)wex.Response;
+				}
 				_stream = response.GetResponseStream();
                 
                 if (response.StatusCode == HttpStatusCode.Forbidden)
@@ -332,7 +341,8 @@ namespace Core
 						{
 							((CoreApplication)Android.App.Application.Context).ClientActions.ResetToLoginScreen = true;
 							((CoreApplication)Android.App.Application.Context).CurrentActivity.Finish();
-							var toast = Toast.MakeText(((CoreApplication)Android.App.Application.Context), app.Localisation.GetStringWithKey("Message403"), ToastLength.Long);
+							var toast = Toast.MakeText(((CoreApplication)Android.App.Application.Context), ((CoreApplication)Android.App.Application.Context).Localisation.GetStringWithKey("Message403"), ToastLength.Long);
+							toast.Show();
 						});
 					}
 					catch (Exception ex)
@@ -356,7 +366,7 @@ namespace Core
 						{
 							var nodes = NodeFactory.FromJson(str);
 
-                            if (nodes.First().Tags != null)
+                            if (app != null && nodes.First().Tags != null)
                             {
                                 app.HandleClientConfig(nodes.First());
 							}
@@ -371,7 +381,7 @@ namespace Core
 
 							if (nodes.First() is Node.Internal.User)
 							{
-								Settings.SaveUserSettings((Activity)Caller, nodes);
+								Settings.SaveUserSettings((Caller as Context) ?? Android.App.Application.Context, nodes);
 
 								if (app != null)
 								{
@@ -620,7 +630,7 @@ namespace Core
                 advertisingIDs.Add("AppsFlyerDeviceID", strAppsFlyerUUID);
             }
 
-            var uristrSendAndroidAdvertisingID = cstrSendAndroidAdvertisingID;
+            var uristrSendAndroidAdvertisingID = string.Format(cstrSendAndroidAdvertisingID, HttpUtility.UrlEncode(strGAID ?? string.Empty));
             PerformRequestAsync(context, uristrSendAndroidAdvertisingID, advertisingIDs,
                 str =>
                 {
@@ -771,6 +781,7 @@ namespace Core
 					catch (Exception ex)
 					{
 						Utilities.ConsoleLog(ex.ToString());
+						OnFailure("");
 					}
 				}
                 , ex =>
@@ -978,7 +989,7 @@ namespace Core
                 if (nodes.Count() > 0)
                 {
                     CoreApplication app = null;
-                    app = GetAppInstanceFromCaller(Caller);
+                    app = Caller != null ? GetAppInstanceFromCaller(Caller) : null;
 
                     if (Caller != null)
                     {
@@ -1202,9 +1213,9 @@ namespace Core
 			var uristrSearch = partUri.Substring(7, partUri.Length - 7);
 			uristrSearch = uristrSearch.Replace('.', '/');
             var dictParams = new Dictionary<string, string>();
-			dictParams["c3-mapregion-latitude"] = latitude.ToString();
-			dictParams["c3-mapregion-longitude"] = longitude.ToString();
-			dictParams["c3-mapregion-radius"] = radius.ToString("n3");
+			dictParams["c3-mapregion-latitude"] = latitude.ToString(CultureInfo.InvariantCulture);
+			dictParams["c3-mapregion-longitude"] = longitude.ToString(CultureInfo.InvariantCulture);
+			dictParams["c3-mapregion-radius"] = radius.ToString("F3", CultureInfo.InvariantCulture);
 			PerformRequestAsync(null, uristrSearch, dictParams,
 				str =>
 				{
