@@ -86,6 +86,8 @@ namespace Core
 		private string contactWebsiteSelection = "mimetype='vnd.android.cursor.item/website'";
 
 		private int sectionCount = 0;
+		private HashSet<int> deliveredLoaders = new HashSet<int>();
+		private List<View> addedViews = new List<View>();
 
 		public ContactDetailFragment()
 		{
@@ -97,6 +99,7 @@ namespace Core
 
 			Bundle args = new Bundle();
 			args.PutParcelable(EXTRA_CONTACT_URI, contactUri);
+			args.PutString("nodeID", nodeID);
 
 			fragment.nodeID = nodeID;
 			fragment.Arguments = args;
@@ -107,6 +110,8 @@ namespace Core
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
 			app = (CoreApplication)this.Activity.Application;
+			if (nodeID == null && Arguments != null)
+				nodeID = Arguments.GetString("nodeID");
 			nodeContactPicker = app.NodeStore.NodeWithID(nodeID) as Node.FormControls.ContactPicker;
 
 			scrollView = (ScrollView)inflater.Inflate(Core.Resource.Layout.FragmentDetailContact, container, false);
@@ -187,6 +192,17 @@ namespace Core
 			ICursor cursor = Android.Runtime.Extensions.JavaCast<ICursor>(data);
 			if (mContactUri == null)
 			{
+				return;
+			}
+
+			if (!deliveredLoaders.Add(loader.Id))
+			{
+				foreach (var view in addedViews)
+					cardViewContent.RemoveView(view);
+				addedViews.Clear();
+				deliveredLoaders.Clear();
+				sectionCount = 0;
+				SetContact(mContactUri);
 				return;
 			}
 
@@ -334,6 +350,7 @@ namespace Core
 		{
 			var itemView = CreateItemView(pos, queryType, detail, typeLabel, customLabel);
 			cardViewContent.AddView(itemView);
+			addedViews.Add(itemView);
 		}
 
 		public LinearLayout CreateItemView(int pos, int queryType, string value, string typeLabel, string customLabel)
@@ -383,7 +400,7 @@ namespace Core
 				else if (customLabel != null)
 					actualType = customLabel;
 
-				string returnValue = "{'type': '" + selectedType.ToLower() + "', 'label': '" + actualType.ToLower() + "','value': '" + value + "'}";
+				string returnValue = "{'type': '" + selectedType.ToLower() + "', 'label': '" + EscapeValue(actualType.ToLower()) + "','value': '" + EscapeValue(value) + "'}";
 
 				app.FormValues[nodeID] = returnValue;
 				app.closingContactPicker = true;
@@ -393,6 +410,11 @@ namespace Core
 			return itemView;
 		} 
 
+		private static string EscapeValue(string s)
+		{
+			return (s ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
+		}
+
 		public void CreateSectionDivider(int count)
 		{
 			if (count != 1)
@@ -400,6 +422,7 @@ namespace Core
 				var inflater = LayoutInflater.From(Context);
 				var itemView = (LinearLayout)inflater.Inflate(Core.Resource.Layout.FragmentDetailContactSectionItem, null, false);
 				cardViewContent.AddView(itemView);
+				addedViews.Add(itemView);
 			}
 		}
 
