@@ -52,7 +52,7 @@ namespace Core
             contentViewOffset = contextViewContent.MeasuredHeight;
 
             closedTop = parentViewGroup.MeasuredHeight;
-            closedBottom = contextViewParent.MeasuredHeight + contentViewOffset;
+            closedBottom = closedTop + contextViewParent.MeasuredHeight;
 
             if (!contextViewIsOpen)
             {
@@ -75,11 +75,11 @@ namespace Core
             if (!runOnce)
             {
                 openTop = contextViewParent.Top - contentViewOffset;
-                openBottom = contextViewParent.MeasuredHeight + contentViewOffset;
+                openBottom = openTop + contextViewParent.MeasuredHeight;
                 runOnce = true;
             }
 
-            Animation animation = new TranslateAnimation(0, 0, 0, 0);
+            Animation animation = new TranslateAnimation(0, 0, 0, -contentViewOffset);
             animation.Duration = 100;
             contextViewParent.StartAnimation(animation);
             animation.FillEnabled = true;
