@@ -45,7 +45,8 @@ namespace Core.Controls
                 string attribute = attrs.GetAttributeName(i);
                 if(attribute.ToLower() == "text")
                 {
-                    mText = attrs.GetAttributeValue(i);
+                    int resId = attrs.GetAttributeResourceValue(i, 0);
+                    mText = resId != 0 ? Context.Resources.GetString(resId) : attrs.GetAttributeValue(i);
                 }
             }
         }
@@ -56,6 +57,7 @@ namespace Core.Controls
             // Reruns the resize path with the current dimensions so the new text is measured and
             // scaled at once.
             OnSizeChanged(Width, Height, Width, Height);
+            Invalidate();
         }
 
         private void init()
