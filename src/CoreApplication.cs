@@ -2158,7 +2158,7 @@ namespace Core
 			ABS_Browser_Activity act = (ABS_Browser_Activity) _activity;
 			act.ResetSessionData();
 			act.NodeStore.DeleteAllNodes(true);
-			_activity.NodeStore.Add (_listNodes, false, false, false, true);
+			await _activity.NodeStore.Add (_listNodes, false, false, false, true);
 			act.LogOutUser ();
 		}
 
@@ -2484,6 +2484,7 @@ namespace Core
 		/// </summary>
 		public List<MonitorRegion> listMonitorRegions;
 		public List<TrackedBeacon> listTrackedBeacons;
+		private readonly object trackedBeaconsLock = new object();
 		/// <summary>
 		/// Maps a geofence request ID to the UTC time of its last enter event.
 		/// </summary>
@@ -2594,7 +2595,7 @@ namespace Core
 
 		public async void RangingBeaconsInRegion(object sender, RangeEventArgs e)
 		{
-			await Task.Run(() => RangingBeaconsInRegionAsync(e));
+			await Task.Run(() => { lock (trackedBeaconsLock) { RangingBeaconsInRegionAsync(e); } });
 		}
 
 		/// <summary>
@@ -2859,15 +2860,17 @@ namespace Core
 
 			try {
 				if (listTrackedBeacons != null && listTrackedBeacons.Count > 0) {
-					listTrackedBeacons.ForEach(b => {
-						jsonBeaconSB.Append("{");
-						jsonBeaconSB.Append("\"uuid\":\"");jsonBeaconSB.Append(b.beacon.Id1);
-						jsonBeaconSB.Append("\",\"id\":\"");jsonBeaconSB.Append(b.monitorRegion.id);
-						jsonBeaconSB.Append("\",\"ma\":\"");jsonBeaconSB.Append(b.beacon.Id2);
-						jsonBeaconSB.Append("\",\"mi\":\"");jsonBeaconSB.Append(b.beacon.Id3);
-						jsonBeaconSB.Append("\",\"t\":\"");jsonBeaconSB.Append("beacon");
-						jsonBeaconSB.Append("\"},");
-					});
+					lock (trackedBeaconsLock) {
+						listTrackedBeacons.ForEach(b => {
+							jsonBeaconSB.Append("{");
+							jsonBeaconSB.Append("\"uuid\":\"");jsonBeaconSB.Append(b.beacon.Id1);
+							jsonBeaconSB.Append("\",\"id\":\"");jsonBeaconSB.Append(b.monitorRegion.id);
+							jsonBeaconSB.Append("\",\"ma\":\"");jsonBeaconSB.Append(b.beacon.Id2);
+							jsonBeaconSB.Append("\",\"mi\":\"");jsonBeaconSB.Append(b.beacon.Id3);
+							jsonBeaconSB.Append("\",\"t\":\"");jsonBeaconSB.Append("beacon");
+							jsonBeaconSB.Append("\"},");
+						});
+					}
 				}
 
 				string jsonBeaconString = jsonBeaconSB.ToString ();
