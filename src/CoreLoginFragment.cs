@@ -265,7 +265,7 @@ namespace Core
             // query value.
             buttonForgotPassword.Click += (sender, e) =>
             {
-                Intent i = new Intent(Intent.ActionView, Android.Net.Uri.Parse(string.Format("http://password-reset.example/reset?brand={0}", this.app.PackageName)));
+                Intent i = new Intent(Intent.ActionView, Android.Net.Uri.Parse(string.Format("https://password-reset.example/reset?brand={0}", this.app.PackageName)));
                 StartActivity(i);
             };
         }

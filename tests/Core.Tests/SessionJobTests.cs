@@ -77,7 +77,7 @@ namespace Core.Tests
 			int before = ExternalCount ();
 			phone.Run ("tap buttonForgotPassword");
 			Assert.Equal (before + 1, ExternalCount ());
-			Assert.StartsWith ("http://password-reset.example/reset", LastExternal ().DataString);
+			Assert.StartsWith ("https://password-reset.example/reset", LastExternal ().DataString);
 			phone.Run ("tap Sign up");
 			screen = phone.Run ("tap buttonSignupConfirm");
 			Assert.Contains ("A valid phone number", screen);
