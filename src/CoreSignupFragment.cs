@@ -103,7 +103,7 @@ namespace Core
 					Regex regx_pin = new Regex (@"\w{4}");
 					valid_pin = regx_pin.IsMatch (textSignupPIN.Text) ? true : false;
 					valid_name = ! String.IsNullOrEmpty (textSignupName.Text) ? true : false;
-					Regex regx_email = new Regex (@"^[a-zA-Z0-9._-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,4}$");
+					Regex regx_email = new Regex (@"^[a-zA-Z0-9._-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,}$");
 					valid_email = regx_email.IsMatch (textSignupEmail.Text) ? true : false;
 
 					if (valid_phone && valid_pin && valid_name && valid_email) {
