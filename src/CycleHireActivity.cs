@@ -212,7 +212,8 @@ namespace Core
 
 					drawerToggle.DrawerOpened += (object s, ActionBarDrawerEventArgs e) =>
 					{
-						sliderLayout.Paused = true;
+						if (sliderLayout != null)
+							sliderLayout.Paused = true;
 						SupportInvalidateOptionsMenu();
 					};
 
@@ -651,7 +652,7 @@ namespace Core
 			{
 				if (app.AppIsExitting == false && app.ActivityReferenceTracker.Count > 0)
 				{
-					ICoreActivity ra = app.ActivityReferenceTracker.SingleOrDefault(a => a.activityRefTrackingID == this.activityRefTrackingID);
+					ICoreActivity ra = app.ActivityReferenceTracker.SingleOrDefault(a => ReferenceEquals(a, this));
 					if (ra != null)
 						app.ActivityReferenceTracker.Remove(ra);
 				}
@@ -782,9 +783,12 @@ namespace Core
 					// Refresh listing
 					if (selectedContextItem.Name.ToLowerInvariant() == "refresh listings")
 					{
-						mapFragment.DeselectSelectedMarker();
-						sliderLayout.SetState(false, true);
-						contextViewLayout.AnimateCloseContextView();
+						if (mapFragment != null)
+							mapFragment.DeselectSelectedMarker();
+						if (sliderLayout != null)
+							sliderLayout.SetState(false, true);
+						if (contextViewLayout != null)
+							contextViewLayout.AnimateCloseContextView();
 
 						if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connected)
 						{
