@@ -92,7 +92,7 @@ namespace Core
 			DateTime result;
 
 			// try to parse using the manual definition of the expected format
-			if (DateTime.TryParseExact(input, "yyyy'-'MM'-'dd HH':'mm':'ss'Z'", CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal, out result))
+			if (DateTime.TryParseExact(input, "yyyy'-'MM'-'dd HH':'mm':'ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out result))
 			{
 				return result;
 			}
