@@ -62,7 +62,7 @@ namespace Core.GeoLocation
 		#endregion
 
         public void ResumeListening(LocationManager manager, Android.App.Activity activity, int updateInterval, int distanceMetres) {
-            if (locationProvider != null) {
+            if (!String.IsNullOrEmpty(locationProvider)) {
                 manager.RequestLocationUpdates(locationProvider, updateInterval, distanceMetres, this);
             }
         }
