@@ -157,7 +157,7 @@ namespace Core
         {
             double val = (p0.Lat - p1.Lat) * 1000 * ((p2.Long - p1.Long) * 1000) -
                          (p2.Lat - p1.Lat) * 1000 * ((p0.Long - p1.Long) * 1000);
-            return Convert.ToInt32(val);
+            return Math.Sign(val);
         }
 
         private List<Point> BuildHull()
