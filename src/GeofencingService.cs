@@ -5,6 +5,7 @@ using Android.Gms.Common;
 using Android.Gms.Common.Apis;
 using Android.Gms.Location;
 using Android.OS;
+using Android.Util;
 using Java.Util.Concurrent;
 using System;
 using System.Collections.Generic;
@@ -71,8 +72,9 @@ namespace Core
                     mGoogleApiClient.Connect();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("GeofencingService", ex.ToString());
             }
         }
 
@@ -82,6 +84,10 @@ namespace Core
 
         public void OnConnected(Bundle bundle)
         {
+            if (listGeoFences.Count == 0)
+            {
+                return;
+            }
             LocationServices.GeofencingApi
               .AddGeofences(
                   mGoogleApiClient,
@@ -128,6 +134,10 @@ namespace Core
 
         public override void OnDestroy()
         {
+            if (mGoogleApiClient != null)
+            {
+                mGoogleApiClient.Disconnect();
+            }
             base.OnDestroy();
         }
     }
