@@ -16,11 +16,13 @@ namespace Core
 
         public GestureScrollView_v2(Context context) : base(context)
         {
+            this.gestureDetector = new GestureDetector(this);
         }
 
         public GestureScrollView_v2(Context context, IAttributeSet attrs, int defStyle) :
                 base(context, attrs, defStyle)
         {
+            this.gestureDetector = new GestureDetector(this);
         }
 
         public GestureScrollView_v2(Context context, IAttributeSet attrs) : base(context, attrs)
