@@ -71,6 +71,9 @@ namespace Core
                 {
                     this.imageViewWidthPx = savedInstanceState.GetInt("imageViewWidthPx");
                     this.imageViewHeightPx = savedInstanceState.GetInt("imageViewHeightPx");
+
+                    this.imgView.LayoutParameters.Width = imageViewWidthPx;
+                    this.imgView.LayoutParameters.Height = imageViewHeightPx;
                 }
 
                 if (this.node.HasTags() && this.node.Tags.ContainsKey("Style.Cell.CenterVertically"))
