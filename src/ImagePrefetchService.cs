@@ -44,9 +44,11 @@ namespace Core
                         {
                             try
                             {
-                                WebClient webClient = new WebClient();
-                                byte[] bytes = webClient.DownloadData(uri);
-                                File.WriteAllBytes(path, bytes);
+                                using (WebClient webClient = new WebClient())
+                                {
+                                    byte[] bytes = webClient.DownloadData(uri);
+                                    File.WriteAllBytes(path, bytes);
+                                }
                                 uriDownloaded.Add(uri);
                             }
                             catch (Exception)
