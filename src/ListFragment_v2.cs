@@ -231,8 +231,10 @@ namespace Core
 					if (node.Tags.ContainsKey("Style.Cell.Width"))
 					{
 						var tagWidth = node.Tags["Style.Cell.Width"];
-						if (Int32.TryParse(tagWidth.Remove(tagWidth.Length - 1), out width))
+						int parsedWidth;
+						if (!string.IsNullOrEmpty(tagWidth) && Int32.TryParse(tagWidth.TrimEnd('%'), out parsedWidth))
 						{
+							width = parsedWidth;
 						}
 					}
 				}
