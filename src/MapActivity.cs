@@ -235,6 +235,10 @@ namespace Core
 		{
 			base.OnDestroy ();
 
+			if (pd != null) {
+				pd.Dismiss ();
+			}
+
 			try
 			{
 				if (!app.AppIsExitting)
