@@ -352,6 +352,11 @@ namespace Core
         {
             base.OnDestroy();
 
+            if (pd != null)
+            {
+                pd.Dismiss();
+            }
+
             try
             {
                 if (!app.AppIsExitting)
