@@ -122,7 +122,14 @@ namespace Core
             if (!String.IsNullOrEmpty(styleBodyBackgroundImage))
             {
                 Task taskSetBackgroundImage = new Task(async () => {
-                    await BrowserViewHelper.GetActivityBodyBackground(activity, navigationDrawerFragmentView, styleBodyBackgroundImage);
+                    try
+                    {
+                        await BrowserViewHelper.GetActivityBodyBackground(activity, navigationDrawerFragmentView, styleBodyBackgroundImage);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utilities.ConsoleLog("drawer background image: " + ex.Message);
+                    }
                 });
                 taskSetBackgroundImage.Start();
             }
@@ -136,7 +143,21 @@ namespace Core
         {
             base.OnActivityCreated(savedInstanceState);
 
-            if (savedInstanceState == null)
+            if (savedInstanceState != null && this.ChildFragmentManager.Fragments != null)
+            {
+                //children restored from saved state are replaced by the drawer items rebuilt below
+                Android.Support.V4.App.FragmentTransaction restoredTransaction = this.ChildFragmentManager.BeginTransaction();
+                foreach (Android.Support.V4.App.Fragment restoredFragment in this.ChildFragmentManager.Fragments.ToList())
+                {
+                    if (restoredFragment != null)
+                    {
+                        restoredTransaction.Remove(restoredFragment);
+                    }
+                }
+                restoredTransaction.CommitAllowingStateLoss();
+            }
+
+            if (drawerNode != null)
             {
 				PopulateListChildNodeData();
 				listChildNodeDataViews = ReturnChildNodeDataViews(listChildNodeData);
