@@ -145,6 +145,7 @@ namespace Core
                             node = nodeStore.NodeWithID(escQuery.Replace("//@ID=", "").Replace("'", ""));
 
                             bool forceUpdates = false;
+                            bool fetchFailed = false;
                             if (node != null)
                             {
                                 if (node.Tags != null && node.Tags.ContainsKey("ClientAction.ForceExpiredUpdates") && node.Tags["ClientAction.ForceExpiredUpdates"] == "1")
@@ -182,6 +183,8 @@ namespace Core
                                         (IEnumerable<INode> nodes) => { listNodes = nodes; },
                                         (Exception ex) =>
                                         {
+                                            fetchFailed = true;
+                                            listNodes = new List<INode>();
                                             _activityGeneric.RunOnUiThread(() =>
                                             {
                                                 activity.HideProgress();
@@ -194,6 +197,9 @@ namespace Core
                                     {
                                         Java.Lang.Thread.Sleep(100);
                                     }
+
+                                    if (fetchFailed)
+                                        return null;
 
                                     // set has children flag
                                     hasChildren = true;
@@ -208,6 +214,8 @@ namespace Core
                                                 Utilities.ConsoleLog (string.Empty);
                                             },
                                             (Exception ex) => {
+                                                fetchFailed = true;
+                                                listNodes = new List<INode>();
                                                 _activityGeneric.RunOnUiThread(() =>
                                                     {
                                                         activity.HideProgress();
@@ -221,6 +229,8 @@ namespace Core
                                                 listNodes = nodes;
                                             },
                                             (Exception ex) => {
+                                                fetchFailed = true;
+                                                listNodes = new List<INode>();
                                                 _activityGeneric.RunOnUiThread(() =>
                                                     {
                                                         activity.HideProgress();
@@ -233,6 +243,9 @@ namespace Core
                                     while (listNodes == null) {
                                         Java.Lang.Thread.Sleep (100);
                                     }
+
+                                    if (fetchFailed)
+                                        return null;
                                 }
                             }
 
@@ -268,6 +281,12 @@ namespace Core
                         case 2:
                             var secureWalletPickerItemType = parameters["SecureWalletPickerItemType"];
                             listNodes = Communications.GetWalletAdditionForm(_activityGeneric, secureWalletPickerItemType);
+                            if (listNodes == null || listNodes.Count() == 0)
+                            {
+                                activity.HideProgress();
+                                activity.ShowDialog(app.Localisation.GetStringWithKey("Sorry"), app.Localisation.GetStringWithKey("UnableToContactServer"));
+                                return null;
+                            }
 
                             // payment card picker
                             if (listNodes.First() is Node.FormControls.PaymentCardPicker)
@@ -1044,7 +1063,7 @@ namespace Core
             {
                 Node.Media.Image mediaImageNode = _node as Node.Media.Image;
 
-                if (!linkUri.StartsWith("part://"))
+                if (!mediaImageNode.LinkUri.StartsWith("part://"))
                 {
                     linkUri = mediaImageNode.LinkUri;
                 }
@@ -1058,7 +1077,7 @@ namespace Core
             {
                 Node.FormControls.Button buttonNode = _node as Node.FormControls.Button;
 
-                if (!linkUri.StartsWith("part://"))
+                if (!buttonNode.TargetUri.StartsWith("part://"))
                 {
                     linkUri = buttonNode.TargetUri;
                 }
@@ -1320,6 +1339,18 @@ namespace Core
                     }
                 }
 
+                if (_node is Node.FormControls.Button)
+                {
+                    Node.FormControls.Button buttonNode = _node as Node.FormControls.Button;
+                    if (buttonNode.TargetUri.StartsWith("part://"))
+                    {
+                        parameters = new Dictionary<string, string> {
+							{"InitType", "Query"},
+							{"Query", buttonNode.TargetUri}
+						};
+                    }
+                }
+
                 if (_node is Node.GeoTag)
                 {
                     if (linkUri.StartsWith("part://"))
@@ -1407,6 +1438,10 @@ namespace Core
                             {
                                 intent.SetClass(_activity, typeof(CycleHireActivity));
                                 intent.PutExtra("IsRoot", true);
+                            }
+                            else
+                            {
+                                intent.SetClass(_activity, typeof(ABS_Browser_Activity));
                             }
 
                             intent.PutExtra("NodeID", strNodeID);
