@@ -35,8 +35,9 @@ namespace Core
         public INode Copy()
         {
             INode copiedFrom = (INode) this.MemberwiseClone();
+            bool isTemp = IsTemp;
             copiedFrom.Initialize(_jsonObject);
-            copiedFrom.IsTemp = IsTemp;
+            copiedFrom.IsTemp = isTemp;
             copiedFrom.IsVoucher = IsVoucher;
             return copiedFrom;
         }
@@ -54,6 +55,9 @@ namespace Core
         {
             JObject safeObject = new JObject(this.ToJsonObject());
             JObject tagDict = safeObject["Tags"] as JObject;
+            if (tagDict == null) {
+                tagDict = new JObject();
+            }
             JObject safeTags = new JObject();
 			foreach (string key in tagDict.Keys()) 
 			{
@@ -419,6 +423,11 @@ namespace Core
         public void SetTag(string Key, string Value)
         {
             var tags = (IDictionary<string,JToken>)_jsonObject ["Tags"];
+            if (tags == null) {
+                JObject newTags = new JObject ();
+                _jsonObject ["Tags"] = newTags;
+                tags = newTags;
+            }
             tags [Key] = Value;
         }
 
@@ -765,12 +774,12 @@ namespace Core
         {
             public double Lat {
                 get { return GetValue<double>("Lat"); }
-                set { _jsonObject["Lat"] = value.ToString(); }
+                set { _jsonObject["Lat"] = value.ToString(CultureInfo.InvariantCulture); }
             }
 
             public double Long {
                 get { return GetValue<double>("Long"); }
-                set { _jsonObject["Long"] = value.ToString(); }
+                set { _jsonObject["Long"] = value.ToString(CultureInfo.InvariantCulture); }
             }
         }
 
@@ -785,7 +794,7 @@ namespace Core
             {
                 public double Price {
                     get { return GetValue<double>("Price"); }
-                    set { _jsonObject["Price"] = value.ToString(); }
+                    set { _jsonObject["Price"] = value.ToString(CultureInfo.InvariantCulture); }
                 }
             }
 
@@ -1092,7 +1101,7 @@ namespace Core
                 public double Total
                 {
                     get { return GetValue<double>("Total"); }
-                    set { _jsonObject["Total"] = value.ToString(); }
+                    set { _jsonObject["Total"] = value.ToString(CultureInfo.InvariantCulture); }
 
                 }
 
@@ -1131,7 +1140,7 @@ namespace Core
                 public double Total
                 {
                     get { return GetValue<double>("Total"); }
-                    set { _jsonObject["Total"] = value.ToString(); }
+                    set { _jsonObject["Total"] = value.ToString(CultureInfo.InvariantCulture); }
                 }
 
                 public bool Sandbox
