@@ -71,12 +71,12 @@ namespace Core  {
                     TextView name = convertView.FindViewById(Android.Resource.Id.Text1) as TextView;
                     TextView sub = convertView.FindViewById(Android.Resource.Id.Text2) as TextView;
 
-                    name.SetText(item.Name+" "+type.ToString(), TextView.BufferType.Normal);
-                    sub.SetText(item.Subtitle+" "+ type.ToString(), TextView.BufferType.Normal);
+                    name.SetText(item.Name, TextView.BufferType.Normal);
+                    sub.SetText(item.Subtitle, TextView.BufferType.Normal);
                 }
                 else {
                     TextView header = convertView.FindViewById(Android.Resource.Id.Text1) as TextView;
-                    header.SetText(item.Name + " " + type.ToString(), TextView.BufferType.Normal);
+                    header.SetText(item.Name, TextView.BufferType.Normal);
                 }
             }
             return convertView;
