@@ -204,7 +204,7 @@ namespace Core
 
 									if (resultNode is Node.Link)
 									{
-										NavigationProcessor.StartNavigationIntent(node, activity);
+										NavigationProcessor.StartNavigationIntent(resultNode, activity);
 										return;
 									}
 
@@ -259,14 +259,20 @@ namespace Core
 
                         if (this.node.Tags.ContainsKey("Style.Icon.W") && this.node.Tags.ContainsKey("Style.Icon.H"))
                         {
-                            var intWidth = Convert.ToInt32(node.Tags["Style.Icon.W"]);
-                            imgViewWidthPx = (int)(intWidth * this.Activity.Resources.DisplayMetrics.Density + 0.5f);
+                            int intWidth;
+                            if (int.TryParse(node.Tags["Style.Icon.W"], out intWidth))
+                            {
+                                imgViewWidthPx = (int)(intWidth * this.Activity.Resources.DisplayMetrics.Density + 0.5f);
 
-                            this.icon.LayoutParameters.Width = imgViewWidthPx;
+                                this.icon.LayoutParameters.Width = imgViewWidthPx;
+                            }
 
-                            var intHeight = Convert.ToInt32(node.Tags["Style.Icon.H"]);
-                            imgViewHeightPx = (int)(intHeight * this.Activity.Resources.DisplayMetrics.Density + 0.5f);
-                            this.icon.LayoutParameters.Height = imgViewHeightPx;
+                            int intHeight;
+                            if (int.TryParse(node.Tags["Style.Icon.H"], out intHeight))
+                            {
+                                imgViewHeightPx = (int)(intHeight * this.Activity.Resources.DisplayMetrics.Density + 0.5f);
+                                this.icon.LayoutParameters.Height = imgViewHeightPx;
+                            }
 
                         }
 
@@ -463,8 +469,8 @@ namespace Core
 					case "right":
 						txtTitle.Gravity = GravityFlags.Right;
 						txtSubtitleOne.Gravity = GravityFlags.Right;
-						txtTitle.Gravity = GravityFlags.CenterVertical;
-						txtSubtitleOne.Gravity = GravityFlags.CenterVertical;
+						txtTitle.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
+						txtSubtitleOne.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
 
 						RelativeLayout.LayoutParams lpTextHolderRight = (RelativeLayout.LayoutParams)this.layoutTextHolder.LayoutParameters;
 
