@@ -75,11 +75,11 @@ namespace Core
                         hasLeftImage = true;
 
                         // we need to specify the height for some images, like svgs, but not for jpg, png.
-                        if (node.Tags.ContainsKey("Style.Icon.W") && node.Tags.ContainsKey("Style.Icon.H"))
+                        int iconWidthDip, iconHeightDip;
+                        if (node.Tags.ContainsKey("Style.Icon.W") && node.Tags.ContainsKey("Style.Icon.H")
+                            && int.TryParse(node.Tags["Style.Icon.W"], out iconWidthDip) && int.TryParse(node.Tags["Style.Icon.H"], out iconHeightDip))
                         {
-                            int iconWidthDip = System.Convert.ToInt32(node.Tags["Style.Icon.W"]);
                             iconWidth = (int)(iconWidthDip * Context.Resources.DisplayMetrics.Density + 0.5f);
-                            int iconHeightDip = System.Convert.ToInt32(node.Tags["Style.Icon.H"]);
                             iconHeight = (int)(iconHeightDip * Context.Resources.DisplayMetrics.Density + 0.5f);
                         }
                         else
@@ -158,6 +158,7 @@ namespace Core
                     }
 
                     lbl.LayoutParameters = lblParams;
+                    ((ViewGroup)this.layoutInner).AddView(lbl);
 
                     if (!string.IsNullOrEmpty(foregroundColor))
                     {
@@ -168,8 +169,6 @@ namespace Core
                     {
                         lbl.SetTextSize(Android.Util.ComplexUnitType.Sp, SetFontSizeInSp(fontSizePx));
                     }
-
-                    ((ViewGroup)this.layoutInner).AddView(lbl);
                 }
                 else
                 {
@@ -206,6 +205,8 @@ namespace Core
                     lbl.Text = node.Name;
                     var txtSubtitle = new TextView(this.Context);
                     txtSubtitle.Text = node.Subtitle;
+                    layoutVertLinear.AddView(lbl);
+                    layoutVertLinear.AddView(txtSubtitle);
 
                     if (!string.IsNullOrEmpty(foregroundColor))
                     {
@@ -232,9 +233,6 @@ namespace Core
                         // default to smaller subtitle font size
                         txtSubtitle.SetTextSize(Android.Util.ComplexUnitType.Sp, 12);
                     }
-
-                    layoutVertLinear.AddView(lbl);
-                    layoutVertLinear.AddView(txtSubtitle);
 
                     // subtitle specific change marginTop - only used in this case
                     if (node.Tags != null && node.Tags.ContainsKey("Style.Cell.Subtitle.MarginTop"))
@@ -303,8 +301,11 @@ namespace Core
 
                 view.Click += Navigate_Click;
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Android.Util.Log.Error("NodeFragment_v2", ex.ToString());
+                view.Click += Navigate_Click;
+            }
 
             return view;
         }
