@@ -270,8 +270,8 @@ namespace Core
 						title.Gravity = GravityFlags.Right;
 						subtitle.Gravity = GravityFlags.Right;
 
-						title.Gravity = GravityFlags.CenterVertical;
-						subtitle.Gravity = GravityFlags.CenterVertical;
+						title.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
+						subtitle.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
 
 						var layoutParameters = (Android.Widget.RelativeLayout.LayoutParams)contentsLayout.LayoutParameters;
 						layoutParameters.AddRule(LayoutRules.AlignParentRight);
