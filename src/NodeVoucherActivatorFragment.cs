@@ -67,7 +67,7 @@ namespace Core
                 {
                     if (voucherNode.Lifetime > 0)
                     {
-                        btnActivateTicket = Activity.FindViewById<Button>(Resource.Id.btnActivateTicket);
+                        btnActivateTicket = fragmentView.FindViewById<Button>(Resource.Id.btnActivateTicket);
                         btnActivateTicket.Text = app.Localisation.GetStringWithKey("ActivateNow");
                         btnActivateTicket.Click += ((sender, e) =>
                         {
