@@ -103,12 +103,12 @@ namespace Core
                         if (physicalUnit == "in")
                         {
                             var dpi = (int)metrics.Xdpi;
-                            barCodeMaxWidth = (int)(float.Parse(physicalDim) * dpi);
+                            barCodeMaxWidth = (int)(float.Parse(physicalDim, CultureInfo.InvariantCulture) * dpi);
                         }
                         else if (physicalUnit == "mm")
                         {
-                            var dpmm = (int)((int)metrics.Xdpi * 0.0393);
-                            barCodeMaxWidth = (int)(float.Parse(physicalDim) * dpmm);
+                            var dpmm = metrics.Xdpi * 0.0393;
+                            barCodeMaxWidth = (int)(float.Parse(physicalDim, CultureInfo.InvariantCulture) * dpmm);
                         }
 
                         if(barCodeMaxWidth > activityWidth)
@@ -358,10 +358,7 @@ namespace Core
             layoutVoucherImageHost.Visibility = ViewStates.Gone;
             layoutExpired.Visibility = ViewStates.Visible;
 
-            voucherExpiry = voucherNode.Expiry;
-            var expDateTime = voucherExpiry.ToLocalTime();
-
-            txtExpiredAR.Text = app.Localisation.GetStringWithKey("Expired") + " " + expDateTime.ToString("ddd d MMM yyyy", System.Globalization.CultureInfo.CurrentCulture) + " " + app.Localisation.GetStringWithKey("At") + " " + expDateTime.ToString("HH:mm", System.Globalization.CultureInfo.CurrentCulture);
+            ConfigureExpiredTextView();
         }
 
         public override void OnDestroyView()
