@@ -49,6 +49,7 @@ namespace Core
 
             frag.node = _node;
             frag.tagName = _tagName;
+            frag.parentWidthPx = _parentWidthPx;
 
             return frag;
         }
@@ -130,8 +131,11 @@ namespace Core
                     FragmentViewTag tag = new FragmentViewTag(node, tagName);
                     fragmentView.Tag = (Java.Lang.Object)new Utilities.JavaLangObjectWrapper<FragmentViewTag>(tag);
                 }
-                catch
+                catch (Exception e)
                 {
+                    Utilities.ConsoleLog("NodeVoucherCountdown: OnCreateView catch: " + e.ToString());
+
+                    ShowTicketRenderingError();
                 }
 
                 return fragmentView;
