@@ -380,7 +380,7 @@ namespace Core
 						bool expiryTimeSpecified = false;
 						bool displayRoundDownExpiryDate = false;			
 						
-						if (nodeVoucher.HasTags() && nodeVoucher.Tags["Style.Voucher.FlashPassHideExpiry"] == "1") {
+						if (nodeVoucher.HasTags() && nodeVoucher.Tags.ContainsKey("Style.Voucher.FlashPassHideExpiry") && nodeVoucher.Tags["Style.Voucher.FlashPassHideExpiry"] == "1") {
 							txtExpiredAR.Visibility = ViewStates.Gone;
 							return;
 						}
