@@ -99,7 +99,7 @@ namespace Core
 					iconWidthPx = (int)(iconWidth * ((Activity)this.activity).Resources.DisplayMetrics.Density + 0.5f);
 
 					Int32 iconHeight = Convert.ToInt32 (node.Tags ["Style.Icon.H"]);
-					iconHeightPx = (int)(iconHeight * (int)((Activity)this.activity).Resources.DisplayMetrics.Density + 0.5f);
+					iconHeightPx = (int)(iconHeight * ((Activity)this.activity).Resources.DisplayMetrics.Density + 0.5f);
 
 				}
 				else//no icon w or h, make it about 50 dp square
@@ -267,7 +267,7 @@ namespace Core
 						txtSubtitle.SetTextSize(ComplexUnitType.Sp, 14);
 				}
 
-				if(node.Tags.ContainsKey("Style.Cell.FontName") && txtTitle != null)
+				if(node.Tags != null && node.Tags.ContainsKey("Style.Cell.FontName") && txtTitle != null)
 				{
 					Android.Graphics.Typeface tf = app.GetTypeFace(this.activity, node.Tags["Style.Cell.FontName"]+".ttf");
 					if(tf != null)
@@ -275,7 +275,7 @@ namespace Core
 				}
 
 				//needs to be a subtitle typeface
-				if(node.Tags.ContainsKey("Style.Cell.Subtitle.FontName") && txtSubtitle != null)
+				if(node.Tags != null && node.Tags.ContainsKey("Style.Cell.Subtitle.FontName") && txtSubtitle != null)
 				{
 					Android.Graphics.Typeface tf = app.GetTypeFace(this.activity, node.Tags["Style.Cell.Subtitle.FontName"]+".ttf");
 					if(tf != null)
@@ -283,7 +283,7 @@ namespace Core
 				}
 
 				//Set text alignment on txt fields - left, right or center
-				if(node.Tags.ContainsKey("Style.Cell.TextAlign"))
+				if(node.Tags != null && node.Tags.ContainsKey("Style.Cell.TextAlign"))
 				{
                     if(txtTitle != null && txtSubtitle == null)
                     {
@@ -321,7 +321,7 @@ namespace Core
 			{
 			case "left":
 				txtTitle.Gravity = GravityFlags.Left;
-				txtTitle.Gravity = GravityFlags.CenterVertical;
+				txtTitle.Gravity |= GravityFlags.CenterVertical;
 				break;
 			case "center":
 				txtTitle.Gravity = GravityFlags.Center;
@@ -332,7 +332,7 @@ namespace Core
 				break;
 			case "right":
 				txtTitle.Gravity = GravityFlags.Right;
-				txtTitle.Gravity = GravityFlags.CenterVertical;
+				txtTitle.Gravity |= GravityFlags.CenterVertical;
 				break;
 			default:
 				break;
@@ -352,8 +352,8 @@ namespace Core
 			case "left":
 				txtTitle.Gravity = GravityFlags.Left;
 				txtSubtitle.Gravity = GravityFlags.Left;
-				txtTitle.Gravity = GravityFlags.CenterVertical;
-				txtSubtitle.Gravity = GravityFlags.CenterVertical;
+				txtTitle.Gravity |= GravityFlags.CenterVertical;
+				txtSubtitle.Gravity |= GravityFlags.CenterVertical;
 				var textHolderParams = (RelativeLayout.LayoutParams)layoutTextHolder.LayoutParameters;
 				textHolderParams.AddRule(LayoutRules.AlignParentLeft);
 				layoutTextHolder.LayoutParameters = textHolderParams;
@@ -374,8 +374,8 @@ namespace Core
 			case "right":
 				txtTitle.Gravity = GravityFlags.Right;
 				txtSubtitle.Gravity = GravityFlags.Right;
-				txtTitle.Gravity = GravityFlags.CenterVertical;
-				txtSubtitle.Gravity = GravityFlags.CenterVertical;
+				txtTitle.Gravity |= GravityFlags.CenterVertical;
+				txtSubtitle.Gravity |= GravityFlags.CenterVertical;
 				var rightParams = (RelativeLayout.LayoutParams)layoutTextHolder.LayoutParameters;
 				rightParams.AddRule(LayoutRules.AlignParentRight);
 				layoutTextHolder.LayoutParameters = rightParams;
@@ -467,6 +467,9 @@ namespace Core
 
 				NavigationProcessor.GetNodeForNavAction(nodeParams, (ICoreActivity)this.activity, (node) =>
 				{
+					if(this.timerSlowRequestMessage != null)
+						this.timerSlowRequestMessage.Stop();
+
 					if(node != null)
 					{
 						this.activity.RunOnUiThread(
@@ -474,7 +477,7 @@ namespace Core
 							{
 								if(node is Node.Link)
 								{
-									Core.NavigationProcessor.StartNavigationIntent(this.node, this.activity);
+									Core.NavigationProcessor.StartNavigationIntent(node, this.activity);
 								}
 								else
 								{
