@@ -26,6 +26,7 @@ using ProgressBar = Android.Widget.ProgressBar;
 using View = Android.Views.View;
 using Math = System.Math;
 using System.IO;
+using System.Globalization;
 
 namespace Core
 {
@@ -434,7 +435,7 @@ namespace Core
 					{
 					case "left":
 						txtTitle.Gravity = global::Android.Views.GravityFlags.Left;
-						txtTitle.Gravity = GravityFlags.CenterVertical;
+						txtTitle.Gravity |= GravityFlags.CenterVertical;
 						break;
 					case "center":
 						txtTitle.Gravity = GravityFlags.Center;
@@ -445,7 +446,7 @@ namespace Core
 						break;
 					case "right":
 						txtTitle.Gravity = global::Android.Views.GravityFlags.Right;
-						txtTitle.Gravity = GravityFlags.CenterVertical;
+						txtTitle.Gravity |= GravityFlags.CenterVertical;
 						break;
 					default:
 						break;
@@ -468,8 +469,8 @@ namespace Core
 					case "left":
 						txtTitle.Gravity = global::Android.Views.GravityFlags.Left;
 						txtSubtitle.Gravity = global::Android.Views.GravityFlags.Left;
-						txtTitle.Gravity = GravityFlags.CenterVertical;
-						txtSubtitle.Gravity = GravityFlags.CenterVertical;
+						txtTitle.Gravity |= GravityFlags.CenterVertical;
+						txtSubtitle.Gravity |= GravityFlags.CenterVertical;
 						RelativeLayout.LayoutParams rlTextHolderLeft = (RelativeLayout.LayoutParams)layoutTextHolder.LayoutParameters;
 						rlTextHolderLeft.AddRule (LayoutRules.AlignParentLeft);
 						layoutTextHolder.LayoutParameters = rlTextHolderLeft;
@@ -494,8 +495,8 @@ namespace Core
 					case "right":
 						txtTitle.Gravity = global::Android.Views.GravityFlags.Right;
 						txtSubtitle.Gravity = global::Android.Views.GravityFlags.Right;
-						txtTitle.Gravity = GravityFlags.CenterVertical;
-						txtSubtitle.Gravity = GravityFlags.CenterVertical;
+						txtTitle.Gravity |= GravityFlags.CenterVertical;
+						txtSubtitle.Gravity |= GravityFlags.CenterVertical;
 						RelativeLayout.LayoutParams rlTextHolderRight = (RelativeLayout.LayoutParams)layoutTextHolder.LayoutParameters;
 						rlTextHolderRight.AddRule (LayoutRules.AlignParentRight);
 						layoutTextHolder.LayoutParameters = rlTextHolderRight;
@@ -589,6 +590,10 @@ namespace Core
 
 					NavigationProcessor.GetNodeForNavAction (InitData, activity, (node) =>
 						{
+						if (timerSlowRequestMessage != null)
+							{
+							timerSlowRequestMessage.Stop ();
+							}
 						if (node != null)
 							{
 							activity.RunOnUiThread (() =>
@@ -596,7 +601,7 @@ namespace Core
 									if (node is Node.Link)
 										{
 										//Handle the next step into the link directly
-										NavigationProcessor.StartNavigationIntent (this.node, activity);
+										NavigationProcessor.StartNavigationIntent (node, activity);
 										}
 									else
 										{
@@ -782,9 +787,14 @@ namespace Core
 
 					// if width has a % we need to work out the %
 					float pecentViewWidth = 100.0f;
-					if (float.TryParse (strStyleWidth.Remove (strStyleWidth.Length - 1), out pecentViewWidth))
+					string strWidthValue = strStyleWidth.EndsWith ("%") ? strStyleWidth.Remove (strStyleWidth.Length - 1) : strStyleWidth;
+					if (float.TryParse (strWidthValue, NumberStyles.Float, CultureInfo.InvariantCulture, out pecentViewWidth))
 					{
 						// we have a % to convert
+					}
+					else
+					{
+						pecentViewWidth = 100.0f;
 					}
 					viewWidth = pecentViewWidth * (parentWidthPx / 100.0f);
 					viewOuterWidthPx = (int)Math.Round (viewWidth);
@@ -922,7 +932,7 @@ namespace Core
 							borderRadiusValue = borderRadiusValue.Remove (borderRadiusValue.Length - 1);
 						}
 
-						if (float.TryParse (borderRadiusValue, out percentViewBorderRadiusW))
+						if (float.TryParse (borderRadiusValue, NumberStyles.Float, CultureInfo.InvariantCulture, out percentViewBorderRadiusW))
 						{
 
 						}
@@ -1029,15 +1039,15 @@ namespace Core
 				{
 					try
 					{
-						var screenDensity = activity.activityDensity + 0.5f;
+						var screenDensity = activity.activityDensity;
 
 						if (!string.IsNullOrEmpty (styleCellBackgroundImageSizeX))
 						{
 							imageWidthPx = int.Parse (styleCellBackgroundImageSizeX);
-							imageWidthPx = (int)(imageWidthPx * screenDensity);
+							imageWidthPx = (int)(imageWidthPx * screenDensity + 0.5f);
 						}
 
-						var url = "http://mediaprocessing.example/cropthumb?u=" + Uri.EscapeUriString (styleCellBackgroundImage) + "&w=" + imageWidthPx + "&enp=true";
+						var url = "http://mediaprocessing.example/cropthumb?u=" + Uri.EscapeDataString (styleCellBackgroundImage) + "&w=" + imageWidthPx + "&enp=true";
 
 						// Perform some checks on the URL, to determine caching downloading and image processing requirements
 						var applicationDocumentsDir = System.Environment.GetFolderPath (System.Environment.SpecialFolder.Personal);
@@ -1067,6 +1077,10 @@ namespace Core
 							catch (Exception)
 							{
 								return;
+							}
+							finally
+							{
+								client.Dispose ();
 							}
 							if (downloadData != null)
 							{
@@ -1106,7 +1120,10 @@ namespace Core
 								var npPNG = new NinePatchEditor (imageBytes);
 								if (npPNG.IsNinePatch)
 								{
-									viewGroup.SetBackgroundDrawable (BrowserViewHelper.GetNinePatchDrawable (strCachedFilePath, hashedFilename, (Android.App.Activity)activity));
+									((Android.App.Activity)activity).RunOnUiThread (() =>
+										{
+											viewGroup.SetBackgroundDrawable (BrowserViewHelper.GetNinePatchDrawable (strCachedFilePath, hashedFilename, (Android.App.Activity)activity));
+										});
 								}
 								else
 								{
@@ -1128,10 +1145,9 @@ namespace Core
 				// Background Image Fallback
 				public static async Task SetBackgroundImageView (ICoreActivity activity, ViewGroup viewGroup, string strCachedFilePath)
 				{
-					// Attach image
+					// Create image view
 					var context = (Context)activity;
 					var imageViewBackground = new ImageView (context);
-					viewGroup.AddView (imageViewBackground);
 					RelativeLayout.LayoutParams rl = new RelativeLayout.LayoutParams (RelativeLayout.LayoutParams.WrapContent, RelativeLayout.LayoutParams.WrapContent);
 					rl.AddRule (LayoutRules.CenterHorizontal);
 					rl.AddRule (LayoutRules.AlignParentTop);
@@ -1157,6 +1173,7 @@ namespace Core
 					var mAct = activity as Android.App.Activity;
 					mAct.RunOnUiThread (() =>
 						{
+							viewGroup.AddView (imageViewBackground);
 							imageViewBackground.RequestLayout ();
 							viewGroup.Invalidate ();
 						});
