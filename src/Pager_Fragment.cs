@@ -52,7 +52,7 @@ namespace Core
 
 			if(node != null) {
 				// The saved pagingCount is read only when newInstance supplied zero.
-				if(pagingCount == 0) {
+				if(pagingCount == 0 && bundle != null) {
 					pagingCount = bundle.GetInt ("pagingCount");
 				}
 
