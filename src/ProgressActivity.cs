@@ -109,9 +109,8 @@ namespace Core
 
             activityCreated = true;
 
-            // OnDestroy finds this entry in the tracker by this ID, and every ProgressActivity
-            // instance uses "pd". If several tracked activities carry it, SingleOrDefault throws,
-            // and the catch there leaves the tracker unchanged.
+            // Every ProgressActivity instance uses "pd" as its tracking ID. OnDestroy finds this
+            // entry in the tracker by reference, so several tracked activities may carry it.
             activityRefTrackingID = "pd";
 
             var strNotificationID = this.Intent.GetStringExtra("NotificationID");
@@ -309,6 +308,7 @@ namespace Core
 
         protected override void OnDestroy()
         {
+            pd.Dismiss();
             base.OnDestroy ();
             try
             {
@@ -317,7 +317,7 @@ namespace Core
                 // lookup is swallowed.
                 if(!app.AppIsExitting && app.ActivityReferenceTracker.Count > 1)
                 {
-                    var thisActivity = app.ActivityReferenceTracker.SingleOrDefault(a => a.activityRefTrackingID == this.activityRefTrackingID);
+                    var thisActivity = app.ActivityReferenceTracker.SingleOrDefault(a => ReferenceEquals(a, this));
 
                     if(thisActivity != null)
                     {
