@@ -38,7 +38,8 @@ namespace Core
 
         public bool checkRootMethod3()
         {
-            return new ExecShell().executeCommand(ExecShell.SHELL_CMD.check_su_binary) != null;
+            List<String> response = new ExecShell().executeCommand(ExecShell.SHELL_CMD.check_su_binary);
+            return response != null && response.Count > 0;
         }
         private bool checkRootMethod4(Context context)
         {
@@ -124,6 +125,10 @@ namespace Core
             catch (Exception e)
             {
                 Utilities.ConsoleLog(e.StackTrace);
+            }
+            finally
+            {
+                localProcess?.Dispose();
             }
             Utilities.ConsoleLog(GetType().Name + "--> Full response was: " + fullResponse);
             return fullResponse;
