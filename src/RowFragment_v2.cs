@@ -82,6 +82,7 @@ namespace Core
 			// as core integrity check. Maybe better to check against null reference and regenerate the dam row.
 
 			savedInstanceState.PutFloat("RowWidth", rowWidth);
+			savedInstanceState.PutBoolean("MeasureNodeHeights", measureNodeHeights);
 
 			savedInstanceState.PutString("RowAdjacentNodeListToRestore", SaveRowAdjacentNodeList());
 
@@ -101,6 +102,7 @@ namespace Core
 			{
 				// Subclass restoration variables
 				rowWidth = bundle.GetFloat("RowWidth");
+				measureNodeHeights = bundle.GetBoolean("MeasureNodeHeights", measureNodeHeights);
 
 				rowAdjacentNodeList = RestoreRowAdjacentNodeList(bundle.GetString("RowAdjacentNodeListToRestore"));
 			}
@@ -119,6 +121,11 @@ namespace Core
 				{
 					rowAdjacentNodeList.ForEach(adjacentNode =>
 					{
+						if (ChildFragmentManager.FindFragmentByTag(adjacentNode.Item1.ID) != null)
+						{
+							return;
+						}
+
 						/** Forget shared interfaces as the code will likely eventually become sooo custom (ie. Node specific) through 2016 and beyond
                         * that we won't be able to scale attach them all up easily.
                         **/
