@@ -259,11 +259,14 @@ namespace Core
 				};
 		
 				NavigationProcessor.GetNodeForNavAction(args, this.activity, delegate(INode _node) {
+					if (this.timerSlowRequestMessage != null) {
+						this.timerSlowRequestMessage.Stop ();
+					}
 					if (_node != null) {
 						((Activity)this.activity).RunOnUiThread (() => {
 							if (_node is Node.Link)
 							{
-								NavigationProcessor.StartNavigationIntent (this.node, this.activity);
+								NavigationProcessor.StartNavigationIntent (_node, this.activity);
 							}
 							else
 							{
@@ -501,10 +504,8 @@ namespace Core
 
 				case "right":
 
-					this.txtTitle.Gravity = GravityFlags.Right;
-					this.txtSubtitleOne.Gravity = GravityFlags.Right;
-					this.txtTitle.Gravity = GravityFlags.CenterVertical;
-					this.txtSubtitleOne.Gravity = GravityFlags.CenterVertical;
+					this.txtTitle.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
+					this.txtSubtitleOne.Gravity = GravityFlags.Right | GravityFlags.CenterVertical;
 
 					var lpright = (Android.Widget.RelativeLayout.LayoutParams)this.layoutTextHolder.LayoutParameters;
 					lpright.AddRule(LayoutRules.AlignParentRight);
