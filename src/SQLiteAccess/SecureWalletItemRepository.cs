@@ -32,6 +32,7 @@ namespace Core.SQLiteAccess
             {
                 cards.Add(mapSecureWalletItem(cursor));
             }
+            cursor.Close();
             return cards;
 		}
 
