@@ -19,7 +19,7 @@ namespace Core
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
             Utilities.ConsoleLog("SendCachedRegisterRegionEventsService started");
-            ProcessCachedRegisteredRegionEvents();
+            Task.Run(() => ProcessCachedRegisteredRegionEvents());
             return StartCommandResult.Sticky;
         }
 
