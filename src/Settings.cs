@@ -146,7 +146,7 @@ namespace Core
             }
             catch
             {
-
+                return;
             }
 
             if (Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted))
@@ -178,27 +178,34 @@ namespace Core
 
             if (File.Exists(filePath))
             {
-                using (Stream stream = File.Open(filePath, FileMode.Open))
+                try
                 {
-                    BinaryFormatter bformatter = new BinaryFormatter();
+                    using (Stream stream = File.Open(filePath, FileMode.Open))
+                    {
+                        BinaryFormatter bformatter = new BinaryFormatter();
 
-                    var deserialized = bformatter.Deserialize(stream);
+                        var deserialized = bformatter.Deserialize(stream);
 
-                    if (deserialized is Dictionary<string, Dictionary<string, string>>)
-                        return deserialized as Dictionary<string, Dictionary<string, string>>;
+                        if (deserialized is Dictionary<string, Dictionary<string, string>>)
+                            return deserialized as Dictionary<string, Dictionary<string, string>>;
 
-                    var activatedTickets_OldFormat = deserialized as Dictionary<string, string>;
+                        var activatedTickets_OldFormat = deserialized as Dictionary<string, string>;
 
-                    var activatedTickets_Upgraded = new Dictionary<string, Dictionary<string, string>>();
+                        var activatedTickets_Upgraded = new Dictionary<string, Dictionary<string, string>>();
 
-                    //Upgrade from old format
-                    activatedTickets_OldFormat.ForEach(i =>
-                        {
-                            activatedTickets_Upgraded.Add(i.Key, new Dictionary<string, string> { { "todt", i.Value }, { "ticketid", i.Key } });
-                        }
-                    );
+                        //Upgrade from old format
+                        activatedTickets_OldFormat.ForEach(i =>
+                            {
+                                activatedTickets_Upgraded.Add(i.Key, new Dictionary<string, string> { { "todt", i.Value }, { "ticketid", i.Key } });
+                            }
+                        );
 
-                    return activatedTickets_Upgraded;
+                        return activatedTickets_Upgraded;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Utilities.ConsoleLog(ex);
                 }
             }
 
@@ -389,12 +396,19 @@ namespace Core
 
             if (File.Exists(filePath))
             {
-                using (Stream stream = File.Open(filePath, FileMode.Open))
+                try
                 {
-                    BinaryFormatter bformatter = new BinaryFormatter();
+                    using (Stream stream = File.Open(filePath, FileMode.Open))
+                    {
+                        BinaryFormatter bformatter = new BinaryFormatter();
 
-                    var ticketTimeouts = (Dictionary<string, Dictionary<string, string>>)bformatter.Deserialize(stream);
-                    return ticketTimeouts;
+                        var ticketTimeouts = (Dictionary<string, Dictionary<string, string>>)bformatter.Deserialize(stream);
+                        return ticketTimeouts;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Utilities.ConsoleLog("DeSerializeTicketTimeouts had a problem: " + e.Message);
                 }
             }
 
@@ -657,12 +671,19 @@ namespace Core
 
             if (File.Exists(filePath))
             {
-                using (Stream stream = File.Open(filePath, FileMode.Open))
+                try
                 {
-                    BinaryFormatter bformatter = new BinaryFormatter();
+                    using (Stream stream = File.Open(filePath, FileMode.Open))
+                    {
+                        BinaryFormatter bformatter = new BinaryFormatter();
 
-                    List<TimedAlert> serviceBookmarks = (List<TimedAlert>)bformatter.Deserialize(stream);
-                    return serviceBookmarks;
+                        List<TimedAlert> serviceBookmarks = (List<TimedAlert>)bformatter.Deserialize(stream);
+                        return serviceBookmarks;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Utilities.ConsoleLog("DeSerializeAlertNotifications had a problem: " + e.Message);
                 }
             }
 
