@@ -65,7 +65,7 @@ namespace Core
 
                 tablayoutHeight = tabLayout.MeasuredHeight;
                 pagerHeight = viewPager.MeasuredHeight;
-                draggableHeight = pagerHeight;
+                draggableHeight = lastState && !IsMoving ? tablayoutHeight : pagerHeight;
             });
         }
 
@@ -253,6 +253,7 @@ namespace Core
                 //Already reached the insurmountable dragging range.
                 if (mDraggingBorder == dragRange)
                 {
+                    lastState = false;
                     return;
                 }
 
@@ -277,14 +278,14 @@ namespace Core
 
                 int settleDestY = settleToOpen ? mVerticalRange : targetOrigY;
 
+                if (lastState == settleToOpen)
+                {
+                    lastState = !lastState;
+                }
+
                 //Layout has smoothed to the target area, if return true.
                 if (mDragHelper.SettleCapturedViewAt(0, settleDestY))
                 {
-                    if (lastState == settleToOpen)
-                    {
-                        lastState = !lastState;
-                    }
-
                     ViewCompat.PostInvalidateOnAnimation(outerLayout);
                 }
             }
