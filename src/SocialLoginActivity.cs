@@ -213,6 +213,7 @@ namespace Core
 				if(nodes.Count() > 0) {
 					if(nodes.First() is Node.Internal.User) {
 						RunOnUiThread (() => {
+							pd.Dismiss();
 							Toast.MakeText(((CoreApplication)Application.Context), app.Localisation.GetStringWithKey ("YouHaveBeenLoggedIn"), ToastLength.Long).Show();
 						});
 						Finish();
@@ -273,6 +274,7 @@ namespace Core
 						await app.NodeStore.Add(nodes, true, false, false, true);
 
 						RunOnUiThread(() => {
+							pd.Dismiss();
 							var intent = new Intent();
 							intent.SetClass(this, typeof(ABS_Browser_Activity));
 							intent.AddFlags(ActivityFlags.NewTask);
@@ -285,6 +287,10 @@ namespace Core
 				}
 			}, 
 			(ex) => {				
+				RunOnUiThread (() => {
+					pd.Dismiss();
+					ShowCancelledAuthentication();
+				});
 			});
 		}
 
