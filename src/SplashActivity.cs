@@ -140,7 +140,7 @@ namespace Core
                     {
                         Insights.Identify("User", new Dictionary<string, string>()
                             {
-                             {"name", Settings.GetSetting(global::Android.App.Application.Context, "Guest User")}
+                             {"name", "Guest User"}
                             });
                     }
                 }
@@ -253,7 +253,10 @@ namespace Core
                             app.Localisation.SetCurrentLocale(matchingDeviceLang.Locale);
                             app.Localisation.LoadLanguageDictionary(app);
                             this.ConfigureStartUp();
-                        }, str => { });
+                        }, str =>
+                        {
+                            RunOnUiThread(() => { Toast.MakeText(this, "Failed to set language - please contact customer services", ToastLength.Long).Show(); });
+                        });
                     }
                     else
                     {
@@ -324,7 +327,7 @@ namespace Core
                     this.ConfigureStartUp();
                     }, str =>
                     {
-                        Toast.MakeText(this, "Failed to set language - please contact customer services", ToastLength.Long).Show();
+                        RunOnUiThread(() => { Toast.MakeText(this, "Failed to set language - please contact customer services", ToastLength.Long).Show(); });
                     });
             }
             else if (Utilities.DeviceIsConnected(this) == Utilities.DeviceConnectionStatus.Connecting)
@@ -575,6 +578,10 @@ namespace Core
                         if (rootNode.Tags["Activity.Class"] == "cyclehire")
                         {
                             targetIntent.SetClass(this, typeof(CycleHireActivity));
+                        }
+                        else
+                        {
+                            targetIntent.SetClass(this, typeof(ABS_Browser_Activity));
                         }
 
                         targetIntent.AddFlags(ActivityFlags.NewTask);
