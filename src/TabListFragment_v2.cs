@@ -99,7 +99,7 @@ namespace Core
 		public void UpdateTabTextViews ()
 		{
 
-			if (adapter.listTabTextViews != null && adapter.listTabTextViews.Count > 0) {
+			if (adapter != null && adapter.listTabTextViews != null && adapter.listTabTextViews.Count > 0) {
 
 				adapter.listTabTextViews.ForEach (tabTextView => {
 					var node = app.NodeStore.NodeWithID (tabTextView.nodeID);
@@ -124,6 +124,34 @@ namespace Core
 			base.OnAttach (context);
 			activity = (ABS_Browser_Activity)context;
 			TabListFragment_v2.staticActivity = activity;
+		}
+
+		public override void OnResume ()
+		{
+			base.OnResume ();
+			if (tabListFragmentView != null) {
+				tabLayout = tabListFragmentView.FindViewById<TabLayout> (Resource.Id.tabLayout);
+				adapter = (PagerAdapter_v2)tabListFragmentView.FindViewById<Android.Support.V4.View.ViewPager> (Resource.Id.viewpager).Adapter;
+			}
+			TabListFragment_v2.staticActivity = activity;
+		}
+
+		public override void OnDestroyView ()
+		{
+			if (tabListFragmentView != null && tabLayout == tabListFragmentView.FindViewById<TabLayout> (Resource.Id.tabLayout)) {
+				tabLayout = null;
+				adapter = null;
+			}
+			tabListFragmentView = null;
+			base.OnDestroyView ();
+		}
+
+		public override void OnDetach ()
+		{
+			if (TabListFragment_v2.staticActivity == activity) {
+				TabListFragment_v2.staticActivity = null;
+			}
+			base.OnDetach ();
 		}
 
 		public class OnTabSelectedListener : Java.Lang.Object, TabLayout.IOnTabSelectedListener
