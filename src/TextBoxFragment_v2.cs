@@ -28,7 +28,7 @@ namespace Core
 		bool isGettingResults = false;
 		int autoCompleteDelay = 1;
 		Timer timerAutoComplete;
-		static string inputtedValue = string.Empty;
+		string inputtedValue = string.Empty;
 		bool isInToolbar;
 
 		public TextBoxFragment_v2 ()
@@ -133,13 +133,22 @@ namespace Core
 									}
 
 
+									(this.Activity).RunOnUiThread (() => {
+										progressBar.Visibility = ViewStates.Invisible;
+									});
 									isGettingResults = false;
 									timerAutoComplete.Stop ();
 								} catch {
+									(this.Activity)?.RunOnUiThread (() => {
+										progressBar.Visibility = ViewStates.Invisible;
+									});
 									isGettingResults = false;
 									timerAutoComplete.Stop ();
 								}
 							}, ex => {
+								(this.Activity)?.RunOnUiThread (() => {
+									progressBar.Visibility = ViewStates.Invisible;
+								});
 								isGettingResults = false;
 								timerAutoComplete.Stop ();
 							});
@@ -151,7 +160,8 @@ namespace Core
 					if (editText.HasFocus) { // We only want to update the app.FormValues if the Textbox has changed due to user input.
 					// if we changed it programatically then we dont.
 
-						editText.SetSelection (editText.Text.Length);
+						if (editText.SelectionEnd < 0)
+							editText.SetSelection (editText.Text.Length);
 
 						if (!String.IsNullOrEmpty (nodeTextBox.ValidationRegex)) {
 
@@ -176,10 +186,10 @@ namespace Core
 					if (isAutoComplete) {
 						editText.SetSingleLine (true);
 
-						if (TextBoxFragment_v2.inputtedValue != editText.Text)
+						if (this.inputtedValue != editText.Text)
 							timerAutoComplete.Start ();
 					}
-					TextBoxFragment_v2.inputtedValue = editText.Text;
+					this.inputtedValue = editText.Text;
 				};
 			} catch { }
 
@@ -284,12 +294,12 @@ namespace Core
 					break;
 
 				case "Email":
-					editText.InputType = InputTypes.TextVariationEmailAddress | InputTypes.TextFlagNoSuggestions;
+					editText.InputType = InputTypes.ClassText | InputTypes.TextVariationEmailAddress | InputTypes.TextFlagNoSuggestions;
 					break;
 
 				case "Uppercase":
 					editText.Text = editText.Text.ToUpper ();
-					editText.InputType = InputTypes.TextFlagCapCharacters;
+					editText.InputType = InputTypes.ClassText | InputTypes.TextFlagCapCharacters;
 					break;
 
 				default:
@@ -303,7 +313,7 @@ namespace Core
 			//Password - Default value is false
 			if (nodeTextBox.Password) {
 				editText.TransformationMethod = PasswordTransformationMethod.Instance;
-				editText.InputType = InputTypes.TextVariationPassword | InputTypes.TextFlagNoSuggestions;
+				editText.InputType = InputTypes.ClassText | InputTypes.TextVariationPassword | InputTypes.TextFlagNoSuggestions;
 			} else {
 				editText.TransformationMethod = null;
 			}
