@@ -707,7 +707,7 @@ namespace Core
 
 				NodeFactory.ActivateServerTicket(this, dict, (nodes)=>{
 					INode node = nodes.FirstOrDefault();
-					if (node.Name == "OK")
+					if ((node != null) && (node.Name == "OK"))
 					{
 						app.ActivatedTickets.Remove(voucher.ID);
 					}
@@ -717,11 +717,18 @@ namespace Core
 
 			}); 
 
-			await app.NodeStore.SaveToCache ();
-
 			if (!TrimTicketsHasBeenCalled && (app.ListExpiredVouchers.Count>10))
 			{
 				app.ListExpiredVouchers = TrimmedOldExpiredTickets(app.ListExpiredVouchers);
+			}
+
+			try
+			{
+				await app.NodeStore.SaveToCache ();
+			}
+			catch (Exception ex)
+			{
+				Utilities.ConsoleLog("Unable to save tickets to cache: " + ex.Message);
 			}
 
 			Settings.SerializeTicketsLastDisplayed(app.CurrentActivity, app.TicketsLastDisplayed);
@@ -854,9 +861,21 @@ namespace Core
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Utilities.ConsoleLog("Unable to remove activity reference: " + ex.Message);
+				app.ActivityReferenceTracker.Remove(this);
+			}
 
+			if (TicketWalletActivity.pd != null)
+			{
+				var pdContext = TicketWalletActivity.pd.Context;
+				var pdBaseContext = pdContext as ContextWrapper;
+				if ((pdContext == this) || ((pdBaseContext != null) && (pdBaseContext.BaseContext == this)))
+				{
+					TicketWalletActivity.pd.Dismiss();
+					TicketWalletActivity.pd = null;
+				}
 			}
 
 			if (timerVouchers != null)
@@ -1091,6 +1110,9 @@ namespace Core
 		{
 			if (this.IsFinishing == false) {
 				RunOnUiThread(() => { 
+					if (TicketWalletActivity.pd == null) {
+						TicketWalletActivity.pd = new ProgressDialog(this);
+					}
 					TicketWalletActivity.pd.SetMessage(Message);
 					TicketWalletActivity.pd.Indeterminate = true;
 					TicketWalletActivity.pd.SetCancelable(IsCancelable);
@@ -1104,7 +1126,9 @@ namespace Core
 		{
 			RunOnUiThread(() => { 
 
-				TicketWalletActivity.pd.Hide(); 
+				if (TicketWalletActivity.pd != null) {
+					TicketWalletActivity.pd.Hide(); 
+				}
 
 			}); 
 		}
