@@ -222,7 +222,9 @@ namespace Core
 				} else if (timeDiff.Minutes > 0) {
 					expiresInString = expiresInString + " " + timeDiff.Minutes + " " + app.Localisation.GetStringWithKey ("Minutes").ToLowerInvariant () + ", ";
 					expiresInString = expiresInString + " " + timeDiff.Seconds + " " + app.Localisation.GetStringWithKey ("Seconds").ToLowerInvariant () + ", ";
-				}  else {
+				}  else if (timeDiff.Ticks <= 0) {
+					expiresInString = app.Localisation.GetStringWithKey ("Expired");
+				}  else if (timeDiff.Days == 0) {
 					expiresInString = app.Localisation.GetStringWithKey ("LessThanAMinute");
 				}
 				if (expiresInString.EndsWith (", ")) {
