@@ -126,6 +126,7 @@ namespace Core
 				//fill in your items
 				var h = holder as ViewHolder;
 				h.node = app.NodeStore.NodeWithID(tickets [position].ID);
+				h.txtTitle.Text = String.Empty;
 				if (h.node != null) {
 					h.txtTitle.Text = h.node.Name;
             
@@ -136,6 +137,8 @@ namespace Core
 				}
 
 				h.ClickHandler = delegate(object sender, EventArgs e) {
+					if (h.node == null)
+						return;
 					Context ctx = h.View.Context;
 
 					Dictionary<string, string> dictHeaders = new Dictionary<string, string> ();
