@@ -38,16 +38,16 @@ namespace Core
 
             if(voucher.ForceExpired) //some vouchers might have auto expiry false ie. Golf. this is for those vouchers only
             {
-                app.ListExpiredVouchers.Add(voucher);
+                if(!app.ListExpiredVouchers.Contains(voucher)) app.ListExpiredVouchers.Add(voucher);
                 return false;
             }
 
             // A voucher ID listed in VouchersTimeTampered counts as expired whatever its tags say.
-            // Every rejection in this method also adds the voucher to ListExpiredVouchers, even
-            // when the caller is GetVoucherStatus.
+            // Every rejection in this method also adds the voucher to ListExpiredVouchers, once
+            // only, even when the caller is GetVoucherStatus.
             if(app.VouchersTimeTampered.Contains(voucher.ID))
             {
-                app.ListExpiredVouchers.Add(voucher);
+                if(!app.ListExpiredVouchers.Contains(voucher)) app.ListExpiredVouchers.Add(voucher);
                 return false;
             }
 
@@ -67,7 +67,7 @@ namespace Core
                 else
                 {
                     //shouldn't have reachdd here - voucher must have filtered out in GetVoucherToDisplay
-                    app.ListExpiredVouchers.Add(voucher);
+                    if(!app.ListExpiredVouchers.Contains(voucher)) app.ListExpiredVouchers.Add(voucher);
                     return false;
                 }
             }
