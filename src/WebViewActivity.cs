@@ -15,6 +15,7 @@ namespace Core
 	{
 		WebView webView;
 		private static string linkJSRules = string.Empty;
+		private static string startUri = string.Empty;
 
 		string Core.ICoreActivity.GetString (int ResId)
 		{
@@ -37,6 +38,7 @@ namespace Core
 			webView.SetWebChromeClient (new GeoWebChromeClient ());
 
 			var strUri = this.Intent.GetStringExtra ("Uri");
+			startUri = strUri;
 			linkJSRules = this.Intent.GetStringExtra ("LinkJSRules");
 			webView.LoadUrl (strUri);
 		}
@@ -81,7 +83,21 @@ namespace Core
 		{
 			public override void OnGeolocationPermissionsShowPrompt (string origin, GeolocationPermissions.ICallback callback)
 			{
-				callback.Invoke (origin, true, false);
+				Uri start, requested;
+				if (Uri.TryCreate (startUri, UriKind.Absolute, out start) && Uri.TryCreate (origin, UriKind.Absolute, out requested) &&
+					Uri.Compare (start, requested, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0) {
+					callback.Invoke (origin, true, false);
+					return;
+				}
+				var app = (CoreApplication)Application.Context;
+				var alert = new AlertDialog.Builder (app.CurrentActivity);
+				alert.SetTitle (origin);
+				alert.SetMessage (app.Localisation.GetStringWithKey ("LocationPermissionRationale"));
+				alert.SetPositiveButton (app.Localisation.GetStringWithKey ("OK"), (sender, e) => callback.Invoke (origin, true, false));
+				alert.SetNegativeButton (app.Localisation.GetStringWithKey ("Cancel"), (sender, e) => callback.Invoke (origin, false, false));
+				AlertDialog dialog = alert.Create ();
+				dialog.SetCancelable (false);
+				dialog.Show ();
 			}
 		}
 
