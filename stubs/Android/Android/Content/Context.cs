@@ -115,7 +115,10 @@ namespace Android.Content
 
 		public ContextWrapper (Context @base)
 		{
+			BaseContext = @base;
 		}
+
+		public Context BaseContext { get; private set; }
 
 		public ContextWrapper (IntPtr javaReference, JniHandleOwnership transfer)
 			: base (javaReference, transfer)

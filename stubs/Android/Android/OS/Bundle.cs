@@ -50,6 +50,13 @@ namespace Android.OS
 
 		public void PutInt (string key, int value) { Map [key] = value; }
 		public int GetInt (string key) { return Value (key, 0); }
+		public int GetInt (string key, int defaultValue) { return Value (key, defaultValue); }
+
+		public void PutLong (string key, long value) { Map [key] = value; }
+		public long GetLong (string key, long defaultValue) { return Value (key, defaultValue); }
+
+		public void PutBoolean (string key, bool value) { Map [key] = value; }
+		public bool GetBoolean (string key, bool defaultValue) { return Value (key, defaultValue); }
 
 		public void PutFloat (string key, float value) { Map [key] = value; }
 		public float GetFloat (string key) { return Value (key, 0f); }

@@ -11,6 +11,7 @@ namespace Android.Util
 		int GetAttributeIntValue (string namespaceUri, string attribute, int defaultValue);
 		float GetAttributeFloatValue (string namespaceUri, string attribute, float defaultValue);
 		int GetAttributeResourceValue (string namespaceUri, string attribute, int defaultValue);
+		int GetAttributeResourceValue (int index, int defaultValue);
 		string IdAttribute { get; }
 		string StyleAttribute { get; }
 	}

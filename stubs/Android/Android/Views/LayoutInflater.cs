@@ -584,6 +584,12 @@ namespace Android.Views
 			return id != 0 ? id : defaultValue;
 		}
 
+		public int GetAttributeResourceValue (int index, int defaultValue)
+		{
+			int id = ResourceTable.ResolveReference (attributes [index].Value, false);
+			return id != 0 ? id : defaultValue;
+		}
+
 		public string IdAttribute {
 			get { return GetAttributeValue (ResourceTable.AndroidNs, "id"); }
 		}

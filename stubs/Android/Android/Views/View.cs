@@ -19,6 +19,7 @@ namespace Android.Views
 
 	public partial class View
 	{
+		public const int NoId = -1;
 		static int nextGeneratedId = 1;
 		internal const int ScreenWidth = 1080;
 		internal const int ScreenHeight = 1920;

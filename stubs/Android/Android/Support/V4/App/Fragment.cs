@@ -44,6 +44,10 @@ namespace Android.Support.V4.App
 			get { return record.View; }
 		}
 
+		public bool IsAdded {
+			get { return record.Added && record.Activity != null; }
+		}
+
 		public string Tag {
 			get { return record.EffectiveTag; }
 		}

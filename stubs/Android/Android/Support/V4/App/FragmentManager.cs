@@ -26,6 +26,10 @@ namespace Android.Support.V4.App
 			return engine.ExecutePending ();
 		}
 
+		public IList<Fragment> Fragments {
+			get { return engine.Added.ConvertAll (f => (Fragment) f); }
+		}
+
 		public Fragment FindFragmentById (int id)
 		{
 			return (Fragment) engine.FindById (id);
