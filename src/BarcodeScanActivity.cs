@@ -299,6 +299,12 @@ namespace Core
 			}
 		}
 
+		protected override void OnDestroy ()
+		{
+			base.OnDestroy ();
+			pd.Dismiss ();
+		}
+
 		protected override void OnResume ()
 		{
 			base.OnResume ();

@@ -779,7 +779,7 @@ namespace Core
 					//Navigate from the last known location of the user to the passed in lat long
 					Location location = GeoLocationListener.GetLastKnownLocation ();
 					if (location != null) {
-						string uri = "http://maps.google.com/maps?saddr=" + location.Latitude + "," + location.Longitude + "&daddr=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long;
+						string uri = string.Format (System.Globalization.CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", location.Latitude, location.Longitude, nodeGeoTag.Lat, nodeGeoTag.Long);
 						Intent intent = new Intent (Intent.ActionView, Android.Net.Uri.Parse (uri));
 						activity.StartActivity (intent);
 					} else {

@@ -1753,7 +1753,7 @@ namespace Core
 				if (app.LocationLatitude != 0 && app.LocationLongitude != 0)
 				{
 					//Create the Intent for Navigation
-					string geouri = "http://maps.google.com/maps?saddr=" + app.LocationLatitude.ToString() + "," + app.LocationLongitude.ToString() + "&daddr=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long;
+					string geouri = string.Format(CultureInfo.InvariantCulture, "http://maps.google.com/maps?saddr={0},{1}&daddr={2},{3}", app.LocationLatitude, app.LocationLongitude, nodeGeoTag.Lat, nodeGeoTag.Long);
 					Intent intent = new Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(geouri));
 					Activity.StartActivity(intent);
 

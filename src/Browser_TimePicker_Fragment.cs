@@ -217,6 +217,7 @@ namespace Core
 			{
 				Toast.MakeText(activity,  app.Localisation.GetStringWithKey("DateInvalidFallsBeforeText") + " " + this.pickerNode.MinValue.ToShortTimeString(), ToastLength.Short).Show();
 				app.FormValues.Remove(this.pickerNode.ID);
+				editTextTimeDialog.Text = string.Empty;
 				return;
 			}
 
@@ -224,6 +225,7 @@ namespace Core
 			{
 				Toast.MakeText(activity, app.Localisation.GetStringWithKey("DateInvalidFallsAfterText") + " " + this.pickerNode.MaxValue.ToShortTimeString(), ToastLength.Short).Show();
 				app.FormValues.Remove(this.pickerNode.ID);
+				editTextTimeDialog.Text = string.Empty;
 				return;
 			}
 

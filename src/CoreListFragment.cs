@@ -1947,7 +1947,8 @@ namespace Core
 					{
 						int valueOfTag = 0;
 						string strValueOfTag = dv.node.Tags["Style.Cell.Width"];
-						int.TryParse(strValueOfTag.Remove(strValueOfTag.Length - 1), out valueOfTag);
+						if (!int.TryParse(strValueOfTag.TrimEnd('%'), out valueOfTag))
+							valueOfTag = 100;
 						if (valueOfTag != 100)
 						{
 							size = size + valueOfTag;

@@ -1017,7 +1017,7 @@ namespace Core
 			NodeFactory.ActivateServerTicket(activity, ActivatedTicketParams, (IEnumerable<Core.INode> nodes) =>
 			{
 				var node = nodes.FirstOrDefault();
-				if (node.Name == "OK")
+				if ((node != null) && (node.Name == "OK"))
 				{
 					app.ActivatedTickets.Remove(voucherNode.ID);
 				}
@@ -1086,7 +1086,7 @@ namespace Core
 						NodeFactory.FlagSetTicketTimeout(app.CurrentActivity, ActivatedTicketParams, (IEnumerable<Core.INode> nodes) =>
 						{
 							var node = nodes.FirstOrDefault();
-							if (node.Name == "OK")
+							if ((node != null) && (node.Name == "OK"))
 							{
 								app.ActivatedTickets.Remove(voucherNode.ID);
 							}
@@ -1184,7 +1184,7 @@ namespace Core
 							NodeFactory.ActivateServerTicket(app.ApplicationContext, ActivatedTicketParams, (IEnumerable<Core.INode> nodes) =>
 							{
 								var node = nodes.FirstOrDefault();
-								if (node.Name == "OK")
+								if ((node != null) && (node.Name == "OK"))
 								{
 									app.ActivatedTickets.Remove(voucherNode.ID);
 								}
