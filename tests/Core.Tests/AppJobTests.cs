@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Launcher;
 using StandIn;
@@ -76,6 +77,23 @@ namespace Core.Tests
 			Assert.StartsWith ("== ABS_Browser_Activity", app.RootScreen);
 			Assert.Contains ("\"Buy tickets\"", app.RootScreen);
 			Assert.Contains ("#node__subtitle_1 \"Singles, day and weekly tickets\"", app.RootScreen);
+		}
+
+		// An unreadable activated-tickets file, which the app reads as it starts, is no reason to crash.
+		[Fact]
+		public void StartGetsPastAnUnreadableActivatedTicketsFile ()
+		{
+			string path = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "activated_tickets.xml");
+			byte[] kept = File.Exists (path) ? File.ReadAllBytes (path) : null;
+			try {
+				File.WriteAllText (path, "not a ticket list");
+				Assert.NotNull (Settings.DeSerializeActivatedTickets (Android.App.Application.Context));
+			} finally {
+				if (kept != null)
+					File.WriteAllBytes (path, kept);
+				else
+					File.Delete (path);
+			}
 		}
 
 		[Fact]

@@ -87,6 +87,12 @@ namespace Core.Tests
 			phone.Run ("tap Forms and controls");
 			string screen = phone.Run ("tap editTextDateDialog");
 			Assert.Contains ("buttons: [Cancel], [Set]", screen);
+			// A date past the node's latest is refused and not left in the field.
+			phone.Run ("date 2040-01-01");
+			screen = phone.Run ("dialog Set");
+			Assert.Contains ("toast: Please choose a value no later than", screen);
+			Assert.Contains ("field #editTextDateDialog (hint", screen);
+			phone.Run ("tap editTextDateDialog");
 			Host.RunOnUi (() => ((DatePicker) Host.Dialogs.Last ().View).UpdateDate (2030, 5, 14));
 			screen = phone.Run ("dialog Set");
 			Assert.Contains ("field #editTextDateDialog \"14/06/2030\"", screen);

@@ -61,11 +61,18 @@ namespace Core.Tests
 		public void LoginScreenSignsUpANewUserAndSendsForgotPasswordToTheBrowser ()
 		{
 			app.AtRoot ();
+			// Offline the choice is refused at once, with no progress dialog left on screen.
+			phone.Run ("offline");
+			phone.Run ("menu Select language");
+			string screen = phone.Run ("dialog Français");
+			phone.Run ("online");
+			Assert.Contains ("toast: No network connection.", screen);
+			Assert.DoesNotContain ("Switching language", screen);
 			// In French the login screen reads the server's French strings.
 			phone.Run ("menu Select language");
 			phone.Run ("dialog Français");
 			phone.Run ("menu Déconnexion");
-			string screen = phone.Run ("dialog Oui");
+			screen = phone.Run ("dialog Oui");
 			Assert.Contains ("#buttonForgotPassword \"Mot de passe oublié\"", screen);
 			Assert.Contains ("text \"Inscription\"", screen);
 			app.LogIn ();
@@ -89,6 +96,15 @@ namespace Core.Tests
 			screen = phone.Run ("tap buttonSignupConfirm");
 			Assert.StartsWith ("== ABS_Browser_Activity", screen);
 			Assert.Contains ("toast: Welcome Sam Signup!", screen);
+			// An address whose top-level domain is longer than four letters is valid too.
+			phone.Run ("menu Logout");
+			phone.Run ("dialog Yes");
+			phone.Run ("tap Sign up");
+			phone.Run ("type textSignupPhone 07700900778");
+			phone.Run ("type textSignupPIN 4321");
+			phone.Run ("type textSignupName Ann Signup");
+			phone.Run ("type textSignupEmail ann@example.travel");
+			Assert.Contains ("toast: Welcome Ann Signup!", phone.Run ("tap buttonSignupConfirm"));
 			// back to the test user
 			phone.Run ("menu Logout");
 			phone.Run ("dialog Yes");
@@ -401,6 +417,11 @@ namespace Core.Tests
 			phone.Run ("start ActivityFragment_DynamicLayout NodeID=session");
 			screen = phone.Run ("tap My account details");
 			Assert.Contains ("\"My account\"", screen);
+			app.AtRoot ();
+			phone.Run ("tap Timetable and fares");
+			screen = phone.Run ("start ActivityRowFragments NodeID=tab_fares");
+			Assert.Contains ("text \"Single\"", screen);
+			Assert.Contains ("text \"Buy tickets\"", screen);
 		}
 
 		[Fact]
