@@ -929,14 +929,7 @@ namespace Core
 			{
 				var taskBody = new Task(async () =>
 				{
-                    try
-                    {
-                        await BrowserViewHelper.GetActivityBodyBackground(this, mainViewGroupLayout, styleBodyBackgroundImage);
-                    }
-                    catch (Exception ex)
-                    {
-                        Utilities.ConsoleLog("body background image: " + ex.Message);
-                    }
+                    await BrowserViewHelper.GetActivityBodyBackground(this, mainViewGroupLayout, styleBodyBackgroundImage);
 				});
 
 				taskBody.Start();

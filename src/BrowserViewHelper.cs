@@ -224,16 +224,21 @@ namespace Core
 
 		public static async Task GetActivityBodyBackground (Activity activity, View view, string url)
 		{
-			var app = (CoreApplication)activity.Application;
-			BitmapDrawable drawable;
-			if (!app.ActivityBackgroundBitmapCache.TryGetValue (url, out drawable)) {
-				Bitmap bitmap = await DecodeCachedImage (activity, url, 0, 0, false);
-				if (bitmap == null)
-					return;
-				drawable = new BitmapDrawable (activity.Resources, bitmap);
-				app.ActivityBackgroundBitmapCache [url] = drawable;
+			try {
+				var app = (CoreApplication)activity.Application;
+				BitmapDrawable drawable;
+				if (!app.ActivityBackgroundBitmapCache.TryGetValue (url, out drawable)) {
+					Bitmap bitmap = await DecodeCachedImage (activity, url, 0, 0, false);
+					if (bitmap == null)
+						return;
+					drawable = new BitmapDrawable (activity.Resources, bitmap);
+					app.ActivityBackgroundBitmapCache [url] = drawable;
+				}
+				activity.RunOnUiThread (() => view.SetBackgroundDrawable (drawable));
+			} catch (Exception ex) {
+				// Callers start this from a plain Task, where an exception would go unobserved.
+				Utilities.ConsoleLog ("Body background image failed: " + url + " " + ex.Message);
 			}
-			activity.RunOnUiThread (() => view.SetBackgroundDrawable (drawable));
 		}
 
 		public static Drawable GetNinePatchDrawable (string cachedFilePath, string hashedFilename, Activity activity)

@@ -122,14 +122,7 @@ namespace Core
             if (!String.IsNullOrEmpty(styleBodyBackgroundImage))
             {
                 Task taskSetBackgroundImage = new Task(async () => {
-                    try
-                    {
-                        await BrowserViewHelper.GetActivityBodyBackground(activity, navigationDrawerFragmentView, styleBodyBackgroundImage);
-                    }
-                    catch (Exception ex)
-                    {
-                        Utilities.ConsoleLog("drawer background image: " + ex.Message);
-                    }
+                    await BrowserViewHelper.GetActivityBodyBackground(activity, navigationDrawerFragmentView, styleBodyBackgroundImage);
                 });
                 taskSetBackgroundImage.Start();
             }
