@@ -2620,7 +2620,7 @@ namespace Core
 					try
 					{
 						var fileBytes = File.ReadAllBytes(fileInfo.FullName);
-						var externalPath = System.IO.Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, fileInfo.Name);
+						var externalPath = System.IO.Path.Combine(CacheDir.AbsolutePath, fileInfo.Name);
 						File.WriteAllBytes(externalPath, fileBytes);
 
 						var attachmentFile = new Java.IO.File(externalPath);
@@ -2629,7 +2629,7 @@ namespace Core
 						sbFiles.Append(attachmentFile.Name + " - " + attachmentFile.Length() + " bytes");
 						sbFiles.Append(newLine);
 
-						attachments.Add(Android.Net.Uri.FromFile(attachmentFile));
+						attachments.Add(FileProvider.GetUriForFile(this, PackageName + ".fileprovider", attachmentFile));
 					}
 					catch (Exception ex)
 					{
@@ -2666,6 +2666,7 @@ namespace Core
 			intentEmail.PutExtra(Intent.ExtraSubject, "Galnora Diagnostic Data");
 			intentEmail.PutExtra(Intent.ExtraText, sbBody.ToString() + sbPrefs.ToString() + sbSettings.ToString() + sbFiles.ToString());
 			intentEmail.SetType("message/rfc822");
+			intentEmail.AddFlags(ActivityFlags.GrantReadUriPermission);
 
 			StartActivity(Intent.CreateChooser(intentEmail, "Send mail..."));
 		}
@@ -3317,7 +3318,7 @@ namespace Core
 			}
 		}
 
-		public async void ResetSessionData()
+		public async Task ResetSessionData()
 		{
 			var brandContent = app.BrandContent;
 
@@ -3359,7 +3360,7 @@ namespace Core
 		{
 			var nodeLaunchLogin = app.NodeStore.NodeWithID(app.BrandContent);
 
-			ResetSessionData();
+			await ResetSessionData();
 			app.NodeStore.ClearCache();
 
 			if (nodeLaunchLogin != null)

@@ -34,10 +34,10 @@ using Android.Widget;
 namespace Core
 {
 	/// <summary>
-	/// Declaring orientation and keyboard changes as handled means Android does not recreate the
-	/// activity on rotation, so the scan started once in OnCreate keeps running.
+	/// Declaring orientation, screen size and keyboard changes as handled means Android does not
+	/// recreate the activity on rotation, so the scan started once in OnCreate keeps running.
 	/// </summary>
-	[Activity (Label = "ZXing.Mobile", ConfigurationChanges=(Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.KeyboardHidden))]
+	[Activity (Label = "ZXing.Mobile", ConfigurationChanges=(Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize | Android.Content.PM.ConfigChanges.KeyboardHidden))]
 	public class BarcodeScanActivity : Base_Activity, ICoreActivity
 	{
 		MobileBarcodeScanner scanner;

@@ -54,6 +54,7 @@ namespace Core
 			RestoreStateFromBundle (bundle, app);
 			if (node != null) {
 				layoutParent = fragmentView.FindViewById (Resource.Id.browser_vertical_spacer_parent_layout) as LinearLayout;
+				layoutParent.SetMinimumHeight (heightMetric == "dp" ? (int)(verticalHeight * activity.activityDensity) : verticalHeight);
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
 				fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			}

@@ -2156,7 +2156,7 @@ namespace Core
 		{
 			// Using Task.run here will cause a Core.SQLiteAccess.SQLiteConnectionInUseException
 			ABS_Browser_Activity act = (ABS_Browser_Activity) _activity;
-			act.ResetSessionData();
+			await act.ResetSessionData();
 			act.NodeStore.DeleteAllNodes(true);
 			await _activity.NodeStore.Add (_listNodes, false, false, false, true);
 			act.LogOutUser ();

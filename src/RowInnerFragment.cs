@@ -94,6 +94,10 @@ namespace Core
 			}
 
 			this.fragmentView 				= inflater.Inflate (Resource.Layout.fragment_row_inner, container, false);
+			if (this.node == null)
+			{
+				return this.fragmentView;
+			}
 			this.cellStyles					= new BrowserViewHelper.CellStyle(this.node);
 
 			BrowserViewHelper.SetContainerStyles(this.activity, cellStyles, fragmentView, node.ID, this.parentWidthPx);

@@ -222,6 +222,7 @@ namespace Core
                         using (Stream stream = File.Open(externalfile, FileMode.Open))
                         {
                             BinaryFormatter bformatter = new BinaryFormatter();
+                            bformatter.Binder = new ActivatedTicketsBinder();
 
                             var deserialized = bformatter.Deserialize(stream);
 
@@ -690,6 +691,23 @@ namespace Core
             return new List<TimedAlert>();
         }
 
+        // The external backup can be written by other apps, so only the activated-ticket lists and what they hold are read from it.
+        class ActivatedTicketsBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = System.Reflection.Assembly.Load(assemblyName).GetType(typeName);
+                var elementType = type != null && type.IsArray ? type.GetElementType() : type;
 
+                if (elementType == typeof(Dictionary<string, Dictionary<string, string>>) || elementType == typeof(Dictionary<string, string>) ||
+                    elementType == typeof(KeyValuePair<string, Dictionary<string, string>>) || elementType == typeof(KeyValuePair<string, string>) ||
+                    (elementType != null && elementType.Assembly == typeof(string).Assembly && typeof(IEqualityComparer<string>).IsAssignableFrom(elementType)))
+                {
+                    return type;
+                }
+
+                throw new System.Runtime.Serialization.SerializationException("Unexpected type in activated tickets backup: " + typeName);
+            }
+        }
     }
 }

@@ -480,6 +480,11 @@ namespace Core
 			public const int Theme_white_nav_light_content = 0x7f090010;
 			public const int TicketWalletActivity = 0x7f090011;
 		}
+
+		public partial class Xml
+		{
+			public const int file_paths = 0x7f0b0000;
+		}
 	}
 }
 #pragma warning restore 1591

@@ -357,6 +357,12 @@ namespace Core.Tests
 			Assert.StartsWith ("== ActivityRowFragments", screen);
 			screen = phone.Run ("tap Send me a message");
 			Assert.Contains ("toast: Hello from Galnora Travel", screen);
+			// Diagnostics: the app's files go to the mail app without being left in shared storage.
+			app.AtRoot ();
+			phone.Run ("menu Development");
+			phone.Run ("dialog 3");
+			Assert.Equal (Android.Content.Intent.ActionChooser, LastExternal ().Action);
+			Assert.False (System.IO.File.Exists (System.IO.Path.Combine (Host.ExternalStoragePath, "NodeStore.json")));
 			// The developer menu on the checkout page: a basket row's delete removes it.
 			Host.RunOnUi (() => ((CoreApplication) Android.App.Application.Context).Buckets.Clear ());
 			app.AtRoot ();

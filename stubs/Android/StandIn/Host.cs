@@ -38,6 +38,10 @@ namespace StandIn
 			get { return Dir ("external"); }
 		}
 
+		public static string CachePath {
+			get { return Dir ("cache"); }
+		}
+
 		public static string PackageName {
 			get { return packageName ?? (packageName = ReadManifest ("package") ?? "com.transit.core"); }
 			set { packageName = value; }

@@ -34,6 +34,10 @@ namespace Android.Content
 			get { return StandIn.Host.PackageName; }
 		}
 
+		public virtual Java.IO.File CacheDir {
+			get { return new Java.IO.File (StandIn.Host.CachePath); }
+		}
+
 		public virtual PackageManager PackageManager {
 			get { return StandIn.Host.PackageManagerInstance; }
 		}

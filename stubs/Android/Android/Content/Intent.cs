@@ -8,6 +8,7 @@ namespace Android.Content
 	[Flags]
 	public enum ActivityFlags
 	{
+		GrantReadUriPermission = 0x00000001,
 		ClearTop = 0x04000000,
 		NewTask = 0x10000000,
 		SingleTop = 0x20000000,

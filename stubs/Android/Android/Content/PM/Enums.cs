@@ -15,6 +15,7 @@ namespace Android.Content.PM
 	{
 		KeyboardHidden = 32,
 		Orientation = 128,
+		ScreenSize = 1024,
 	}
 
 	[Flags]
