@@ -165,7 +165,7 @@ namespace Core
 
                     if (nodeGeoTag.Tags.ContainsKey("Style.Cell.Height"))
                     {
-                        double.TryParse(nodeGeoTag.Tags["Style.Cell.Height"], out mapHeight);
+                        double.TryParse(nodeGeoTag.Tags["Style.Cell.Height"], NumberStyles.Any, CultureInfo.InvariantCulture, out mapHeight);
                     }
 
                     if (nodeGeoTag.Tags.ContainsKey("Style.DisableExpansion"))
@@ -325,7 +325,7 @@ namespace Core
             DeselectSelectedMarker();
             _map.Clear();
             listGeoPointNodes = listInitialGeoPointNodes;
-            listGeoPoints = listInitialGeoPoints;
+            listGeoPoints = listInitialGeoPoints.ToList();
 
             AddMarkersToMap();
             allowRegionChange = false;
@@ -608,7 +608,7 @@ namespace Core
         }
         public async Task AddRegionChangedNodes(IEnumerable<INode> _nodes)
         {
-            await Task.Run(() =>
+            await Task.Run(() => activity.RunOnUiThread(() =>
             {
                 try
                 {
@@ -620,7 +620,7 @@ namespace Core
                             {
                                 p.marker = null;
 
-                                if (p.GetType() == typeof(GeoPointCluster))
+                                if (p.GetType() == typeof(GeoPointCluster) && !listInitialGeoPoints.Contains(p))
                                 {
                                     GeoPointCluster cluster = (GeoPointCluster)p;
                                     cluster.listGeoTags = null;
@@ -692,7 +692,7 @@ namespace Core
                 }
 
                 GC.Collect();
-            });
+            }));
         }
 
         #region Utility
@@ -1129,7 +1129,7 @@ namespace Core
 				if (nodeGeoTag.Tags.ContainsKey("Style.Icon.VerticalOffset"))
 				{
 
-					float offsetMult = float.Parse(nodeGeoTag.Tags["Style.Icon.VerticalOffset"]);
+					float offsetMult = float.Parse(nodeGeoTag.Tags["Style.Icon.VerticalOffset"], NumberStyles.Any, CultureInfo.InvariantCulture);
 
 					if (offsetMult == 0)
 					{

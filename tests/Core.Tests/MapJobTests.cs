@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Android.Gms.Maps;
 using Launcher;
@@ -116,6 +117,7 @@ namespace Core.Tests
 			Assert.Contains ("km, 3 bikes, 17 spaces\"", screen);
 			var map = NewestMap ();
 			Assert.Equal (3, map.Markers.Count);
+			int height = Host.RunOnUi (() => map.Fragment.View.LayoutParameters.Height);
 			screen = phone.Run ("tap Euston Square");
 			Assert.Contains ("\"3 bikes available\"", screen);
 			screen = phone.Run ("back");
@@ -146,6 +148,17 @@ namespace Core.Tests
 			screen = phone.Run ("tap Euston Square");
 			Assert.DoesNotContain ("Stations matching", screen);
 			Assert.Contains ("\"3 bikes available\"", screen);
+			// In a language with a decimal comma the map keeps its height and shows its stations.
+			app.AtRoot ();
+			Host.RunOnUi (() => CultureInfo.CurrentCulture = new CultureInfo ("fr-FR"));
+			try {
+				phone.Run ("tap Cycle hire");
+				map = NewestMap ();
+				Assert.Equal (3, map.Markers.Count);
+				Assert.Equal (height, Host.RunOnUi (() => map.Fragment.View.LayoutParameters.Height));
+			} finally {
+				Host.RunOnUi (() => CultureInfo.CurrentCulture = new CultureInfo ("en-GB"));
+			}
 		}
 
 		[Fact]
