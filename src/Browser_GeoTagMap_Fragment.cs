@@ -28,7 +28,7 @@ namespace Core
 		private GoogleMap _map; // Might be null if Google Play services APK is not available.
 		private SupportMapFragment _mapFragment;
 		public Node.GeoTag nodeGeoTag;
-		private static LatLng nodeLatLng;
+		private LatLng nodeLatLng;
 		private string parentMarkerId;
 		public List<INode> listGeoPointNodes;
 		public List<GeoPointV2> listGeoPoints;
@@ -204,8 +204,8 @@ namespace Core
 			_gestureDetector.OnTouchEvent(e);
 
 			if (!isFullScreen) {
-				var fragment = (CoreListFragment)base.ParentFragment;
-				ScrollView scrollView = fragment.scrollView;
+				var fragment = base.ParentFragment as CoreListFragment;
+				ScrollView scrollView = fragment?.scrollView;
 				if (scrollView != null) {
 					switch (e.Action) {
 					case MotionEventActions.Down:
@@ -595,7 +595,7 @@ namespace Core
 			//Set any anchor offsets
 			try {
 				if (nodeGeoTag.Tags != null && nodeGeoTag.Tags.ContainsKey ("Style.Icon.VerticalOffset")) {
-					var offset = float.Parse (nodeGeoTag.Tags ["Style.Icon.VerticalOffset"]);
+					var offset = float.Parse (nodeGeoTag.Tags ["Style.Icon.VerticalOffset"], System.Globalization.CultureInfo.InvariantCulture);
 
 					//Setting both points to vertically centre, it will then slide only down on zoom
 					//0 will its default but no decrease necessary

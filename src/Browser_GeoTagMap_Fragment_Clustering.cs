@@ -55,7 +55,7 @@ namespace Core
 
 		GoogleMap _map;
 		SupportMapFragment _mapFragment;
-		static LatLng nodeLatLng;
+		LatLng nodeLatLng;
 
 		IDictionary<string, BitmapDescriptor> _dictIconBitmapDescriptorCache = new Dictionary<string, BitmapDescriptor>();
 		public IDictionary<string, BitmapDescriptor> IconBitmapDescriptorCache { get { return _dictIconBitmapDescriptorCache; } }
@@ -729,11 +729,11 @@ namespace Core
 			}
 			else if (listGeoPointNodes.Count() > maxGeoPointsToRender)
 			{
-				listGeoPoints.AddRange(GenerateClusteredGeoPoints(listGeoPointNodes.Where(n=>n.Type == "Node.GeoTag").Skip(1).ToList()));
+				listGeoPoints.AddRange(GenerateClusteredGeoPoints(listGeoPointNodes.Where(n=>n.Type == "Node.GeoTag").Skip(excludeParentNode ? 0 : 1).ToList()));
 			}
 			else
 			{
-				listGeoPoints.AddRange(GenerateGeoPoints(true, listGeoPointNodes.Where(n=>n.Type == "Node.GeoTag").Skip(1).ToList()));
+				listGeoPoints.AddRange(listGeoPointNodes.Where(n=>n.Type == "Node.GeoTag").Skip(excludeParentNode ? 0 : 1).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
 			}
 
 			// Save initial nodes and points
@@ -1185,7 +1185,7 @@ namespace Core
 			{
 				if (nodeGeoTag.Tags != null && nodeGeoTag.Tags.ContainsKey("Style.Icon.VerticalOffset"))
 				{
-					float iconOffset = float.Parse(nodeGeoTag.Tags["Style.Icon.VerticalOffset"]);
+					float iconOffset = float.Parse(nodeGeoTag.Tags["Style.Icon.VerticalOffset"], CultureInfo.InvariantCulture);
 
 					if (iconOffset == 0)
 					{
@@ -1220,7 +1220,7 @@ namespace Core
 						.InvokeColor((int)color)
 						.InvokeWidth(10);
 
-				foreach (GeoPoint geoPoint in this.listGeoPoints)
+				foreach (GeoPoint geoPoint in this.listGeoPoints.OfType<GeoPoint>())
 				{
 					if (geoPoint.sortOrder != 0)
 					{
@@ -1454,7 +1454,7 @@ namespace Core
 						}
 					}
 
-					if (geoPointClicked.clickFormValueKeyValue != null)
+					if (!string.IsNullOrEmpty(geoPointClicked.clickFormValueKeyValue))
 					{
 						string[] splits = geoPointClicked.clickFormValueKeyValue.Split('|');
 						string key = splits[0];

@@ -53,9 +53,16 @@ namespace Core.Tests
 			Assert.StartsWith ("default:", map.Markers.Single ().Icon.Source);
 			app.AtRoot ();
 			phone.Run ("menu up");
-			GoogleMap drawerMap;
-			lock (Host.Maps)
+			GoogleMap drawerMap, depotMap;
+			lock (Host.Maps) {
 				drawerMap = Host.Maps.Last (m => m.Fragment.Activity == Host.TopActivity);
+				depotMap = Host.Maps.First (m => m.Fragment.Activity == Host.TopActivity);
+			}
+			Assert.Equal (51.54, depotMap.CameraPosition.Target.Latitude, 4);
+			Host.RunOnUi (() => {
+				var frame = (Android.Views.ViewGroup) drawerMap.Fragment.ParentFragment.View.FindViewById (Resource.Id.map_BrowserGeoTagMapFrame);
+				frame.GetChildAt (frame.ChildCount - 1).DispatchTouchEvent (Android.Views.MotionEvent.Obtain (0, 0, Android.Views.MotionEventActions.Down, 10, 10, 0));
+			});
 			drawerMap.MoveCameraTo (51.5194, -0.127, 16);
 			phone.Run ("wait 500");
 			Assert.Equal ("City museum", Markers (drawerMap));
@@ -65,6 +72,26 @@ namespace Core.Tests
 			Assert.StartsWith ("== MapActivity", screen);
 			Assert.Contains ("\"Stations map\"", screen);
 			Assert.Equal ("Stations map, Central station, City museum", Markers (NewestMap ()));
+			Host.RunOnUi (() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo ("de-DE"));
+			try {
+				NewestMap ().MoveCameraTo (51.5194, -0.127, 16);
+				phone.Run ("wait 500");
+				Assert.Equal (0.75f, NewestMap ().Markers.Single ().AnchorV);
+				app.AtRoot ();
+				phone.Run ("tap Places nearby");
+				phone.Run ("tap Station exits");
+			} finally {
+				Host.RunOnUi (() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo ("en-GB"));
+			}
+			GoogleMap pinMap, exitsMap;
+			lock (Host.Maps) {
+				pinMap = Host.Maps [Host.Maps.Count - 2];
+				exitsMap = Host.Maps.Last ();
+			}
+			Assert.Equal (51.532, pinMap.CameraPosition.Target.Latitude, 4);
+			Assert.Equal ("North exit, South exit", Markers (exitsMap));
+			Assert.All (exitsMap.Markers, m => Assert.Equal ("default:120", m.Icon.Source));
+			Assert.All (exitsMap.Markers, m => Assert.Equal (0.75f, m.AnchorV));
 		}
 
 		[Fact]
@@ -85,6 +112,11 @@ namespace Core.Tests
 			map.ClickMarker (clusters.First ());
 			phone.Run ("wait 500");
 			Assert.Equal (int.Parse (cluster.Title) + int.Parse (clusters.First ().Title), map.Markers.Count (m => m.Title.StartsWith ("Bus stop ")));
+			map.ClickMarker (map.Markers.First (m => m.Title == "Bus stop 56"));
+			map.ClickMarker (map.Markers.First (m => m.Title == "Bus stop 55"));
+			phone.Run ("wait 500");
+			Assert.Equal ("default:120", map.Markers.First (m => m.Title == "Bus stop 56").Icon.Source);
+			Assert.Equal ("default:240", map.Markers.First (m => m.Title == "Bus stop 55").Icon.Source);
 		}
 
 		[Fact]
