@@ -34,7 +34,7 @@ namespace Core
 		private GoogleMap _map = null;
 		private SupportMapFragment _mapFragment = null;
       
-        private static LatLng nodeLatLng;
+        private LatLng nodeLatLng;
         
         private string parentMarkerId;
 
@@ -634,7 +634,7 @@ namespace Core
 
                         if (!useClustering)
                         {
-                            listGeoPoints.AddRange(GenerateGeoPoints(true, listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()));
+                            listGeoPoints.AddRange(listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
                         }
                         else if (listGeoPointNodes.Count() > maxGeoPointsToRender)
                         {
@@ -642,7 +642,7 @@ namespace Core
                         }
                         else
                         {
-                            listGeoPoints.AddRange(GenerateGeoPoints(true, listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()));
+                            listGeoPoints.AddRange(listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
                         }
 
                         activity.RunOnUiThread(() =>
@@ -744,11 +744,11 @@ namespace Core
             }
             else if (listGeoPointNodes.Count() > maxGeoPointsToRender)
             {
-                listGeoPoints.AddRange(GenerateClusteredGeoPoints(listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()));
+                listGeoPoints.AddRange(GenerateClusteredGeoPoints(listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(excludeParentNode ? 0 : 1).ToList()));
             }
             else
             {
-                listGeoPoints.AddRange(GenerateGeoPoints(true, listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(1).ToList()));
+                listGeoPoints.AddRange(listGeoPointNodes.Where(n => n.Type == "Node.GeoTag").Skip(excludeParentNode ? 0 : 1).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
             }
 
             if (!string.IsNullOrEmpty(regionChangePartUri))
@@ -1175,7 +1175,7 @@ namespace Core
                     .InvokeColor((int)pathColor)
                     .InvokeWidth(10f);
 
-                    foreach (GeoPoint geoPoint in listGeoPoints)
+                    foreach (GeoPoint geoPoint in listGeoPoints.OfType<GeoPoint>())
                     {
 
                         if (geoPoint.sortOrder != 0)

@@ -149,6 +149,7 @@ namespace Core.Tests
 			Assert.Contains ("km, 3 bikes, 17 spaces\"", screen);
 			var map = NewestMap ();
 			Assert.Equal (3, map.Markers.Count);
+			Assert.StartsWith ("default:", map.Markers.First (m => m.Title == "King's Cross").Icon.Source);
 			int height = Host.RunOnUi (() => map.Fragment.View.LayoutParameters.Height);
 			screen = phone.Run ("tap Euston Square");
 			Assert.Contains ("\"3 bikes available\"", screen);
