@@ -940,6 +940,8 @@ namespace Core
 
 			}
 
+			listBaseGeoPoints.AddRange(listGeoPointNodes.Where(n => !clusterPoints.Any(c => c.PointsInCluster.Any(p => p.Id == n.ID))).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
+
 			clusterPoints = null;
 			GC.Collect();
 			return listBaseGeoPoints;

@@ -884,6 +884,7 @@ namespace Core
                     listGeoPoints.Add(new GeoPointCluster("", clusterPoint.PointsInCluster.Count.ToString(), "system:cluster", new LatLng(clusterPoint.Lat, clusterPoint.Long), null, icon, listGeoTags));
                 }
             }
+            listGeoPoints.AddRange(listGeoPointNodes.Where(n => !ret.Any(c => c.PointsInCluster.Any(p => p.Id == n.ID))).Select(n => (BaseGeoPoint)CreateGeoPoint(-1, true, (Node.GeoTag)n)));
             ret = null;
             GC.Collect();
 

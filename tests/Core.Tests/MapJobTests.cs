@@ -105,6 +105,7 @@ namespace Core.Tests
 			var clusters = map.Markers.Where (m => m.Snippet == "system:cluster").ToList ();
 			Assert.NotEmpty (clusters);
 			Assert.Equal (56, clusters.Sum (c => int.Parse (c.Title)));
+			Assert.Contains (map.Markers, m => m.Title == "Night bus terminus");
 			var cluster = clusters.Last ();
 			map.ClickMarker (cluster);
 			phone.Run ("wait 500");
