@@ -73,7 +73,7 @@ namespace Core.Tests
 			Assert.StartsWith ("== MapActivity", screen);
 			Assert.Contains ("\"Stations map\"", screen);
 			Assert.Equal ("Stations map, Central station, City museum", Markers (NewestMap ()));
-			Host.RunOnUi (() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo ("de-DE"));
+			Host.RunOnUi (() => CultureInfo.CurrentCulture = new CultureInfo ("de-DE"));
 			try {
 				NewestMap ().MoveCameraTo (51.5194, -0.127, 16);
 				phone.Run ("wait 500");
@@ -82,7 +82,7 @@ namespace Core.Tests
 				phone.Run ("tap Places nearby");
 				phone.Run ("tap Station exits");
 			} finally {
-				Host.RunOnUi (() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo ("en-GB"));
+				Host.RunOnUi (() => CultureInfo.CurrentCulture = new CultureInfo ("en-GB"));
 			}
 			GoogleMap pinMap, exitsMap;
 			lock (Host.Maps) {
