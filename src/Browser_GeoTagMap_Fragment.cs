@@ -442,7 +442,7 @@ namespace Core
 		//and then present them on the map - also storing them in the fragment for reference
 		public async Task AddRegionChangedNodes (IEnumerable<INode> _nodes)
 		{
-			await Task.Run (() => {
+			await Task.Run (() => activity.RunOnUiThread (() => {
 				if (_nodes.Count () > 1) {
 					//Remove the first object as this will be the existing parent node
 					var nodes = _nodes.ToList ();
@@ -479,7 +479,7 @@ namespace Core
 						}
 					});
 				}
-			});
+			}));
 		}
 
 		public void OnRegionChangedFailed ()

@@ -596,7 +596,7 @@ namespace Core
 
 		public async Task AddRegionChangedNodes(IEnumerable<INode> _nodes)
 		{
-			await Task.Run(() =>
+			await Task.Run(() => activity.RunOnUiThread(() =>
 			{
 				try
 				{
@@ -679,7 +679,7 @@ namespace Core
 				catch { }
 
 				GC.Collect();
-			});
+			}));
 		}
 
 		public double DistanceFrom(double lat1, double lon1, double lat2, double lon2, char unit = 'K')
